@@ -1,0 +1,19 @@
+using WAC.Common.Data.SQL;
+using static WAC.DevUtil.Server.Tasks.Static;
+
+
+namespace Akte.ServerProcesses.Separate.GalreVik
+{
+	/// <summary>
+	/// Contract for readers that supply user-rights queries.
+	/// </summary>
+	interface IUserRightsReader
+	{
+		int AnzahlRechtetypen { get; }
+
+		/// <summary>
+		/// Builds SQL fetching rights of one type and category.
+		/// </summary>
+		string GenerateSQL(int typ, Rechtearten rechteart);
+	}
+}
