@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DRAVABEX.Applications.Global.Portal;
+using WAC.Applications.Global.Portal;
 
 namespace Akte.ServerProcesses.AutoAufgabenHost
 {
@@ -43,7 +43,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    base.Process();
 
    this._sqlOp = new SqlOperationsAufgabenSettings();
-   this._logging = new Logging();
+   this._logging = new Logging(Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.None, null);
 
    // Without the job table the host does nothing and returns.
    if (!this._sqlOp.TableExist("tAutoAufgabe"))
@@ -105,9 +105,9 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
     if (this.CheckProcessStart(aufgabe))
     {
      // PortalNachrichtenLoeschen beta-abhängig
-     if (this.IsPortalnachrichtenLoeschen(aufgabe) && !PortalRequest.GetGlobalValueBool(179))
+     if (this.IsPortalnachrichtenLoeschen(aufgabe) && !Akte.ServerProcesses.Separate.Helper.Static.GetGlobalValueBool(179))
      {
-      Static.Log.Info("Aufgabenart '" + Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.PortalNachrichtenLoeschen.ToString() + "' ist im Beta-Modus und der Beta-Key ist nicht aktiv.");
+      Static.Log.Info("Aufgabenart '" + Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.PortalnachrichtenLoeschen.ToString() + "' ist im Beta-Modus und der Beta-Key ist nicht aktiv.");
       continue;
      }
      var param = new ProcessParams(aufgabe, this.DataPath);
@@ -120,7 +120,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
       if(aufgabe.Rhythmus != (short)Rhythmus.Dauerhaft)
 						{
        Static.Log.Info("Prozess '" + proc.ProcessName + "' läuft schon.");
-       if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVikService)
+       if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVik)
 							{
         Static.Log.Info($"Prüfung des Prozesses für Aufgabenart: {aufgabe.AutoAufgabenArt}; Anzahl Einträge in Warteschlange: {this._queue.Count}");
         if (!this._queue.Any(x => x.IdAutoAufgabe == aufgabe.IdAutoAufgabe))
@@ -178,7 +178,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
     this._sqlOp.SaveSubProcess(proc);
 
     Static.Log.Debug($"Prozess gestartet: Id = {proc.Id}");
-    if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVikService)
+    if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVik)
 					{
      // A successful start of this job type releases the held queue entry.
      _aufgabeTmp = null;
@@ -250,7 +250,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
 
   private bool IsPortalnachrichtenLoeschen(AutoAufgabe aufgabe)
   {
-   return aufgabe != null && aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.PortalNachrichtenLoeschen;
+   return aufgabe != null && aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.PortalnachrichtenLoeschen;
   }
 
   /// <summary>

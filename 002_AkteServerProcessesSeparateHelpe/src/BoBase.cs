@@ -50,7 +50,7 @@ namespace Akte.ServerProcesses.Separate.Helper
 
             ProcessParam = new ProcessParam(args);
 
-            _bstools = Activator.CreateInstance(Type.GetTypeFromProgID("srvBS.BSToolsClass"));
+            _bstools = new Interop.srvBS.BSToolsClass();
             if (!string.IsNullOrWhiteSpace(Static.DataPath))
             {
                 _bstools.BS_gsLeseIniDatei($"DATAPATH={Static.DataPath}", "", "");
@@ -80,7 +80,7 @@ namespace Akte.ServerProcesses.Separate.Helper
             BoLibrary?.Dispose();
             if (_bstools != null)
             {
-                Marshal.FinalReleaseComObject(_bstools);
+                if (Marshal.IsComObject(_bstools)) Marshal.FinalReleaseComObject(_bstools);
             }
 
             Static.RConnectCleanup();
@@ -432,7 +432,7 @@ namespace Akte.ServerProcesses.Separate.Helper
                 BSCryptClass bsCrypt = new BSCryptClass();
                 bool encrypt = false;
                 var result = bsCrypt.gsCryptStringRC4Hex(encrypted, zeichen, ref encrypt);
-                Marshal.FinalReleaseComObject(bsCrypt);
+                if (Marshal.IsComObject(bsCrypt)) Marshal.FinalReleaseComObject(bsCrypt);
                 return result;
             }
             catch

@@ -12,7 +12,7 @@ namespace Akte.ServerProcesses.Separate.Helper
     /// they would be created. 
     /// The GetString reads a Value from the Key and Group specified. 
     /// </summary> 
-    internal class IniFile
+    public class IniFile
     {
         // Declare all the functions to interact with windows 
         // Ini-File: 

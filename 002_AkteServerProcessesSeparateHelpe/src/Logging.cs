@@ -92,12 +92,12 @@ namespace Akte.ServerProcesses.Separate.Helper
 
 		internal DateTime GetLastDateDeleteLog()
 		{
-			return SqlOperations.GetEinstellungen(_einSchluessel).EinDatum ?? DateTime.MinValue;
+			return WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(_einSchluessel).EinDatum ?? DateTime.MinValue;
 		}
 
 		internal void SetLastDateDeleteLog()
 		{
-			SqlOperations.SaveEinstellungen(SqlOperations.GetEinstellungen(_einSchluessel));
+			WAC.Applications.Global.Portal.SqlOperations.SaveEinstellungen(WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(_einSchluessel));
 		}
 	}
 }

@@ -10,7 +10,7 @@ using WAC.Business.Rewe.OneClick.Import;
 using RConnect.Definitions;
 using RConnect.Definitions.Enums;
 using Akte.ServerProcesses.Separate.Helper;
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 
 namespace Akte.ServerProcesses.Separate.ImportBuchungen
 {
@@ -91,7 +91,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             catch (Exception ex)
             {
                 Static.Log.Error(ex);
-                Static.Logging.LogEntry(LogLevel.Critical, ex.Message);
+                Static.Logging.LogEntry(LogLevel.Fatal, ex.Message);
             }
             finally
             {
@@ -175,7 +175,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             {
                 var message = "Das FibuProjekt konnte nicht geöffnet werden.";
                 Static.Log.Warn(message);
-                Static.Logging.LogEntry(LogLevel.Warning, message);
+                Static.Logging.LogEntry(LogLevel.Warn, message);
                 return;
             }
 
@@ -195,7 +195,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                 {
                     var utext = Protokolleintrag(nachricht, "Die Nachricht wurde nicht importiert: Wirtschaftsjahr nicht vorhanden");
                     Static.Log.Warn(utext);
-                    Static.Logging.LogEntry(LogLevel.Warning, utext);
+                    Static.Logging.LogEntry(LogLevel.Warn, utext);
                     continue;
                 }
 
@@ -280,7 +280,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                         var text = "Beim Import der Nachricht sind Probleme aufgetreten.";
                         dbmsg.Add(text);
                         Static.Log.Warn(Protokolleintrag(nachricht, text));
-                        Static.Logging.LogEntry(LogLevel.Warning, text);
+                        Static.Logging.LogEntry(LogLevel.Warn, text);
                     }
 
                     // die Meldungen aus dem BuchungsImport übernehmen
@@ -298,13 +298,13 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                         {
                             dbmsg.Add(entry.Replace("Protokoll Warn", "Warnung:"));
                             Static.Log.Warn(entry);
-                            Static.Logging.LogEntry(LogLevel.Warning, entry);
+                            Static.Logging.LogEntry(LogLevel.Warn, entry);
                         }
                         else // ohne Prefix als Error - wie bisher
                         {
                             dbmsg.Add(entry.Replace("Protokoll Error", "Error:"));
                             Static.Log.Error(entry);
-                            Static.Logging.LogEntry(LogLevel.Critical, entry);
+                            Static.Logging.LogEntry(LogLevel.Fatal, entry);
                         }
                     }
 
@@ -341,7 +341,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                 if (IsSchedulerProcessExited())
                 {
                     Static.Log.Warn(MessageSchedulerBeendet);
-                    Static.Logging.LogEntry(LogLevel.Warning, MessageSchedulerBeendet);
+                    Static.Logging.LogEntry(LogLevel.Warn, MessageSchedulerBeendet);
                     break;
                 }
 

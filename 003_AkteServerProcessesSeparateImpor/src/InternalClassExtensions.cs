@@ -4,7 +4,7 @@ using WAC.Applications.Portal.Conversation;
 using WAC.Business.RConnect.Base;
 using WAC.Business.ReWe.GDPdU.Daten;
 using RConnect.Definitions;
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 
 namespace Akte.ServerProcesses.Separate.ImportBuchungen
 {
@@ -59,12 +59,12 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             catch (ApplicationException ex)
             {
                 Static.Log.Error(ex);
-                Static.Logging.LogEntry(LogLevel.Critical, ex.Message);
+                Static.Logging.LogEntry(LogLevel.Fatal, ex.Message);
             }
             catch (Exception ex)
             {
                 Static.Log.Error(ex);
-                Static.Logging.LogEntry(LogLevel.Critical, ex.Message);
+                Static.Logging.LogEntry(LogLevel.Fatal, ex.Message);
             }
         } // GdPdUSicherung
     } // Extensions

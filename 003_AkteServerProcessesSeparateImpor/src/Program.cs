@@ -3,7 +3,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using log4net;
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 using Akte.ServerProcesses.Separate.Helper;
 
 namespace Akte.ServerProcesses.Separate.ImportBuchungen
@@ -90,7 +90,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             catch (Exception ex)
             {
                 Static.Log.Error(ex);
-                Static.Logging.LogEntry(LogLevel.Critical, ex.Message);
+                Static.Logging.LogEntry(LogLevel.Fatal, ex.Message);
             }
             finally
             {

@@ -53,7 +53,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                 {
                     // Created lazily with the AutoAufgabeId in effect at first use. A later change
                     // to AutoAufgabeId does not reach this instance.
-                    _logging = new Helper.Logging(Helper.Enums.AufgabenArt.Buchungsimport, AutoAufgabeId);
+                    _logging = new Helper.Logging(Helper.Enums.AufgabenArt.BuchungenAusAOC, AutoAufgabeId);
                 }
                 return _logging;
             }

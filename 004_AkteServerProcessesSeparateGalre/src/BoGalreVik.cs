@@ -111,7 +111,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             List<int> rechteIds = sachgebieteIds.Concat(KStGewStIds).ToList();
             if (SET.InstalledProdukt == SET.SBS)
             {
-                _userRightsReader = new UserRightsReaderSBS();
+                _userRightsReader = new UserRightsReaderDALTETEC();
             }
             else
             {

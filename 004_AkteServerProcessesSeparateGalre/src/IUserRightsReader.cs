@@ -1,5 +1,3 @@
-using WAC.Common.Data.SQL;
-using static WAC.DevUtil.Server.Tasks.Static;
 
 
 namespace Akte.ServerProcesses.Separate.GalreVik
@@ -14,6 +12,6 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 		/// <summary>
 		/// Builds SQL fetching rights of one type and category.
 		/// </summary>
-		string GenerateSQL(int typ, Rechtearten rechteart);
+		string GenerateSQL(int typ, Static.Rechtearten rechteart);
 	}
 }

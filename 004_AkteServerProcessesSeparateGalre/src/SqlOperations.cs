@@ -342,7 +342,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 			{
 				// Logs the type and full SQL before rethrowing, so the failed statement can be
 				// found in the log.
-				Static.DoLogging(Enums.LogLevel.ERROR, $"exception: {ex}\r\nTyp={typ}, sql=\r\n{sql}");
+				Static.DoLogging(Enums.LogLevel.Error, $"exception: {ex}\r\nTyp={typ}, sql=\r\n{sql}");
 				throw;
 			}
 

@@ -1,5 +1,5 @@
 using Akte.ServerProcesses.Separate.Helper;
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 using log4net;
 using log4net.Util;
 using System;
@@ -89,7 +89,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             {
                 if (_logging == null)
                 {
-                    _logging = new Logging(AufgabenArt.AkteEinstellungen, AutoAufgabeId);
+                    _logging = new Logging(AufgabenArt.GalreVik, AutoAufgabeId);
                 }
 
                 return _logging;
@@ -112,7 +112,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                     Log.Info(msg);
                     break;
 
-                case LogLevel.Warning:
+                case LogLevel.Warn:
                     Log.Warn(msg);
                     break;
 

@@ -1,5 +1,5 @@
 using Akte.ServerProcesses.Separate.Helper;
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -126,7 +126,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                         {
                             msg = $"Datei kann nicht importiert werden, da für den gewählten Aktentyp 8 (Mitarbeiterakte) der Mitarbeiter-Kurzname nicht angegeben ist.";
                             Static.Log.Warn(msg);
-                            Static.Logging.LogEntry(LogLevel.WARNING, msg);
+                            Static.Logging.LogEntry(LogLevel.Warn, msg);
                             return;
                         }
 
@@ -135,7 +135,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                         {
                             msg = $"Datei kann nicht importiert werden, da für den gewählten Aktentyp 8 (Mitarbeiterakte) die Mitarbeiter-Id für den Mitarbeiter-Kurznamen '{miKurzname}' nicht ermittelt werden kann.";
                             Static.Log.Warn(msg);
-                            Static.Logging.LogEntry(LogLevel.WARNING, msg);
+                            Static.Logging.LogEntry(LogLevel.Warn, msg);
                             return;
                         }
                         
@@ -146,7 +146,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                         {
                             msg = $"Das Recht 'Mitarbeiterakte individuell pflegen' ist für den Mitarbeiter '{miKurzname}' (MitId: {miId}) nicht gesetzt, Datei wird in zentraler Mitarbeiterakte hinzugefügt.";
                             Static.Log.Info(msg);
-                            Static.Logging.LogEntry(LogLevel.WARNING, msg);
+                            Static.Logging.LogEntry(LogLevel.Warn, msg);
                             miId = null;
                         }
                     }
@@ -189,7 +189,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             catch (Exception e)
             {
                 Static.Log.Error(e);
-                Static.Logging.LogEntry(LogLevel.ERROR, e.Message);
+                Static.Logging.LogEntry(LogLevel.Error, e.Message);
             }
         }
 
@@ -323,7 +323,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             if (aktenstrId <= 0)
             {
                 Static.Log.Info("Aktenstruktur-Id " + (regIds != null ? "für Register " + string.Join(", ", regIds) : "") + " nicht ermittelbar, Aktenstruktur-Id für Dauer-/bzw. Jahresakte wird ermitteln...");
-                SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, idMitarbeiter: idMitarbeiter, aktenstrId: out aktenstrId, psId: out psId, akteId: out akteId);
+                SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, regId: null, idMitarbeiter: idMitarbeiter, asId: out aktenstrId, psId: out psId, akteId: out akteId);
                 Static.Log.Debug($"Aktenstruktur-Id: {aktenstrId}");
 
                 if (regIds != null && SqlOperations.IsRegisterAddable(regIds[0], aktenTyp, ztId))
@@ -334,8 +334,8 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 else
                 {
                     //Suche Aktenstr-Id vom 'Dateiimport Aktenmanager'
-                    SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, idMitarbeiter: idMitarbeiter, modeOnlyRootReg: true,
-                        aktenstrId: out var asrId, psId: out var ausrRgPsId, akteId: out var ausrRgAkteId);
+                    SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, regId: null, idMitarbeiter: idMitarbeiter, searchRegWithoutSubject: true,
+                        asId: out var asrId, psId: out var ausrRgPsId, akteId: out var ausrRgAkteId);
 
                     // The import node is created when none exists or when the lookup only returned
                     // the file root itself; otherwise the existing node is reused.

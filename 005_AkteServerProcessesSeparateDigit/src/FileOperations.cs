@@ -141,7 +141,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     string crFilePath = Path.Combine(Settings.DokuPath, filePathName);
                     bsCrypt.EncryptPDFFile(ref crFilePath, psId);
                     // Releases the COM object at once instead of waiting for finalization.
-                    Marshal.FinalReleaseComObject(bsCrypt);
+                    if (Marshal.IsComObject(bsCrypt)) Marshal.FinalReleaseComObject(bsCrypt);
                     return true;
                 }
 

@@ -1,4 +1,4 @@
-using Akte.ServerProcesses.Separate.Helper.Enums;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 using System;
 using System.IO;
 using System.Linq;
@@ -64,7 +64,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             catch (Exception e)
             {
                 Static.Log?.Error(e);
-                Static.Logging.LogEntry(LogLevel.ERROR, e.Message);
+                Static.Logging.LogEntry(LogLevel.Error, e.Message);
             }
             finally
             {

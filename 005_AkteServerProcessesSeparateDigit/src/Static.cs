@@ -1,6 +1,5 @@
 using Akte.ServerProcesses.Separate.Helper;
-using Akte.ServerProcesses.Separate.Helper.Enums;
-using Akte.ServerProcesses.Separate.Helper.Outdent;
+using static Akte.ServerProcesses.Separate.Helper.Enums;
 
 using WAC.Common.KOrg.TransferableObjectSystem;
 using WAC.Common.KOrg.TransferableObjectSystem.ObjectMapping;
@@ -50,7 +49,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 // Created lazily with the AutoAufgabeId current at first use; later changes to
                 // AutoAufgabeId do not reach this instance.
                 if (_logging == null)
-                    _logging = new Logging(AufgabenArt.AutomatischeAufgabe, AutoAufgabeId);
+                    _logging = new Logging(AufgabenArt.DateiImportAktenmanager, AutoAufgabeId);
 
                 return _logging;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using Holiday;
 using WAC.Common.KOrg.TransferableObjectSystem;
 using WAC.Common.KOrg.TransferableObjectSystem.ObjectMapping;
 
@@ -177,7 +176,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             if (!Initialize(calculatedTerm.BasedOnTermType))
                 return false;
 
-            if (!Calculate(calculatedTerm.BaseDate, calculatedTerm.DeclarationDate, (FederalState)calculatedTerm.FederalState, calculatedTerm.AssessmentYear, ref calculatedTerm))
+            if (!Calculate(calculatedTerm.BaseDate, calculatedTerm.DeclarationDate, (Holiday.FederalState)calculatedTerm.FederalState, calculatedTerm.AssessmentYear, ref calculatedTerm))
                 return false;
 
             return true;
@@ -192,7 +191,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// <param name="assessmentYear">AssessmentYear for max calculated Date</param>
         /// <param name="calculatedTerm">DB Object to Receive calculated Term</param>
         /// <returns>success</returns>
-        public bool Calculate(DateTime baseDate, DateTime declarationDate, FederalState federalState, int assessmentYear, ref WAC_Term calculatedTerm)
+        public bool Calculate(DateTime baseDate, DateTime declarationDate, Holiday.FederalState federalState, int assessmentYear, ref WAC_Term calculatedTerm)
         {
             if (!Initialized)
                 return false;
@@ -338,7 +337,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// <param name="modifiedBy">by how many days has been modified</param>
         /// <param name="modifiedBecause">what happened that the day was modified</param>
         /// <returns>the modified day</returns>
-        private DateTime ModifyDate(DateTime date, FederalState federalState, DateModifier modifier, out int modifiedBy, out string modifiedBecause)
+        private DateTime ModifyDate(DateTime date, Holiday.FederalState federalState, DateModifier modifier, out int modifiedBy, out string modifiedBecause)
         {
             modifiedBy = 0;
             modifiedBecause = "";
@@ -440,7 +439,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     modifiedBy = modifiedBy + addModifier;
                     date = date.AddDays(addModifier);
                 }
-                else if (Holiday.Holiday.IsHoliday(date, federalState, ref reasonForHoliday))
+                else if (Holiday.IsHoliday(date, federalState, ref reasonForHoliday))
                 {
                     if (modifiedBecause.Length > 0) modifiedBecause = modifiedBecause + ", ";
                     modifiedBecause = modifiedBecause + reasonForHoliday;

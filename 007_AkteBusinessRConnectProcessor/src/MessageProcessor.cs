@@ -60,7 +60,7 @@ namespace Akte.Business.RConnect.Processor
                 // This COM object is created from its ProgID and released with
                 // FinalReleaseComObject in the finally block. The DATAPATH entry is passed only
                 // when a data path is set.
-                obj = Activator.CreateInstance(Type.GetTypeFromProgID("srvBS.BSToolsClass"));
+                obj = new Interop.srvBS.BSToolsClass();
                 if (!string.IsNullOrWhiteSpace(rconnectDataPath))
                 {
                     ((dynamic)obj).BS_gsLeseIniDatei("DATAPATH=" + rconnectDataPath, "", "");
@@ -145,7 +145,7 @@ namespace Akte.Business.RConnect.Processor
 
                 if (obj != null)
                 {
-                    Marshal.FinalReleaseComObject(obj);
+                    if (Marshal.IsComObject(obj)) Marshal.FinalReleaseComObject(obj);
                 }
             }
 

@@ -86,10 +86,10 @@ class Static
 
         DataPath = DetectDatapathByExecutingAssembly();
 
-        dynamic _ws2008_storageConfiguration = Activator.CreateInstance(Type.GetTypeFromProgID("srvBS.BSToolsClass"));
-        WacIni = _ws2008_storageConfiguration.psWacIni();
+        dynamic _ws2008_storageConfiguration = new Interop.srvBS.BSToolsClass();
+        WacIni = _ws2008_storageConfiguration.psWacIni;
         // Released right after reading the value, so the COM object is not held for the whole run.
-        Marshal.FinalReleaseComObject(_ws2008_storageConfiguration);
+        if (Marshal.IsComObject(_ws2008_storageConfiguration)) Marshal.FinalReleaseComObject(_ws2008_storageConfiguration);
 
         // 'Daten.ini' lesen
         string dateinameDatenIni = Path.Combine(DataPath, "DATEN.ini");

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Akte.ServerProcesses.Separate.Helper;
-using DRAVABEX.Applications.Global.Portal;
+using WAC.Applications.Global.Portal;
 
 namespace Akte.ServerProcesses.Separate.Cpm
 {
@@ -80,7 +80,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
             {
                 var minutenMaxAlterDiffFullsynchronisation = 120;
                 var keyEinstellungenTabelleErhaltenCpmSyncRequest = "LastReceivedCpmSyncRequestMsg";
-                var lastReceivedCpmSyncRequestMsg = DRAVABEX.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyEinstellungenTabelleErhaltenCpmSyncRequest);
+                var lastReceivedCpmSyncRequestMsg = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyEinstellungenTabelleErhaltenCpmSyncRequest);
 
                 // A missing entry or date means no request has been recorded, so there is nothing
                 // to check.
@@ -109,7 +109,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
                 }
 
                 var keyEinstellungenTabelleEigeneErzeugteFullsyncMessage = "LastSentCpmFullSyncMsg";
-                var lastSentCpmFullSyncMsg = DRAVABEX.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyEinstellungenTabelleEigeneErzeugteFullsyncMessage);
+                var lastSentCpmFullSyncMsg = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyEinstellungenTabelleEigeneErzeugteFullsyncMessage);
                 var istFullsyncMsgOk = false;
 
                 // The comparison uses >=, so a full sync stamped exactly at the request time
@@ -127,7 +127,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
                         $"{textBodyFromEinstEinstr} vom" + $" {lastReceivedCpmSyncRequestMsg.EinDatum} " + $"(MsgGuid='{guidFromEinstEinstr}').";
 
                     var keyLetztVersendetenFullsyncFailedResponseMsg = "LastSentFullsyncFailedResponseMsg";
-                    var lastSentFullsyncFailedResponseMsg = DRAVABEX.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyLetztVersendetenFullsyncFailedResponseMsg);
+                    var lastSentFullsyncFailedResponseMsg = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(keyLetztVersendetenFullsyncFailedResponseMsg);
 
                     // Stops repeat sends: once a failure response is stamped at or after the
                     // request, later cycles only log.
@@ -164,7 +164,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
         /// Reads "key=value" entries from EinString split by the separator and returns the trimmed
         /// value of the first entry that starts with the key, ignoring case.
         /// </summary>
-        private string GetValueFromEinStringInEinstellungen(DRAVABEX.Applications.Global.Portal.SqlOperations.Einstellungen lastReceivedCpmSyncRequestMsg,
+        private string GetValueFromEinStringInEinstellungen(WAC.Applications.Global.Portal.SqlOperations.Einstellungen lastReceivedCpmSyncRequestMsg,
             string keyInEinString, char separatorForEntriesInEinString)
         {
             foreach (var eintrag in lastReceivedCpmSyncRequestMsg.EinString.Split(separatorForEntriesInEinString))

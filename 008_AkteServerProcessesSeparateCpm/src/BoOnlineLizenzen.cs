@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Akte.ServerProcesses.Separate.Helper;
-using DRAVABEX.Applications.Global.Portal;
+using WAC.Applications.Global.Portal;
 
 namespace Akte.ServerProcesses.Separate.Cpm
 {

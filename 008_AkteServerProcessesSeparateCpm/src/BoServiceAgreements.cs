@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 using Akte.ServerProcesses.Separate.Helper;
 using Dorrinex.Business.Global.PortalApiHelper;
 using log4net;
-using DRAVABEX.Applications.Global.Portal;
-using DRAVABEX.Configuration;
+using WAC.Applications.Global.Portal;
+using WAC.Configuration;
 
 namespace Akte.ServerProcesses.Separate.Cpm
 {
@@ -62,7 +62,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
             {
                 // The entry must exist; if it is null the next access throws and the whole run is
                 // logged and skipped.
-                var einstellungenEintrag = DRAVABEX.Applications.Global.Portal.SqlOperations.GetEinstellungen("AutoAufgFinishedServiceAgreements");
+                var einstellungenEintrag = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen("AutoAufgFinishedServiceAgreements");
 
                 var sdnApiCpmHelper = new SdnApiCpmHelper();
                 StaticCpm.LogGeneral.Info($"Aufruf {nameof(SdnApiCpmHelper)}.{nameof(SdnApiCpmHelper.GetFinishedServiceAgreements)}" +
@@ -98,7 +98,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
                     // Set after saving, so agreements ended between the fetch and this line may be
                     // outside the next window.
                     einstellungenEintrag.EinDatum = DateTime.Now;
-                    DRAVABEX.Applications.Global.Portal.SqlOperations.SaveEinstellungen(einstellungenEintrag);
+                    WAC.Applications.Global.Portal.SqlOperations.SaveEinstellungen(einstellungenEintrag);
                 }
             }
             catch (Exception ex)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using Dorrinex.Business.Global.PortalApiHelper.BeendeteServicevereinbarungen;
+using static Dorrinex.Business.Global.PortalApiHelper.BeendeteServicevereinbarungen;
 using log4net;
 
 namespace Akte.ServerProcesses.Separate.Cpm

@@ -38,7 +38,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
         internal static TimeSpan GetIntervall(string key, double defaultSeconds = 86400)
         {
 	        // The interval is always read from the section "Entwicklung", whatever the key.
-	        var intervallString = Static.GetConfigValue("Entwicklung", key);
+	        var intervallString = Helper.Static.GetConfigValue("Entwicklung", key);
             
             // An empty or non-numeric value falls back to the default. Parsing uses the current
             // culture, so the decimal separator depends on the server locale; zero or negative

@@ -1,0 +1,118 @@
+using Ionic.Zip;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Akte.Business.RConnect.Processor;
+
+/// <summary>
+/// The tenant's working area of the message queue: &lt;LmqPath&gt;\&lt;tenant&gt;\ with one folder per
+/// ProcessResult and the locks in Lock\.
+/// </summary>
+class FileOperations
+{
+    internal enum ProcessResult { Process, Processed, FailedProcess }
+
+    private const string HeaderEntryName = "header.xml";
+    private readonly string _organizationId;
+    private FileStream _areaLock;
+
+    internal FileOperations(string organizationId)
+    {
+        _organizationId = organizationId;
+    }
+
+    // LmqPath is known only after RConnectPrepare, so the folders are resolved on use.
+    private string Folder(string name)
+    {
+        var path = Path.Combine(Static.LmqPath, _organizationId, name);
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    private string LockFile(Guid messageId) => Path.Combine(Folder("Lock"), messageId + ".lock");
+
+    /// <summary>Locks the working area; a second processor for the tenant fails here.</summary>
+    internal void Lock()
+    {
+        _areaLock = new FileStream(Path.Combine(Folder("Lock"), "processor.lock"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+    }
+
+    internal void Unlock()
+    {
+        _areaLock?.Dispose();
+        _areaLock = null;
+    }
+
+    internal IEnumerable<string> GetFailedMessages() => Directory.GetFiles(Folder(ProcessResult.FailedProcess.ToString()), "*.zip").OrderBy(f => f).ToList();
+
+    internal IEnumerable<string> GetMessagesForProcessing() => Directory.GetFiles(Folder(ProcessResult.Process.ToString()), "*.zip").OrderBy(f => f).ToList();
+
+    internal void MoveMessage(string zipName, ProcessResult target)
+    {
+        var destination = Path.Combine(Folder(target.ToString()), Path.GetFileName(zipName));
+        if (File.Exists(destination)) File.Delete(destination);
+        File.Move(zipName, destination);
+    }
+
+    /// <summary>Moves the zip to the folder of its result; a zip already gone is left alone.</summary>
+    internal void MoveOrDeleteMessage(string zipName, ProcessResult result)
+    {
+        if (File.Exists(zipName)) MoveMessage(zipName, result);
+    }
+
+    internal void Delete(string file)
+    {
+        if (!string.IsNullOrEmpty(file) && File.Exists(file)) File.Delete(file);
+    }
+
+    internal void Delete(List<string> files) => files.ForEach(Delete);
+
+    /// <summary>Extracts header.xml and the content entry of a message zip into temp files.</summary>
+    internal void UnZip(string zipName, out string headerTempFileName, out string tempFileName)
+    {
+        headerTempFileName = null;
+        tempFileName = null;
+        using (var zip = ZipFile.Read(zipName))
+        {
+            foreach (var entry in zip.Where(e => !e.IsDirectory))
+            {
+                var temp = Path.GetTempFileName();
+                using (var stream = File.Create(temp)) entry.Extract(stream);
+                if (string.Equals(entry.FileName, HeaderEntryName, StringComparison.OrdinalIgnoreCase)) headerTempFileName = temp;
+                else tempFileName = temp;
+            }
+        }
+        if (headerTempFileName == null || tempFileName == null)
+        {
+            Delete(new List<string> { headerTempFileName, tempFileName });
+            throw new InvalidDataException($"Die Nachricht {zipName} enthält nicht Header und Inhalt.");
+        }
+    }
+
+    /// <summary>True while a living process holds the message's lock.</summary>
+    internal bool IsLocked(Guid messageId)
+    {
+        var file = LockFile(messageId);
+        if (!File.Exists(file)) return false;
+        try
+        {
+            return !Process.GetProcessById(int.Parse(File.ReadAllText(file))).HasExited;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    internal void Lock(Guid messageId) => File.WriteAllText(LockFile(messageId), Process.GetCurrentProcess().Id.ToString());
+
+    /// <summary>Releases this process's lock of the message; another process's lock stays.</summary>
+    internal void Unlock(Guid messageId)
+    {
+        var file = LockFile(messageId);
+        if (File.Exists(file) && File.ReadAllText(file) == Process.GetCurrentProcess().Id.ToString()) File.Delete(file);
+    }
+}

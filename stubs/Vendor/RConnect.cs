@@ -1,0 +1,163 @@
+// Stand-in for the maker's business library RConnect.Definitions (clients, portal messages, financial
+// accounting) and the namespaces the code imports from it.
+using System;
+using System.Collections.Generic;
+using RConnect.Definitions.Enums;
+
+namespace RConnect.Definitions
+{
+    public interface IBOLibrary : IDisposable
+    {
+        IMandant GetMandantById(int idMandant);
+        IMandant GetMandant(int mandantNr, bool isKanzlei);
+        PortalNachrichtenVerwaltung GetPortalNachrichtenVerwaltung();
+        PortalInformation GetPortalInformation();
+    }
+
+    public interface IMandant : IDisposable
+    {
+        int MandantNr { get; }
+        int MandantId { get; }
+        bool IsKanzlei();
+        object GetProject(ProjektSachgebiet sachgebiet, int nr);
+    }
+
+    public static class ResourceConnection
+    {
+        public enum ConnectionType { Akte, DorrinexReWe }
+
+        public static ConnectionType? CurrentConnectionType { get; set; }
+
+        public static IBOLibrary ConnectToLibrary(ConnectionType type, string user, string password, DatabaseInformation database, OpenMode mode)
+            => throw new NotImplementedException();
+
+        public static IBOLibrary ConnectToLibrary() => throw new NotImplementedException();
+
+        public static ConnectionType DetectConnectionType() => throw new NotImplementedException();
+    }
+
+    public class DatabaseInformation
+    {
+        public DatabaseInformation(string connection, string name)
+        {
+            foreach (var part in connection.Split(';'))
+                if (part.StartsWith("DataPath=", StringComparison.OrdinalIgnoreCase)) LogicalPath = part.Substring(9);
+        }
+
+        public string LogicalPath { get; }
+    }
+
+    public class PortalInformation
+    {
+        public Guid GetDefaultQueueId() => throw new NotImplementedException();
+    }
+
+    public class PortalNachrichtenVerwaltung : IDisposable
+    {
+        public List<IPortalNachrichtRueckBuchungen> GetPortalNachrichtenRueckBuchungen(int mandantNr, bool isKanzlei, bool auchGeloeschte, List<PortalNachrichtErledigungsart> ausser)
+            => throw new NotImplementedException();
+        public IPortalNachricht GetPortalNachricht(Guid messageId) => throw new NotImplementedException();
+        public void Dispose() { }
+    }
+
+    public enum PortalNachrichtErledigungsart { Offen, Erledigt, Ignoriert, Rejected, Verloren }
+
+    public interface IPortalNachricht : IDisposable
+    {
+        string Datei { get; }
+        bool IsVerarbeitet { get; }
+        string Beschreibung { get; }
+        int MandantNr { get; }
+        bool IsKanzlei { get; }
+        string GetOnboardingDataCategory();
+    }
+
+    public interface IPortalNachrichtDaten
+    {
+        string Typ { get; }
+        int Id { get; }
+    }
+
+    public interface IPortalNachrichtMessageInfo
+    {
+        string MsgType { get; }
+        Guid MessageId { get; }
+    }
+
+    public interface IPortalNachrichtRueckBuchungen : IDisposable
+    {
+        DateTime Empfangen { get; }
+        string Beschreibung { get; }
+        bool IsValid { get; set; }
+        bool IsVerarbeitet { get; }
+        bool Lock();
+        void Unlock();
+        DateTime Buchungsmonat { get; }
+        int MandantNr { get; }
+        string Datei { get; }
+        bool IsKanzlei { get; }
+        void Update(bool verarbeitet);
+    }
+
+    public interface IPortalNachrichtRueckBuchungenMta : IPortalNachrichtRueckBuchungen
+    {
+        bool Extract();
+        string BelegOrdner { get; }
+        string MtaFileName { get; }
+    }
+
+    public class PortalNachrichtRueckBuchungen
+    {
+        public void SetAutomatischeAufgaben(bool imported, string messages, string nachrichtenName) => throw new NotImplementedException();
+    }
+}
+
+namespace RConnect.Definitions.Enums
+{
+    public enum OpenMode { Normal, ReadWrite }
+    public enum ProjektSachgebiet { FinanceAccounting }
+}
+
+namespace RConnect.Definitions.Fibu
+{
+    public interface IFibuProject : IDisposable
+    {
+        BuchungsImport GetBuchungsImport();
+        object GetWJ(DateTime datum);
+    }
+
+    public class BuchungsImport : IDisposable
+    {
+        public bool WarnungenUnterdrueckenDefault { get; set; }
+        public string ConfigDatei { get; set; }
+        public DateTime DefaultBuchungsdatum { get; set; }
+        public string BelegOrdner { get; set; }
+        public List<string> Fehlermeldungen { get; } = new List<string>();
+        public int StartImport(int mandantNr, bool isKanzlei, string fileName) => throw new NotImplementedException();
+        public void Dispose() { }
+    }
+}
+
+namespace WAC.Applications.Portal.Conversation
+{
+    public enum NachrichtenStati { Displayed, Imported }
+
+    public static class MessageStati
+    {
+        public static void SetStatus(string msgType, string idMsg, int idMandant, int idMitarbeiter, NachrichtenStati status, DateTime when)
+            => throw new NotImplementedException();
+    }
+}
+
+namespace WAC.Business.ReWe.GDPdU.Daten
+{
+    public static class GdpduDokumente
+    {
+        public static void GdpduNachrichtKopierenSilent(global::RConnect.Definitions.IPortalNachrichtRueckBuchungen nachricht, int idMandant)
+            => throw new NotImplementedException();
+    }
+}
+
+namespace WAC.Business.ReWe.GDPdU { internal static class Imported { } }
+namespace WAC.Business.RConnect.Base { internal static class Imported { } }
+namespace WAC.Business.Rewe.OneClick.Import { internal static class Imported { } }
