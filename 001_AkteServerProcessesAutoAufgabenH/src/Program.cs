@@ -1,5 +1,7 @@
 using System;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Akte.ServerProcesses.AutoAufgabenHost
 {
  class Program

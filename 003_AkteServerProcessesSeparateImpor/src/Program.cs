@@ -6,6 +6,8 @@ using log4net;
 using static Akte.ServerProcesses.Separate.Helper.Enums;
 using Akte.ServerProcesses.Separate.Helper;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Akte.ServerProcesses.Separate.ImportBuchungen
 {
     internal class Program

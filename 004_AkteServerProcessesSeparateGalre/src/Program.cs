@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Akte.ServerProcesses.Separate.GalreVik
 {
     internal class Program

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Akte.ServerProcesses.Separate.Digitalbar
 {
     /// <summary>

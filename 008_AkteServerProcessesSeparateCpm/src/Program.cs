@@ -4,6 +4,8 @@ using System.IO;
 using System.Threading;
 using Akte.ServerProcesses.Separate.Helper;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Akte.ServerProcesses.Separate.Cpm
 {
     internal class Program
