@@ -32,13 +32,13 @@ static int is_section(const char *line, const char *section)
 /* Is the line "key=…"? Then *value points at the value. */
 static int is_key(char *line, const char *key, char **value)
 {
+    char name[4096];
     char *eq = strchr(line, '=');
-    if (!eq || !key) return 0;
-    *eq = 0;
-    int match = strcasecmp(trim(line), key) == 0;
-    *eq = '=';
+    if (!eq || !key || (size_t)(eq - line) >= sizeof name) return 0;
+    memcpy(name, line, eq - line);
+    name[eq - line] = 0;
     *value = eq + 1;
-    return match;
+    return strcasecmp(trim(name), key) == 0;
 }
 
 int GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *file)
