@@ -97,7 +97,9 @@ namespace Akte.ServerProcesses.Separate.Helper
 
 		internal void SetLastDateDeleteLog()
 		{
-			WAC.Applications.Global.Portal.SqlOperations.SaveEinstellungen(WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(_einSchluessel));
+			var entry = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen(_einSchluessel);
+			entry.EinDatum = DateTime.Now;
+			WAC.Applications.Global.Portal.SqlOperations.SaveEinstellungen(entry);
 		}
 	}
 }

@@ -44,8 +44,48 @@ namespace WAC.Applications.Global.Portal
             public string EinString { get; set; }
         }
 
-        public static Einstellungen GetEinstellungen(string key) => throw new NotImplementedException();
-        public static void SaveEinstellungen(Einstellungen entry) => throw new NotImplementedException();
+        /// <summary>The entry of the key; one with empty values when there is none.</summary>
+        public static Einstellungen GetEinstellungen(string key)
+        {
+            var entry = new Einstellungen { EinSchluessel = key };
+            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
+            using (var cmd = new SqlCommand("SELECT Ein_Datum, Ein_Long, Ein_String FROM dbo.Einstellungen WHERE Ein_Schluessel = @key", conn))
+            {
+                cmd.Parameters.AddWithValue("@key", key);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    if (reader.Read())
+                    {
+                        entry.EinDatum = reader.IsDBNull(0) ? (DateTime?)null : reader.GetDateTime(0);
+                        entry.EinLong = reader.IsDBNull(1) ? (long?)null : Convert.ToInt64(reader.GetValue(1));
+                        entry.EinString = reader.IsDBNull(2) ? null : reader.GetString(2);
+                    }
+                }
+            }
+            return entry;
+        }
+
+        /// <summary>Inserts or updates the entry.</summary>
+        public static void SaveEinstellungen(Einstellungen entry)
+        {
+            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
+            {
+                if (Execute(conn, "UPDATE dbo.Einstellungen SET Ein_Datum = @datum, Ein_Long = @long, Ein_String = @string WHERE Ein_Schluessel = @key", entry) == 0)
+                    Execute(conn, "INSERT INTO dbo.Einstellungen (Ein_Schluessel, Ein_Datum, Ein_Long, Ein_String) VALUES (@key, @datum, @long, @string)", entry);
+            }
+        }
+
+        private static int Execute(SqlConnection conn, string sql, Einstellungen entry)
+        {
+            using (var cmd = new SqlCommand(sql, conn))
+            {
+                cmd.Parameters.AddWithValue("@key", entry.EinSchluessel);
+                cmd.Parameters.Add("@datum", System.Data.SqlDbType.DateTime).Value = (object)entry.EinDatum ?? DBNull.Value;
+                cmd.Parameters.Add("@long", System.Data.SqlDbType.BigInt).Value = (object)entry.EinLong ?? DBNull.Value;
+                cmd.Parameters.Add("@string", System.Data.SqlDbType.NVarChar).Value = (object)entry.EinString ?? DBNull.Value;
+                return cmd.ExecuteNonQuery();
+            }
+        }
     }
 
     public class DorrinexOnline
