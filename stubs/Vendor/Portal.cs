@@ -8,11 +8,11 @@ using Microsoft.Extensions.Logging;
 
 namespace WAC.Applications.Global.Portal
 {
-    public static class PortalRequest
+    public static partial class PortalRequest
     {
         public static void SetAngemeldeterMitarbeiterSimple(int idMitarbeiter, bool isAspMandant) => throw new NotImplementedException();
         public static PersonInfo GetAngemeldeterMitarbeiterEx() => throw new NotImplementedException();
-        public static RConnect.Definitions.ResourceConnection.ConnectionType? GetRConnectionType() => throw new NotImplementedException();
+        public static RConnect.Definitions.ResourceConnection.ConnectionType? GetRConnectionType() => RConnect.Definitions.ResourceConnection.DetectConnectionType();
         public static void ResetPortalLogins(List<int> psIds) => throw new NotImplementedException();
         public static string SendMandantToSdn(int psNr, bool all) => throw new NotImplementedException();
         public static void SendKanzleiMitarbeiterToSdn(int psNr, bool all) => throw new NotImplementedException();
@@ -25,7 +25,8 @@ namespace WAC.Applications.Global.Portal
     public class PortalInfo
     {
         public static PortalInfo GetDefault() => new PortalInfo();
-        public string GetQueueId() => throw new NotImplementedException();
+        /// <summary>The tenant id of the installation: stubs.ini [Portal] QueueId (empty when not connected).</summary>
+        public string GetQueueId() => StubSettings.Get("Portal", "QueueId", "");
     }
 
     public static class PortalOrganization

@@ -2,6 +2,7 @@
 // accounting) and the namespaces the code imports from it.
 using System;
 using System.Collections.Generic;
+using Akte.Stubs;
 using RConnect.Definitions.Enums;
 
 namespace RConnect.Definitions
@@ -28,12 +29,19 @@ namespace RConnect.Definitions
 
         public static ConnectionType? CurrentConnectionType { get; set; }
 
+        /// <summary>The business library over the database of the data folder.</summary>
         public static IBOLibrary ConnectToLibrary(ConnectionType type, string user, string password, DatabaseInformation database, OpenMode mode)
-            => throw new NotImplementedException();
+        {
+            StubSettings.DataPath = database.LogicalPath;
+            CurrentConnectionType = type;
+            return new BOLibrary();
+        }
 
-        public static IBOLibrary ConnectToLibrary() => throw new NotImplementedException();
+        public static IBOLibrary ConnectToLibrary() => ConnectToLibrary(CurrentConnectionType ?? DetectConnectionType(), "", "", new DatabaseInformation("DataPath=" + StubSettings.DataPath, ""), OpenMode.ReadWrite);
 
-        public static ConnectionType DetectConnectionType() => throw new NotImplementedException();
+        /// <summary>An SBS accounting installation (stubs.ini [Produkt] SetupType=Rewe) connects to DorrinexReWe.</summary>
+        public static ConnectionType DetectConnectionType()
+            => Sbs.Rewe.Utils.ReweApplicationSettings.GetSetupType() == Sbs.Rewe.Utils.SetupType.Rewe ? ConnectionType.DorrinexReWe : ConnectionType.Akte;
     }
 
     public class DatabaseInformation
@@ -49,10 +57,19 @@ namespace RConnect.Definitions
 
     public class PortalInformation
     {
-        public Guid GetDefaultQueueId() => throw new NotImplementedException();
+        /// <summary>The tenant (queue) id of the installation: stubs.ini [Portal] QueueId.</summary>
+        public Guid GetDefaultQueueId() => Guid.Parse(StubSettings.Get("Portal", "QueueId"));
     }
 
-    public class PortalNachrichtenVerwaltung : IDisposable
+    /// <summary>The business library: its parts are in the files of their areas (partial).</summary>
+    public partial class BOLibrary : IBOLibrary
+    {
+        public PortalInformation GetPortalInformation() => new PortalInformation();
+        public PortalNachrichtenVerwaltung GetPortalNachrichtenVerwaltung() => new PortalNachrichtenVerwaltung();
+        public void Dispose() { }
+    }
+
+    public partial class PortalNachrichtenVerwaltung : IDisposable
     {
         public List<IPortalNachrichtRueckBuchungen> GetPortalNachrichtenRueckBuchungen(int mandantNr, bool isKanzlei, bool auchGeloeschte, List<PortalNachrichtErledigungsart> ausser)
             => throw new NotImplementedException();
@@ -106,7 +123,7 @@ namespace RConnect.Definitions
         string MtaFileName { get; }
     }
 
-    public class PortalNachrichtRueckBuchungen
+    public partial class PortalNachrichtRueckBuchungen
     {
         public void SetAutomatischeAufgaben(bool imported, string messages, string nachrichtenName) => throw new NotImplementedException();
     }
