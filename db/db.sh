@@ -58,7 +58,7 @@ EOF
         if [ -z "$(psql_ -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$db'")" ]; then
             psql_ -d postgres -c "CREATE DATABASE $db"
         fi
-        psql_ -d "$db" -f "$ROOT/db/schema.sql"
+        for f in "$ROOT"/db/schema.sql "$ROOT"/db/schema-*.sql; do psql_ -d "$db" -f "$f"; done
     done
 }
 
