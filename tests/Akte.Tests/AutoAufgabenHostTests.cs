@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
+using Akte.ServerProcesses.AutoAufgabenHost;
+using Akte.ServerProcesses.AutoAufgabenHost.DataItems;
+using Xunit;
+
+namespace Akte.Tests
+{
+    public class AutoAufgabenHostTests
+    {
+        private const string Host = "NG/Serverprozesse/Akte.ServerProcesses.AutoAufgabenHost.exe";
+
+        /// <summary>A task program that writes its arguments to NG/&lt;last argument&gt;.txt and keeps running.</summary>
+        private static void WriteTaskProgram(Installation installation)
+        {
+            var file = Path.Combine(installation.DataPath, "NG", "task.sh");
+            File.WriteAllText(file, "#!/bin/sh\nfor a; do last=$a; done\necho \"$@\" > \"$(dirname \"$0\")/$last.txt\"\nexec sleep 600\n");
+            using (var chmod = System.Diagnostics.Process.Start("chmod", $"+x \"{file}\"")) chmod.WaitForExit();
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++, Thread.Sleep(100))
+                if (condition()) return true;
+            return false;
+        }
+
+        [Fact]
+        public void StartsDueTasksWithTheirArgumentsRecordsThemAndKillsThemWhenTheServiceEnds()
+        {
+            using (var installation = new Installation())
+            {
+                WriteTaskProgram(installation);
+                installation.Execute("INSERT INTO dbo.tAutoAufgabenArt (idAutoAufgabenArt, AutoAufgabenArt, ProcessExe) VALUES (100, 100, 'task.sh')");
+                const string task = "INSERT INTO dbo.tAutoAufgabe (idAutoAufgabe, flArt, ProcessParams, Ps_Id_Mitarbeiter_Ausfuehrung, Rhythmus, RhythmusCount, AusfuehrungAb, ZeitfensterVon, ZeitfensterBis) VALUES (@p0, 100, 'X=1', 5, 2, 1, @p1, @p2, @p3)";
+                installation.Execute(task, 1, null, null, null);
+                installation.Execute(task, 2, DateTime.Now.AddHours(1), null, null);
+                installation.Execute(task, 3, null, DateTime.Now.AddHours(1), DateTime.Now.AddHours(2));
+                installation.Execute("INSERT INTO dbo.tAutoAufgabeMandant (flAutoAufgabeId, flPsIdMandantKanzlei) VALUES (1, 7), (1, 8)");
+                var service = installation.Sleeper();
+
+                var host = installation.Start(Host, service.Id.ToString());
+                var started = Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=1.txt");
+                Assert.True(WaitFor(() => File.Exists(started) && File.ReadAllText(started).Length > 0, 60), installation.Output(host));
+
+                Assert.Equal($"{service.Id} X=1 MitarbeiterId=5 Mandant=7,8 AutoAufgabeId=1\n", File.ReadAllText(started));
+                Assert.True(WaitFor(() => installation.Rows("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses").Count == 1, 10));
+                var child = (int)installation.Scalar("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses");
+                Assert.NotNull(installation.Scalar("SELECT LetzteAusfuehrung FROM dbo.tAutoAufgabe WHERE idAutoAufgabe = 1"));
+                Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=2.txt")));
+                Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=3.txt")));
+
+                service.Kill();
+                Assert.True(host.WaitForExit(40000), installation.Output(host));
+                Assert.False(Directory.Exists("/proc/" + child));
+            }
+        }
+
+        private static readonly object Host001 = FormatterServices.GetUninitializedObject(typeof(BoAbstract));
+
+        private static bool CheckProcessStart(AutoAufgabe aufgabe)
+            => (bool)typeof(BoAbstract).GetMethod("CheckProcessStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Host001, new object[] { aufgabe });
+
+        [Theory]
+        [InlineData(0, 0, 0, true)]         // Dauerhaft: always
+        [InlineData(1, 30, -31, true)]      // Sekunden
+        [InlineData(1, 30, -29, false)]
+        [InlineData(2, 15, -16 * 60, true)] // Minuten
+        [InlineData(2, 15, -14 * 60, false)]
+        [InlineData(3, 2, -121 * 60, true)] // Stunden
+        [InlineData(3, 2, -119 * 60, false)]
+        [InlineData(4, 1, -25 * 3600, true)] // Tage
+        [InlineData(4, 1, -23 * 3600, false)]
+        [InlineData(5, 2, -15 * 86400, true)] // Wochen: RhythmusCount weeks
+        [InlineData(5, 2, -13 * 86400, false)]
+        [InlineData(9, 1, -99 * 86400, false)] // unknown rhythm never starts
+        public void EachRhythmIsDueAfterItsCountOfUnits(short rhythmus, int count, int lastRunSecondsAgo, bool due)
+        {
+            Assert.Equal(due, CheckProcessStart(new AutoAufgabe { Rhythmus = rhythmus, RhythmusCount = count, LetzteAusfuehrung = DateTime.Now.AddSeconds(lastRunSecondsAgo) }));
+        }
+
+        [Fact]
+        public void ArgumentsWithAnEmptyMandantList()
+        {
+            var param = new ProcessParams(new AutoAufgabe { IdAutoAufgabe = 4, ProcessExe = "Serverprozesse/X.exe", ProcessParams = "", PsIdMitarbeiter = 3, MandantenList = new List<AutoAufgabeMandant>() }, "/daten");
+
+            Assert.Equal("/daten/NG/Serverprozesse/X.exe", param.Fullname);
+            Assert.Equal(" MitarbeiterId=3 Mandant= AutoAufgabeId=4", param.Args);
+        }
+    }
+}
