@@ -430,12 +430,7 @@ BEGIN
     return_value := 0;
 END $$;
 
--- S38, called as a stored procedure with no schema prefix. Its name has 67 characters; PostgreSQL cuts it to 63
--- here and in every call alike. The real one reads tables this code never names (responsibles of a client);
--- the stand-in knows none and returns NULLs, which the C# code turns into 0 and then overrides.
-CREATE OR REPLACE FUNCTION S_WAC_Common_KOrg_TransferableObjectSystem_GetResponsiblesForClient(
-    ps_id integer, OUT responsible_clerk integer, OUT responsible_office integer, OUT responsible_partner integer)
-LANGUAGE sql AS $$ SELECT NULL::integer, NULL::integer, NULL::integer $$;
+-- S38 (the responsibles of a client): db/schema-documents.sql.
 
 -- S18: installation-wide default "access granted" for rights without a BRRecht entry; read with (bool), so boolean.
 CREATE OR REPLACE FUNCTION SYS_RightDefault_Get() RETURNS boolean

@@ -34,10 +34,17 @@ class FileOperations
 
     private string LockFile(Guid messageId) => Path.Combine(Folder("Lock"), messageId + ".lock");
 
-    /// <summary>Locks the working area; a second processor for the tenant fails here.</summary>
+    /// <summary>Locks the working area; a second processor for the tenant fails here. A lock file left by a process
+    /// that has ended (Mono keeps it when a process is killed) is taken over.</summary>
     internal void Lock()
     {
-        _areaLock = new FileStream(Path.Combine(Folder("Lock"), "processor.lock"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+        var file = Path.Combine(Folder("Lock"), "processor.lock");
+        var owner = File.Exists(file) ? File.ReadAllText(file) : "";
+        if (owner != "" && !IsAlive(owner)) File.Delete(file);
+        _areaLock = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+        var pid = System.Text.Encoding.ASCII.GetBytes(Process.GetCurrentProcess().Id.ToString());
+        _areaLock.Write(pid, 0, pid.Length);
+        _areaLock.Flush();
     }
 
     internal void Unlock()
@@ -70,36 +77,42 @@ class FileOperations
 
     internal void Delete(List<string> files) => files.ForEach(Delete);
 
-    /// <summary>Extracts header.xml and the content entry of a message zip into temp files.</summary>
+    /// <summary>Extracts header.xml and the content entry (the first other file) of a message zip into temp files
+    /// in the working area's Temp folder.</summary>
     internal void UnZip(string zipName, out string headerTempFileName, out string tempFileName)
     {
         headerTempFileName = null;
         tempFileName = null;
         using (var zip = ZipFile.Read(zipName))
         {
-            foreach (var entry in zip.Where(e => !e.IsDirectory))
-            {
-                var temp = Path.GetTempFileName();
-                using (var stream = File.Create(temp)) entry.Extract(stream);
-                if (string.Equals(entry.FileName, HeaderEntryName, StringComparison.OrdinalIgnoreCase)) headerTempFileName = temp;
-                else tempFileName = temp;
-            }
+            var header = zip.FirstOrDefault(e => string.Equals(e.FileName, HeaderEntryName, StringComparison.OrdinalIgnoreCase));
+            var content = zip.FirstOrDefault(e => !e.IsDirectory && e != header);
+            if (header == null || content == null)
+                throw new InvalidDataException($"Die Nachricht {zipName} enthält nicht Header und Inhalt.");
+            headerTempFileName = Extract(header);
+            tempFileName = Extract(content);
         }
-        if (headerTempFileName == null || tempFileName == null)
-        {
-            Delete(new List<string> { headerTempFileName, tempFileName });
-            throw new InvalidDataException($"Die Nachricht {zipName} enthält nicht Header und Inhalt.");
-        }
+    }
+
+    private string Extract(ZipEntry entry)
+    {
+        var temp = Path.Combine(Folder("Temp"), Guid.NewGuid() + ".tmp");
+        using (var stream = File.Create(temp)) entry.Extract(stream);
+        return temp;
     }
 
     /// <summary>True while a living process holds the message's lock.</summary>
     internal bool IsLocked(Guid messageId)
     {
         var file = LockFile(messageId);
-        if (!File.Exists(file)) return false;
+        return File.Exists(file) && IsAlive(File.ReadAllText(file));
+    }
+
+    private static bool IsAlive(string processId)
+    {
         try
         {
-            return !Process.GetProcessById(int.Parse(File.ReadAllText(file))).HasExited;
+            return !Process.GetProcessById(int.Parse(processId)).HasExited;
         }
         catch (Exception)
         {

@@ -274,10 +274,10 @@ namespace Akte.Business.RConnect.Processor
                     tempFileName
                 });
 
-                _fileOperations.Unlock(dorrinexMessageDescription.MessageId);
+                if (dorrinexMessageDescription != null) _fileOperations.Unlock(dorrinexMessageDescription.MessageId);
                 // The zip is moved only when no lock on the message id is left after this release.
-                // A message still held elsewhere stays where it is.
-                if (!_fileOperations.IsLocked(dorrinexMessageDescription.MessageId))
+                // A message still held elsewhere stays where it is; one without a readable header goes to failed.
+                if (dorrinexMessageDescription == null || !_fileOperations.IsLocked(dorrinexMessageDescription.MessageId))
                 {
                     _fileOperations.MoveOrDeleteMessage(messageZipName, processResult);
                 }

@@ -18,8 +18,9 @@ class SqlOperations
     internal void UpdateAccountingConnectedMessageStatus(int messageId)
     {
         using (var connection = _akteDbBo.CreateSqlConnection())
-        using (var cmd = _akteDbBo.CreateSqlCommand("UPDATE dbo.tPortalNachricht SET IsVerarbeitet = 1 WHERE Id = @Id", connection))
+        using (var cmd = _akteDbBo.CreateSqlCommand("UPDATE dbo.tPortalNachricht SET IsVerarbeitet = @IsVerarbeitet WHERE Id = @Id", connection))
         {
+            cmd.Parameters.Add("@IsVerarbeitet", SqlDbType.Bit).Value = true;
             cmd.Parameters.Add("@Id", SqlDbType.Int).Value = messageId;
             cmd.ExecuteNonQuery();
         }

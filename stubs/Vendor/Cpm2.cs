@@ -1,5 +1,6 @@
-// Stand-ins for the maker's portal message libraries Common.Business.Global.CPM2.Messages,
-// Common.App.ReWe.SDNDatenExport and Dorrinex.* (message descriptions, portal API helper, diagnostics).
+// Stand-ins for the maker's portal message libraries Common.Business.Global.CPM2.Messages
+// and Dorrinex.* (message descriptions, portal API helper, diagnostics); the full-sync actions, SchedulerAction and
+// PortalAppSetupZentralesBelegregister are in PortalProcessor.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,57 +33,28 @@ namespace Common.Business.Global.CPM2.Messages
         public string MessageDescription { get; set; }
         public Exception Exception { get; private set; }
 
+        /// <summary>Sends the rights to the portal: one message DomainAccess in the portal outbox; "0" errors, or "1"
+        /// with the error in logContents and Exception when it cannot be written.</summary>
         public void Execute(IBOLibrary lib, string operationId, ref string executionError, ref string noOfWarnings, ref string logContents, ref string logFilename)
-            => throw new NotImplementedException();
-    }
-
-    public class FullSyncAction
-    {
-        public void Execute(IBOLibrary lib, string messageContent, ref string errorCount, ref string warningCount, ref string message, ref string logfile)
-            => throw new NotImplementedException();
-    }
-
-    public class FullSyncFailedResponseAction
-    {
-        public string FileNamesPathSeparator => "|";
-        public string LastExceptionMessage { get; private set; }
-
-        public void Execute(IBOLibrary lib, string messageContent, ref string errorCount, ref string warningCount, ref string message, ref string logfile)
-            => throw new NotImplementedException();
-    }
-}
-
-namespace Common.App.ReWe.SDNDatenExport
-{
-    public class SchedulerAction
-    {
-        public class Parameter
         {
-            public int ErrorCount { get; set; }
-            public string ZbrOnBoardingStamm { get; set; }
-            public string ZbrOnBoardingKonten { get; set; }
-            public string ZbrOnBoardingWj { get; set; }
+            noOfWarnings = "0";
+            try
+            {
+                var file = Akte.Stubs.PortalOutbox.Send("DomainAccess", new { OperationId = operationId, MessageDescription, DomainAccessList = DomainAccessList ?? throw new ArgumentNullException(nameof(DomainAccessList)) });
+                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(Static.Logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance, $"DomainAccessAction: {MessageDescription} gesendet: {file}");
+                executionError = "0";
+            }
+            catch (Exception ex)
+            {
+                Exception = ex;
+                executionError = "1";
+                logContents = ex.Message;
+            }
         }
-
-        public bool SendDataOverPortal { get; set; }
-        public Parameter ReweParameter { get; } = new Parameter();
-
-        public void Execute(IBOLibrary lib, string param, ref string errorCount, ref string warningCount, ref string errorMsg, ref string logfile)
-            => throw new NotImplementedException();
     }
 }
 
 namespace Common.Foundation.SDNFileUpload { internal static class Imported { } }
-
-namespace Dorrinex.Business.Portal.Settings
-{
-    public class PortalAppSetupZentralesBelegregister
-    {
-        public bool IsActivated { get; set; }
-        public static PortalAppSetupZentralesBelegregister LoadOrCreate(string mandantId) => throw new NotImplementedException();
-        public void Save(string mandantId) => throw new NotImplementedException();
-    }
-}
 
 namespace Dorrinex.Service.MessageGateway.Contract
 {
@@ -120,10 +92,42 @@ namespace Dorrinex.Diagnostics
 
 namespace Dorrinex.Business.Global.PortalApiHelper
 {
+    /// <summary>The portal's CPM API: the finished service agreements are read from the portal inbox,
+    /// BeendeteServicevereinbarungen.json (the layout of BeendeteServicevereinbarungen, each agreement with its
+    /// end time BeendetAm).</summary>
     public class SdnApiCpmHelper
     {
         public string ErrorText { get; private set; }
-        public BeendeteServicevereinbarungen GetFinishedServiceAgreements(DateTime? since) => throw new NotImplementedException();
+
+        /// <summary>The agreements finished at or after since (all when since is null), by client; null and
+        /// ErrorText when the installation is not connected to the portal or the inbox file cannot be read.</summary>
+        public BeendeteServicevereinbarungen GetFinishedServiceAgreements(DateTime? since)
+        {
+            ErrorText = null;
+            if (string.IsNullOrEmpty(Akte.Stubs.StubSettings.Get("Portal", "QueueId", "")))
+            {
+                ErrorText = "Keine Verbindung zu DORRINEX Online: es ist keine Tenant-Id (stubs.ini [Portal] QueueId) eingestellt.";
+                return null;
+            }
+            Newtonsoft.Json.Linq.JObject inbox;
+            try { inbox = Akte.Stubs.PortalInbox.Read<Newtonsoft.Json.Linq.JObject>(nameof(BeendeteServicevereinbarungen)); }
+            catch (Exception ex) { ErrorText = ex.Message; return null; }
+
+            var result = new BeendeteServicevereinbarungen();
+            foreach (var mandant in inbox?["Mandanten"] ?? new Newtonsoft.Json.Linq.JArray())
+            {
+                var item = new BeendeteServicevereinbarungen.Mandant { Name = (string)mandant["Name"], Id = (Guid)mandant["Id"] };
+                foreach (var agreement in mandant["Servicevereinbarungen"] ?? new Newtonsoft.Json.Linq.JArray())
+                {
+                    var beendetAm = (DateTime?)agreement["BeendetAm"];
+                    if (since == null || beendetAm >= since)
+                        item.Servicevereinbarungen.Add(agreement.ToObject<BeendeteServicevereinbarungen.BeendeteServicevereinbarung>());
+                }
+                if (item.Servicevereinbarungen.Count > 0)
+                    result.Mandanten.Add(item);
+            }
+            return result;
+        }
     }
 
     public class BeendeteServicevereinbarungen

@@ -10,16 +10,7 @@ namespace WAC.Applications.Global.Portal
 {
     public static partial class PortalRequest
     {
-        public static void SetAngemeldeterMitarbeiterSimple(int idMitarbeiter, bool isAspMandant) => throw new NotImplementedException();
-        public static PersonInfo GetAngemeldeterMitarbeiterEx() => throw new NotImplementedException();
         public static RConnect.Definitions.ResourceConnection.ConnectionType? GetRConnectionType() => RConnect.Definitions.ResourceConnection.DetectConnectionType();
-        public static void ResetPortalLogins(List<int> psIds) => throw new NotImplementedException();
-        public static string SendMandantToSdn(int psNr, bool all) => throw new NotImplementedException();
-        public static void SendKanzleiMitarbeiterToSdn(int psNr, bool all) => throw new NotImplementedException();
-        public static void SendFullSyncFailedResponseToSdn(string dataPath) => throw new NotImplementedException();
-        public static bool CheckIsLohnLizenziert() => throw new NotImplementedException();
-        public static void CreateHiddenPortalForGewerblichenLohnMandanten(int psId) => throw new NotImplementedException();
-        public static void SyncOnlineLicenses(Action<string> info, Action<string> error, bool force) => throw new NotImplementedException();
     }
 
     public class PortalInfo
@@ -27,11 +18,6 @@ namespace WAC.Applications.Global.Portal
         public static PortalInfo GetDefault() => new PortalInfo();
         /// <summary>The tenant id of the installation: stubs.ini [Portal] QueueId (empty when not connected).</summary>
         public string GetQueueId() => StubSettings.Get("Portal", "QueueId", "");
-    }
-
-    public static class PortalOrganization
-    {
-        public static void GetCreate(int psId) => throw new NotImplementedException();
     }
 
     /// <summary>The product's settings table dbo.Einstellungen.</summary>
@@ -89,13 +75,12 @@ namespace WAC.Applications.Global.Portal
         }
     }
 
-    public class DorrinexOnline
+    public partial class DorrinexOnline
     {
-        public static string GetOperationIdAndTags(int a, int b, string dataPath) => throw new NotImplementedException();
-        public void SendClientFullSyncCommand(List<Guid> mandanten, string logFile, out string errorText) => throw new NotImplementedException();
-        public void SendEmployeeSyncCommand(List<Guid> mitarbeiter, string logFile, out string errorText) => throw new NotImplementedException();
-        public void SendAntiMoneyLaunderingDataSyncCommand(List<Guid> mandanten, string logFile, out string errorText) => throw new NotImplementedException();
-        public void SendAntiMoneyLaunderingDataSyncCommand(bool all, string logFile, out string errorText) => throw new NotImplementedException();
+        /// <summary>A new operation id and the tags of the sending installation and time, e.g.
+        /// "OperationId=&lt;guid&gt;;Tags=Time:2024-06-30T12:00:00,Machine:m,DataPath:/x,Args:0/0" (callers append ",Source:…").</summary>
+        public static string GetOperationIdAndTags(int a, int b, string dataPath)
+            => $"OperationId={Guid.NewGuid()};Tags=Time:{DateTime.Now:yyyy-MM-ddTHH:mm:ss},Machine:{Environment.MachineName},DataPath:{(string.IsNullOrEmpty(dataPath) ? StubSettings.DataPath : dataPath)},Args:{a}/{b}";
     }
 
     /// <summary>The portal library's logger: writes to the log of the calling program through log4net.</summary>
@@ -109,18 +94,13 @@ namespace WAC.Applications.Global.Portal
 
     public class OneClickPortalHelper
     {
-        public bool IsOneClickPortal() => throw new NotImplementedException();
+        /// <summary>Whether the installation is connected to DORRINEX Online: stubs.ini [Portal] OneClickPortal.</summary>
+        public bool IsOneClickPortal() => StubSettings.GetBool("Portal", "OneClickPortal");
     }
 
-    public class PersonInfo
+    public partial class PersonInfo
     {
         public int Ps_Nr { get; set; }
         public string Kurzname { get; set; }
-        public static PersonInfo Get(int psId) => throw new NotImplementedException();
-    }
-
-    public class Benutzerrechte
-    {
-        public bool HasRight(int idMitarbeiter, int rightId) => throw new NotImplementedException();
     }
 }

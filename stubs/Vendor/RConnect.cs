@@ -71,9 +71,6 @@ namespace RConnect.Definitions
 
     public partial class PortalNachrichtenVerwaltung : IDisposable
     {
-        public List<IPortalNachrichtRueckBuchungen> GetPortalNachrichtenRueckBuchungen(int mandantNr, bool isKanzlei, bool auchGeloeschte, List<PortalNachrichtErledigungsart> ausser)
-            => throw new NotImplementedException();
-        public IPortalNachricht GetPortalNachricht(Guid messageId) => throw new NotImplementedException();
         public void Dispose() { }
     }
 
@@ -122,57 +119,12 @@ namespace RConnect.Definitions
         string BelegOrdner { get; }
         string MtaFileName { get; }
     }
-
-    public partial class PortalNachrichtRueckBuchungen
-    {
-        public void SetAutomatischeAufgaben(bool imported, string messages, string nachrichtenName) => throw new NotImplementedException();
-    }
 }
 
 namespace RConnect.Definitions.Enums
 {
     public enum OpenMode { Normal, ReadWrite }
     public enum ProjektSachgebiet { FinanceAccounting }
-}
-
-namespace RConnect.Definitions.Fibu
-{
-    public interface IFibuProject : IDisposable
-    {
-        BuchungsImport GetBuchungsImport();
-        object GetWJ(DateTime datum);
-    }
-
-    public class BuchungsImport : IDisposable
-    {
-        public bool WarnungenUnterdrueckenDefault { get; set; }
-        public string ConfigDatei { get; set; }
-        public DateTime DefaultBuchungsdatum { get; set; }
-        public string BelegOrdner { get; set; }
-        public List<string> Fehlermeldungen { get; } = new List<string>();
-        public int StartImport(int mandantNr, bool isKanzlei, string fileName) => throw new NotImplementedException();
-        public void Dispose() { }
-    }
-}
-
-namespace WAC.Applications.Portal.Conversation
-{
-    public enum NachrichtenStati { Displayed, Imported }
-
-    public static class MessageStati
-    {
-        public static void SetStatus(string msgType, string idMsg, int idMandant, int idMitarbeiter, NachrichtenStati status, DateTime when)
-            => throw new NotImplementedException();
-    }
-}
-
-namespace WAC.Business.ReWe.GDPdU.Daten
-{
-    public static class GdpduDokumente
-    {
-        public static void GdpduNachrichtKopierenSilent(global::RConnect.Definitions.IPortalNachrichtRueckBuchungen nachricht, int idMandant)
-            => throw new NotImplementedException();
-    }
 }
 
 namespace WAC.Business.ReWe.GDPdU { internal static class Imported { } }

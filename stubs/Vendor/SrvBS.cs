@@ -59,9 +59,14 @@ namespace Interop.srvBS
             return enc.GetString(Rc4(data, enc.GetBytes(key)));
         }
 
+        /// <summary>
+        /// Encrypts the file in place: its bytes are replaced by their RC4 cipher with the installation's key
+        /// (stubs.ini [Crypt] Key); the path stays the same. The client (psId) does not enter the stand-in's key.
+        /// </summary>
         public void EncryptPDFFile(ref string filePath, int psId)
         {
-            throw new NotImplementedException();
+            var key = Encoding.GetEncoding(1252).GetBytes(StubSettings.Get("Crypt", "Key", "AKTE"));
+            File.WriteAllBytes(filePath, Rc4(File.ReadAllBytes(filePath), key));
         }
 
         public static byte[] Rc4(byte[] data, byte[] key)

@@ -124,13 +124,36 @@ namespace Sbs.Rewe.Sys.Login
         public static Login Create(LoginType type) => new Login();
     }
 
+    /// <summary>Checks a user's password against the stored one: SYS_Passwort.Passwort holds the hex RC4 (stubs.ini
+    /// [Crypt] Key) of Person_v4.Ps_KurzName followed by the password.</summary>
     public class Login
     {
         public string CheckUserPasswordMeldung { get; private set; } = "";
 
         public bool CheckUserPassword(int idMitarbeiter, string password)
         {
-            throw new NotImplementedException();
+            CheckUserPasswordMeldung = "";
+            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
+            using (var cmd = new SqlCommand("SELECT sp.Passwort, ps.Ps_KurzName FROM SYS_Passwort sp INNER JOIN Person_v4 ps ON sp.Ps_Id = ps.Ps_Id WHERE sp.Ps_Id = @id", conn))
+            {
+                cmd.Parameters.AddWithValue("@id", idMitarbeiter);
+                using (var reader = cmd.ExecuteReader())
+                {
+                    if (!reader.Read())
+                    {
+                        CheckUserPasswordMeldung = $"Der Benutzer mit der Id {idMitarbeiter} ist nicht bekannt oder hat kein Kennwort.";
+                        return false;
+                    }
+                    bool encrypt = false;
+                    var stored = new Interop.srvBS.BSCryptClass().gsCryptStringRC4Key(5, reader.GetString(0), ref encrypt);
+                    if (stored != reader.GetString(1) + password)
+                    {
+                        CheckUserPasswordMeldung = "Das Kennwort ist nicht korrekt.";
+                        return false;
+                    }
+                }
+            }
+            return true;
         }
     }
 }
