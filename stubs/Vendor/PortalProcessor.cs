@@ -177,32 +177,33 @@ namespace Common.Business.Global.CPM2.Messages
     public class FullSyncAction
     {
         /// <summary>messageContent "TenantId=&lt;id&gt;;&lt;operation id and tags&gt;": when the tenant is the
-        /// installation's, sends every client and every employee without the delete flag as message FullSync and
-        /// writes them to the log file &lt;DataPath&gt;/PROTOKOLLE/Logs/sdnsync_&lt;time&gt;_001.log; clients and
-        /// employees without a portal id are skipped and counted as warnings. Else errorCount "1" and the reason in
-        /// message.</summary>
+        /// installation's, sends every client and every employee with an active portal login as message FullSync and
+        /// writes the log file &lt;DataPath&gt;/PROTOKOLLE/Logs/sdnsync_&lt;time&gt;_001.log. A client or employee without
+        /// a valid portal id is left out and counted as an error (errorCount, message); another tenant is an error.</summary>
         public void Execute(IBOLibrary lib, string messageContent, ref string errorCount, ref string warningCount, ref string message, ref string logfile)
         {
+            warningCount = "0";
             try
             {
                 var tenantId = PortalStammdaten.Werte(messageContent).TryGetValue("TenantId", out var t) ? t : "";
-                if (!string.Equals(tenantId, StubSettings.Get("Portal", "QueueId", ""), StringComparison.OrdinalIgnoreCase) || tenantId == "")
+                if (tenantId == "" || !string.Equals(tenantId, StubSettings.Get("Portal", "QueueId", ""), StringComparison.OrdinalIgnoreCase))
                     throw new ApplicationException($"Die Tenant-Id '{tenantId}' ist nicht die der Installation.");
                 var mandanten = PortalStammdaten.Mandanten();
-                var mitarbeiter = PortalStammdaten.MitarbeiterListe(false);
-                var ohneId = mandanten.Where(m => !Guid.TryParse(m.OrganizationId, out _)).Select(m => $"Mandant {m.Nr} ohne Portal-Id")
+                var mitarbeiter = PortalStammdaten.MitarbeiterListe(false).Where(m => m.PortalLoginAktiv).ToList();
+                var fehler = mandanten.Where(m => !Guid.TryParse(m.OrganizationId, out _)).Select(m => $"Mandant {m.Nr} ohne Portal-Id")
                     .Concat(mitarbeiter.Where(m => !Guid.TryParse(m.NetworkMemberId, out _)).Select(m => $"Mitarbeiter {m.Nr} ohne Portal-Id")).ToList();
                 var file = PortalOutbox.Send("FullSync", new
                 {
                     Operation = messageContent,
                     Mandanten = mandanten.Where(m => Guid.TryParse(m.OrganizationId, out _)),
                     Mitarbeiter = mitarbeiter.Where(m => Guid.TryParse(m.NetworkMemberId, out _)),
+                    Fehler = fehler,
                 });
                 logfile = Path.Combine(StubSettings.DataPath, "PROTOKOLLE", "Logs", $"sdnsync_{DateTime.Now:yyyyMMddHHmmssfff}_001.log");
                 Directory.CreateDirectory(Path.GetDirectoryName(logfile));
-                File.WriteAllLines(logfile, new[] { $"FullSync {messageContent}: {Path.GetFileName(file)}" }.Concat(ohneId));
-                errorCount = "0";
-                warningCount = ohneId.Count.ToString();
+                File.WriteAllLines(logfile, new[] { $"FullSync {messageContent}: {Path.GetFileName(file)}" }.Concat(fehler));
+                errorCount = fehler.Count.ToString();
+                message = string.Join("; ", fehler);
             }
             catch (Exception ex)
             {
