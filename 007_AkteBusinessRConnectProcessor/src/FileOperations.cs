@@ -9,7 +9,7 @@ namespace Akte.Business.RConnect.Processor;
 
 /// <summary>
 /// The tenant's working area of the message queue: &lt;LmqPath&gt;\&lt;tenant&gt;\ with one folder per
-/// ProcessResult and the locks in Lock\.
+/// ProcessResult, the locks in Lock\ and the unpacked messages in Temp\.
 /// </summary>
 class FileOperations
 {
