@@ -25,10 +25,9 @@ namespace Akte.Tests
         {
             using (var host = ServiceHost.Start("Tsenit"))
             {
-                Assert.Equal("Dorrinex.ServiceHosts.WindowsServiceHost", Process.GetProcessById(host.Id).ProcessName);
-
                 var first = WaitForTaskHost(host.Id, exceptPid: 0);
                 Assert.True(first != 0, "001 was not started:\n" + host.Output);
+                Assert.Equal("Dorrinex.ServiceHosts.WindowsServiceHost", Process.GetProcessById(host.Id).ProcessName);
 
                 Kill(first);
                 var second = WaitForTaskHost(host.Id, exceptPid: first);
