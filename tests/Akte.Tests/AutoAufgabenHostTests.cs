@@ -50,7 +50,7 @@ namespace Akte.Tests
                 Assert.Equal($"{service.Id} X=1 MitarbeiterId=5 Mandant=7,8 AutoAufgabeId=1\n", File.ReadAllText(started));
                 Assert.True(WaitFor(() => installation.Rows("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses").Count == 1, 10));
                 var child = (int)installation.Scalar("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses");
-                Assert.NotNull(installation.Scalar("SELECT LetzteAusfuehrung FROM dbo.tAutoAufgabe WHERE idAutoAufgabe = 1"));
+                Assert.True(WaitFor(() => installation.Scalar("SELECT LetzteAusfuehrung FROM dbo.tAutoAufgabe WHERE idAutoAufgabe = 1") != null, 10));
                 Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=2.txt")));
                 Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=3.txt")));
 
