@@ -433,8 +433,11 @@ END $$;
 -- S38 (the responsibles of a client): db/schema-documents.sql.
 
 -- S18: installation-wide default "access granted" for rights without a BRRecht entry; read with (bool), so boolean.
+-- The setting Einstellungen 'RightDefault' (Ein_Long 0 = denied); granted when it is not set.
 CREATE OR REPLACE FUNCTION SYS_RightDefault_Get() RETURNS boolean
-LANGUAGE sql AS $$ SELECT true $$;
+LANGUAGE sql STABLE AS $$
+    SELECT coalesce((SELECT Ein_Long <> 0 FROM Einstellungen WHERE Ein_Schluessel = 'RightDefault'), true)
+$$;
 
 -- S19: one row per trimmed, non-empty list item (SQL Server's CAST('' AS INT) would give 0; PostgreSQL errors).
 CREATE OR REPLACE FUNCTION REf_SplitMaxDelimitedListIntoTable(list text, delimiter text)

@@ -89,7 +89,13 @@ namespace WAC.Applications.Global.Portal
         public IDisposable BeginScope<TState>(TState state) => null;
         public bool IsEnabled(LogLevel logLevel) => true;
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
-            => throw new NotImplementedException();
+        {
+            var log = log4net.LogManager.GetLogger(typeof(Logger));
+            var text = formatter(state, exception);
+            if (logLevel >= LogLevel.Error) log.Error(text);
+            else if (logLevel == LogLevel.Warning) log.Warn(text);
+            else log.Info(text);
+        }
     }
 
     public class OneClickPortalHelper
