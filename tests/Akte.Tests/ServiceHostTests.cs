@@ -5,15 +5,15 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Xunit;
 
 namespace Akte.Tests
 {
     /// <summary>
-    /// The example service host (stubs/ServiceHost) with plugin 006, run as a process from run/ServiceHost: it starts
-    /// the task host 001 with its own PID only for a supported client type, and starts it again when it ends.
+    /// The example service host (stubs/ServiceHost) with plugin 006, run as a process from an installation's
+    /// ServiceHost folder: it starts the task host 001 with its own PID only for a supported client type, and starts
+    /// it again when it ends.
     /// </summary>
     public class ServiceHostTests
     {
@@ -23,31 +23,79 @@ namespace Akte.Tests
         [Fact]
         public void SupportedClientTypeStartsTheTaskHostWithTheHostPidAndRestartsItWhenKilled()
         {
-            using (var host = ServiceHost.Start("Tsenit"))
+            using (var installation = new Installation())
             {
-                var first = WaitForTaskHost(host.Id, exceptPid: 0);
-                Assert.True(first != 0, "001 was not started:\n" + host.Output);
-                Assert.Equal("Dorrinex.ServiceHosts.WindowsServiceHost", Process.GetProcessById(host.Id).ProcessName);
+                var host = StartHost(installation, "Tsenit");
+                try
+                {
+                    var first = WaitForTaskHost(host.Id, exceptPid: 0);
+                    Assert.True(first != 0, "001 was not started:\n" + installation.Output(host));
+                    Assert.Equal("Dorrinex.ServiceHosts.WindowsServiceHost", Process.GetProcessById(host.Id).ProcessName);
 
-                Kill(first);
-                var second = WaitForTaskHost(host.Id, exceptPid: first);
-                Assert.True(second != 0, "001 was not started again:\n" + host.Output);
+                    Kill(first);
+                    var second = WaitForTaskHost(host.Id, exceptPid: first);
+                    Assert.True(second != 0, "001 was not started again:\n" + installation.Output(host));
+                }
+                finally
+                {
+                    Stop(host);
+                    TaskHostsOf(host.Id).ForEach(Kill);
+                }
             }
         }
 
         [Fact]
         public void UnsupportedClientTypeStartsNothing()
         {
-            using (var host = ServiceHost.Start("Other"))
+            using (var installation = new Installation())
             {
-                Assert.True(host.WaitForOutput("Running;"), "the host did not start:\n" + host.Output);
+                var host = StartHost(installation, "Other");
+                Assert.True(WaitFor(() => installation.Output(host).Contains("Running;")), "the host did not start:\n" + installation.Output(host));
                 Thread.Sleep(1000);
 
                 Assert.Empty(TaskHostsOf(host.Id));
-                Assert.DoesNotContain("Start des Verarbeitungsprozesses", host.Output);
-                Assert.True(host.Stop(), "the host did not end on SIGTERM");
-                Assert.Contains("OnStop", host.Output);
+                Assert.DoesNotContain("Start des Verarbeitungsprozesses", installation.Output(host));
+                Assert.True(Stop(host), "the host did not end on SIGTERM");
+                Assert.Contains("OnStop", installation.Output(host));
             }
+        }
+
+        /// <summary>The host as the README starts it, from the installation's copy, with its client types and a free port.</summary>
+        private static Process StartHost(Installation installation, string clientTypes)
+            => installation.Start("ServiceHost/Dorrinex.ServiceHosts.WindowsServiceHost.exe", $"--client-types={clientTypes} --port={FreePort()}",
+                Path.Combine(installation.DataPath, "ServiceHost", "Dorrinex.ServiceHosts.WindowsServiceHost"));
+
+        /// <summary>SIGTERM; true when the host ended within 15 seconds.</summary>
+        private static bool Stop(Process host)
+        {
+            if (host.HasExited)
+            {
+                return true;
+            }
+            using (var kill = Process.Start("kill", "-TERM " + host.Id))
+            {
+                kill.WaitForExit();
+            }
+            return host.WaitForExit(15000);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < Timeout)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         /// <summary>The 001 processes whose arguments are the host's PID (read from /proc).</summary>
@@ -103,114 +151,6 @@ namespace Akte.Tests
             }
             catch (ArgumentException) { }             // already gone
             catch (InvalidOperationException) { }
-        }
-
-        /// <summary>The host process, started as the README says, with its client types and a free port.</summary>
-        private sealed class ServiceHost : IDisposable
-        {
-            private readonly Process _process;
-            private readonly StringBuilder _output = new StringBuilder();
-
-            private ServiceHost(Process process)
-            {
-                _process = process;
-                Id = process.Id;
-            }
-
-            public int Id { get; }
-
-            public string Output
-            {
-                get { lock (_output) return _output.ToString(); }
-            }
-
-            public static ServiceHost Start(string clientTypes)
-            {
-                var root = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(root, "Akte.sln")))
-                {
-                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-                }
-                var hostDir = Path.Combine(root, "run", "ServiceHost");
-                var info = new ProcessStartInfo(Path.Combine(hostDir, "Dorrinex.ServiceHosts.WindowsServiceHost"),
-                    string.Format("\"{0}\" --client-types={1} --port={2}",
-                        Path.Combine(hostDir, "Dorrinex.ServiceHosts.WindowsServiceHost.exe"), clientTypes, FreePort()))
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    WorkingDirectory = root,
-                };
-                info.EnvironmentVariables["MONO_IOMAP"] = "all";
-                var process = new Process { StartInfo = info };
-                process.Start();
-                var host = new ServiceHost(process);
-                process.OutputDataReceived += host.Received;
-                process.ErrorDataReceived += host.Received;
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                return host;
-            }
-
-            private void Received(object sender, DataReceivedEventArgs e)
-            {
-                if (e.Data != null)
-                {
-                    lock (_output) _output.AppendLine(e.Data);
-                }
-            }
-
-            public bool WaitForOutput(string text)
-            {
-                var watch = Stopwatch.StartNew();
-                while (!Output.Contains(text) && watch.Elapsed < Timeout && !_process.HasExited)
-                {
-                    Thread.Sleep(100);
-                }
-                return Output.Contains(text);
-            }
-
-            /// <summary>SIGTERM; true when the host ended within 15 seconds.</summary>
-            public bool Stop()
-            {
-                if (_process.HasExited)
-                {
-                    return true;
-                }
-                using (var kill = Process.Start("kill", "-TERM " + Id))
-                {
-                    kill.WaitForExit();
-                }
-                return _process.WaitForExit(15000);
-            }
-
-            public void Dispose()
-            {
-                try
-                {
-                    if (!Stop())
-                    {
-                        _process.Kill();
-                    }
-                }
-                finally
-                {
-                    foreach (var pid in TaskHostsOf(Id))
-                    {
-                        Kill(pid);
-                    }
-                    _process.Dispose();
-                }
-            }
-
-            private static int FreePort()
-            {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                return port;
-            }
         }
     }
 }
