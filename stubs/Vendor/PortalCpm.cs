@@ -17,7 +17,7 @@ namespace WAC.Applications.Global.Portal
             var request = SqlOperations.GetEinstellungen("LastReceivedCpmSyncRequestMsg");
             var operationId = Guid.NewGuid();
             var file = PortalOutbox.Send("FullSyncFailedResponse",
-                new { KanzleiId = 0, OperationId = operationId, Request = request.EinString, RequestReceivedAt = request.EinDatum });
+                new { OperationId = operationId, Request = request.EinString, RequestReceivedAt = request.EinDatum });
             SqlOperations.SaveEinstellungen(new SqlOperations.Einstellungen
             {
                 EinSchluessel = "LastSentFullsyncFailedResponseMsg",
