@@ -124,10 +124,10 @@ namespace RConnect.Definitions.Fibu
                 {
                     foreach (var values in buchungen)
                     {
-                        using (var cmd = new SqlCommand("INSERT INTO dbo.Buchungssatz (Ps_Id, Wj_Id, Bus_Datum, Bus_Konto, Bus_Gegenkonto, Bus_Betrag, Bus_Beleg, Bus_Text, Bus_Datei) " +
-                            "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)", conn, tx))
+                        using (var cmd = Akte.Stubs.PortalStammdaten.Command("INSERT INTO dbo.Buchungssatz (Ps_Id, Wj_Id, Bus_Datum, Bus_Konto, Bus_Gegenkonto, Bus_Betrag, Bus_Beleg, Bus_Text, Bus_Datei) " +
+                            "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)", conn, values))
                         {
-                            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                            cmd.Transaction = tx;
                             cmd.ExecuteNonQuery();
                         }
                     }

@@ -1,7 +1,7 @@
 // Stand-in for the maker's business library RConnect.Definitions: the clients (Mandanten) of the installation,
 // read from Person_v4 (MandantId = Ps_Id, MandantNr = Ps_Nr; the firm itself has Person_v4.IsKanzlei, see
 // db/schema-fibu.sql), with their financial accounting (Fibu.cs).
-using System.Data.SqlClient;
+using System.Linq;
 using RConnect.Definitions.Enums;
 
 namespace RConnect.Definitions
@@ -37,14 +37,7 @@ namespace RConnect.Definitions
         public void Dispose() { }
 
         internal static Mandant Read(string where, params object[] values)
-        {
-            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
-            using (var cmd = new SqlCommand("SELECT Ps_Id, Ps_Nr, IsKanzlei FROM dbo.Person_v4 WHERE " + where, conn))
-            {
-                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                using (var reader = cmd.ExecuteReader())
-                    return reader.Read() ? new Mandant(reader.GetInt32(0), reader.GetInt32(1), reader.GetBoolean(2)) : null;
-            }
-        }
+            => Akte.Stubs.PortalStammdaten.Read("SELECT Ps_Id, Ps_Nr, IsKanzlei FROM dbo.Person_v4 WHERE " + where, values,
+                r => new Mandant(r.GetInt32(0), r.GetInt32(1), r.GetBoolean(2))).FirstOrDefault();
     }
 }

@@ -75,10 +75,10 @@ namespace Akte.Stubs
             return list;
         }
 
-        private static SqlCommand Command(string sql, SqlConnection conn, object[] values)
+        internal static SqlCommand Command(string sql, SqlConnection conn, object[] values)
         {
             var cmd = new SqlCommand(sql, conn);
-            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
             return cmd;
         }
 

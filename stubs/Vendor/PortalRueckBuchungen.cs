@@ -35,12 +35,8 @@ namespace RConnect.Definitions
                 sql += " AND Erledigungsart <> @p" + values.Count;
                 values.Add((int)art);
             }
-            var list = new List<IPortalNachrichtRueckBuchungen>();
-            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
-            using (var reader = PortalNachrichtRueckBuchungen.Command(sql + " ORDER BY Empfangen, Id", conn, values.ToArray()).ExecuteReader())
-                while (reader.Read())
-                    list.Add(reader.GetString(2) == "RueckBuchungenMta" ? new PortalNachrichtRueckBuchungenMta(reader) : new PortalNachrichtRueckBuchungen(reader));
-            return list;
+            return PortalStammdaten.Read(sql + " ORDER BY Empfangen, Id", values.ToArray(),
+                r => r.GetString(2) == "RueckBuchungenMta" ? new PortalNachrichtRueckBuchungenMta(r) : (IPortalNachrichtRueckBuchungen)new PortalNachrichtRueckBuchungen(r));
         }
     }
 
@@ -82,36 +78,23 @@ namespace RConnect.Definitions
             _id, true, MessageId.ToString(), NachrichtenStati.Imported.ToString())) > 0;
 
         /// <summary>Locks the message for this process (GesperrtVon); false when another process holds it.</summary>
-        public bool Lock() => Execute("UPDATE dbo.tPortalNachricht SET GesperrtVon = @p1 WHERE Id = @p0 AND GesperrtVon IS NULL", _id, Process.GetCurrentProcess().Id) == 1;
+        public bool Lock() => PortalStammdaten.Execute("UPDATE dbo.tPortalNachricht SET GesperrtVon = @p1 WHERE Id = @p0 AND GesperrtVon IS NULL", _id, Process.GetCurrentProcess().Id) == 1;
 
-        public void Unlock() => Execute("UPDATE dbo.tPortalNachricht SET GesperrtVon = NULL WHERE Id = @p0 AND GesperrtVon = @p1", _id, Process.GetCurrentProcess().Id);
+        public void Unlock() => PortalStammdaten.Execute("UPDATE dbo.tPortalNachricht SET GesperrtVon = NULL WHERE Id = @p0 AND GesperrtVon = @p1", _id, Process.GetCurrentProcess().Id);
 
-        public void Update(bool verarbeitet) => Execute("UPDATE dbo.tPortalNachricht SET IsVerarbeitet = @p1 WHERE Id = @p0", _id, verarbeitet);
+        public void Update(bool verarbeitet) => PortalStammdaten.Execute("UPDATE dbo.tPortalNachricht SET IsVerarbeitet = @p1 WHERE Id = @p0", _id, verarbeitet);
 
         /// <summary>Creates the task for the staff: the booking list was imported or not, with the import's messages.</summary>
         public void SetAutomatischeAufgaben(bool imported, string messages, string nachrichtenName)
-            => Execute("INSERT INTO dbo.tPortalNachrichtAufgabe (MsgGuid, Ps_Id, Importiert, Meldungen, Datei) VALUES (@p0, @p1, @p2, @p3, @p4)",
+            => PortalStammdaten.Execute("INSERT INTO dbo.tPortalNachrichtAufgabe (MsgGuid, Ps_Id, Importiert, Meldungen, Datei) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 MessageId, _psId, imported, messages, nachrichtenName);
 
         public void Dispose() { }
 
-        internal static int Execute(string sql, params object[] values)
-        {
-            using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
-                return Command(sql, conn, values).ExecuteNonQuery();
-        }
-
         private static object Scalar(string sql, params object[] values)
         {
             using (var conn = new WAC.Data.AkteDbBo().CreateSqlConnection())
-                return Command(sql, conn, values).ExecuteScalar();
-        }
-
-        internal static SqlCommand Command(string sql, SqlConnection conn, object[] values)
-        {
-            var cmd = new SqlCommand(sql, conn);
-            for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
-            return cmd;
+                return PortalStammdaten.Command(sql, conn, values).ExecuteScalar();
         }
     }
 
@@ -163,9 +146,9 @@ namespace WAC.Applications.Portal.Conversation
         public static void SetStatus(string msgType, string idMsg, int idMandant, int idMitarbeiter, NachrichtenStati status, DateTime when)
         {
             var values = new object[] { idMsg, status.ToString(), msgType, idMandant, idMitarbeiter, when };
-            if (global::RConnect.Definitions.PortalNachrichtRueckBuchungen.Execute("UPDATE dbo.tPortalNachrichtStatus SET MsgType = @p2, Ps_Id = @p3, Ps_Id_Mitarbeiter = @p4, Zeit = @p5 " +
+            if (PortalStammdaten.Execute("UPDATE dbo.tPortalNachrichtStatus SET MsgType = @p2, Ps_Id = @p3, Ps_Id_Mitarbeiter = @p4, Zeit = @p5 " +
                 "WHERE MsgGuid = @p0 AND Status = @p1", values) == 0)
-                global::RConnect.Definitions.PortalNachrichtRueckBuchungen.Execute("INSERT INTO dbo.tPortalNachrichtStatus (MsgGuid, Status, MsgType, Ps_Id, Ps_Id_Mitarbeiter, Zeit) " +
+                PortalStammdaten.Execute("INSERT INTO dbo.tPortalNachrichtStatus (MsgGuid, Status, MsgType, Ps_Id, Ps_Id_Mitarbeiter, Zeit) " +
                     "VALUES (@p0, @p1, @p2, @p3, @p4, @p5)", values);
         }
     }
