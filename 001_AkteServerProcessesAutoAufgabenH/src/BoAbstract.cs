@@ -26,7 +26,8 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
   /// </summary>
   private bool _closeAllSubProcesses;
   /// <summary>
-  /// Started children, matched to jobs by their full executable path.
+  /// Started children, matched to jobs by their full executable path. Process_Exited changes it on a
+  /// pool thread, so every access locks it.
   /// </summary>
   private static List<System.Diagnostics.Process> _processList = new List<System.Diagnostics.Process>();
 
@@ -58,7 +59,15 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
 
    int wait = 60;
    Static.Log.Info($"Process-Id: {Static.ProcessId}");
-   System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById(Static.ProcessId);
+   System.Diagnostics.Process proc = null;
+   try
+   {
+    proc = System.Diagnostics.Process.GetProcessById(Static.ProcessId);
+   }
+   catch (ArgumentException)
+   {
+    // The parent has already exited.
+   }
    if (proc != null)
 				{
     Static.Log.Info($"Process-HasExited (vor while-Schleife): {proc.HasExited}");
@@ -111,34 +120,38 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
       continue;
      }
      var param = new ProcessParams(aufgabe, this.DataPath);
-     // Jobs sharing the same ProcessExe share one slot: a running one blocks all of them.
-     var proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
-     if (proc != null && !proc.HasExited)
+     lock (_processList)
      {
-      // Continuous jobs are skipped silently. Of the others only GalreVikService is
-      // queued, at most once per job ID.
-      if(aufgabe.Rhythmus != (short)Rhythmus.Dauerhaft)
+      // Jobs sharing the same ProcessExe share one slot: a running one blocks all of them.
+      var proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
+      if (proc != null && !proc.HasExited)
+      {
+       // Continuous jobs are skipped silently. Of the others only GalreVikService is
+       // queued, at most once per job ID.
+       if(aufgabe.Rhythmus != (short)Rhythmus.Dauerhaft)
 						{
-       Static.Log.Info("Prozess '" + proc.ProcessName + "' läuft schon.");
-       if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVik)
+        Static.Log.Info("Prozess '" + proc.ProcessName + "' läuft schon.");
+        if(aufgabe.AutoAufgabenArt == (int)Akte.ServerProcesses.Separate.Helper.Enums.AufgabenArt.GalreVik)
 							{
-        Static.Log.Info($"Prüfung des Prozesses für Aufgabenart: {aufgabe.AutoAufgabenArt}; Anzahl Einträge in Warteschlange: {this._queue.Count}");
-        if (!this._queue.Any(x => x.IdAutoAufgabe == aufgabe.IdAutoAufgabe))
-        {
-         Static.Log.Info($"Prozess '{proc.ProcessName}' in Warteschlange einfügen (AutoAufgabeId: {aufgabe.IdAutoAufgabe}).");
-         this._queue.Enqueue(aufgabe);
-        }
+         Static.Log.Info($"Prüfung des Prozesses für Aufgabenart: {aufgabe.AutoAufgabenArt}; Anzahl Einträge in Warteschlange: {this._queue.Count}");
+         if (!this._queue.Any(x => x.IdAutoAufgabe == aufgabe.IdAutoAufgabe))
+         {
+          Static.Log.Info($"Prozess '{proc.ProcessName}' in Warteschlange einfügen (AutoAufgabeId: {aufgabe.IdAutoAufgabe}).");
+          this._queue.Enqueue(aufgabe);
+         }
 							}
 						}
-      continue;
-     }
+       continue;
+      }
 
-     // An exited entry is dropped from the list and table before restarting.
-     proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
-     if (proc != null)
-     {
-      _processList.Remove(proc);
-      this._sqlOp.DeleteSubProcess(proc.Id);
+      // An exited entry is dropped from the list and table before restarting.
+      proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
+      if (proc != null)
+      {
+       _processList.Remove(proc);
+       this._sqlOp.DeleteSubProcess(proc.Id);
+       proc.Dispose();
+      }
      }
 
 
@@ -173,7 +186,10 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    try
 			{
     proc.Start();
-    _processList.Add(proc);
+    lock (_processList)
+    {
+     _processList.Add(proc);
+    }
 
     this._sqlOp.SaveSubProcess(proc);
 
@@ -201,8 +217,12 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    if(proc != null && !this._closeAllSubProcesses)
 			{
     // Raised on a pool thread when the child ends.
-    _processList.Remove(proc);
-    this._sqlOp.DeleteSubProcess(proc.Id);
+    lock (_processList)
+    {
+     _processList.Remove(proc);
+     this._sqlOp.DeleteSubProcess(proc.Id);
+     proc.Dispose();
+    }
 			}
   }
 
@@ -229,21 +249,25 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    if (aufgabe != null)
    {
     ProcessParams param = new ProcessParams(aufgabe, this.DataPath);
-    var proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
+    lock (_processList)
+    {
+     var proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
 
-    if (proc == null || (proc != null && proc.HasExited))
-    {
-     if (proc != null)
+     if (proc == null || (proc != null && proc.HasExited))
      {
-      _processList.Remove(proc);
-      this._sqlOp.DeleteSubProcess(proc.Id);
+      if (proc != null)
+      {
+       _processList.Remove(proc);
+       this._sqlOp.DeleteSubProcess(proc.Id);
+       proc.Dispose();
+      }
+      this.StartProcess(aufgabe, param);
      }
-     this.StartProcess(aufgabe, param);
-    }
-    else
-    {
-     Static.Log.Info($"Prozess '{aufgabe.Bezeichnung}' läuft noch, Aufgabe (AutoAufgabenId: {aufgabe.IdAutoAufgabe}) aus Warteschlange zwischenspeichern.");
-     this._aufgabeTmp = aufgabe;
+     else
+     {
+      Static.Log.Info($"Prozess '{aufgabe.Bezeichnung}' läuft noch, Aufgabe (AutoAufgabenId: {aufgabe.IdAutoAufgabe}) aus Warteschlange zwischenspeichern.");
+      this._aufgabeTmp = aufgabe;
+     }
     }
    }
   }
@@ -323,30 +347,41 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
   {
    int wait = 10;
 
-   do
+   lock (_processList)
    {
-    if (wait == 0)
+    do
     {
-     Static.Log.Info("Separate Prozesse nach Ablauf der Zeit beenden...");
-     this._closeAllSubProcesses = true;
-     foreach (var proc in _processList.Where(x => !x.HasExited))
+     if (wait == 0)
      {
-      this._sqlOp.DeleteSubProcess(proc.Id);
-      BoAbstract.CloseProcess(proc);
+      Static.Log.Info("Separate Prozesse nach Ablauf der Zeit beenden...");
+      this._closeAllSubProcesses = true;
+      foreach (var proc in _processList.Where(x => !x.HasExited))
+      {
+       this._sqlOp.DeleteSubProcess(proc.Id);
+       BoAbstract.CloseProcess(proc);
+      }
+      break;
      }
-     break;
-    }
 
-    System.Threading.Thread.Sleep(1000);
-    wait--;
+     // Waits with the list released, so children that exit meanwhile can remove themselves.
+     System.Threading.Monitor.Wait(_processList, 1000);
+     wait--;
+    }
+    while (_processList.Where(x => !x.HasExited).Count() > 0);
    }
-   while (_processList.Where(x => !x.HasExited).Count() > 0);
   }
 
   internal static void CloseProcess(System.Diagnostics.Process proc)
   {
-   proc.CloseMainWindow();
-   proc.Kill();
+   try
+   {
+    proc.CloseMainWindow();
+    proc.Kill();
+   }
+   catch (InvalidOperationException)
+   {
+    // The process exited after it was found still running.
+   }
    proc.Close();
   }
  }

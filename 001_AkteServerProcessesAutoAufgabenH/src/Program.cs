@@ -35,11 +35,17 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
      Static.Log.Info("gültige parentId");
 
      Static.Log.Debug("vor Process");
-     _bo.Process();
-     Static.Log.Debug("nach Process");
-
-     _bo?.CloseSubProcesses();
-     _bo.Dispose();
+     try
+     {
+      _bo.Process();
+      Static.Log.Debug("nach Process");
+     }
+     finally
+     {
+      // Also after an error, so the started children do not outlive the host.
+      _bo?.CloseSubProcesses();
+      _bo.Dispose();
+     }
     }
    }
    catch (System.Exception exception)

@@ -220,7 +220,14 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
         // The row is deleted before the process lookup, so it is removed even when GetProcessById
         // throws because that ID no longer runs.
         this.DeleteSubProcess(_procId);
-        BoAbstract.CloseProcess(Process.GetProcessById(_procId));
+        Process _proc = Process.GetProcessById(_procId);
+        // After a reboot the ID may belong to another process: only the recorded one, by name and
+        // start time (a datetime, exact to a few milliseconds), is closed.
+        if (_proc.ProcessName == _dr.GetString(_dr.GetOrdinal("ProcName")) &&
+            Math.Abs((_proc.StartTime - _dr.GetDateTime(_dr.GetOrdinal("ProcStartTime"))).TotalSeconds) < 1)
+        {
+         BoAbstract.CloseProcess(_proc);
+        }
        }
        catch(Exception e)
 								{

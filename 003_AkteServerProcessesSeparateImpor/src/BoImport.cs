@@ -123,37 +123,43 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                 PortalNachrichtErledigungsart.Rejected,
                 PortalNachrichtErledigungsart.Verloren,
             };
-            rb = verwaltung.GetPortalNachrichtenRueckBuchungen(Mandant.MandantNr, Mandant.IsKanzlei(), auchGeloeschte, erledigungsarten);
-            int i = 0;
-            // für die Logdatei
-            foreach (var item in rb)
+            try
             {
-                i++;
-                Static.Log.Info($"{i} {item.Empfangen} {item.Beschreibung}");
-            }
-            // Temporär zum Testen wird max. 1 Nachricht importiert
-            list = rb;
-            // When client number 1001 runs on the named host, at most one message received on or
-            // after 6 Oct 2023 is imported. Everywhere else the full list from the portal is used.
-            if (Mandant.MandantNr == 1001)
-            {
-                const string computernameDorrinex = @"testhost.example";
-                var computername = System.Environment.GetEnvironmentVariable("COMPUTERNAME");
-                if (computername == computernameDorrinex)
+                rb = verwaltung.GetPortalNachrichtenRueckBuchungen(Mandant.MandantNr, Mandant.IsKanzlei(), auchGeloeschte, erledigungsarten);
+                int i = 0;
+                // für die Logdatei
+                foreach (var item in rb)
                 {
-                    Static.Log.Info("COMPUTERNAME " + computername + " für Test wird max. 1 Nachricht importiert.");
-                    // Where and Take are lazy. The query runs again at each enumeration, here at
-                    // Count and again at Any and foreach in ImportNachrichten.
-                    list = rb
-                        .Where(x => x.Empfangen >= new DateTime(2023, 10, 6))
-                        .Take(1);
+                    i++;
+                    Static.Log.Info($"{i} {item.Empfangen} {item.Beschreibung}");
                 }
+                // Temporär zum Testen wird max. 1 Nachricht importiert
+                list = rb;
+                // When client number 1001 runs on the named host, at most one message received on or
+                // after 6 Oct 2023 is imported. Everywhere else the full list from the portal is used.
+                if (Mandant.MandantNr == 1001)
+                {
+                    const string computernameDorrinex = @"testhost.example";
+                    var computername = System.Environment.GetEnvironmentVariable("COMPUTERNAME");
+                    if (computername == computernameDorrinex)
+                    {
+                        Static.Log.Info("COMPUTERNAME " + computername + " für Test wird max. 1 Nachricht importiert.");
+                        // Where and Take are lazy. The query runs again at each enumeration, here at
+                        // Count and again at Any and foreach in ImportNachrichten.
+                        list = rb
+                            .Where(x => x.Empfangen >= new DateTime(2023, 10, 6))
+                            .Take(1);
+                    }
+                }
+                Static.Log.Info($"Anzahl der zu importierenden Nachrichten: {list.Count()}");
             }
-            Static.Log.Info($"Anzahl der zu importierenden Nachrichten: {list.Count()}");
+            finally
+            {
+                // Also when the query or the logging throws. The list is fully built before this
+                // point, so it stays usable after the management object is disposed.
+                verwaltung.Dispose();
+            }
 
-            // The list is fully built before this point, so it stays usable after the management
-            // object is disposed.
-            verwaltung.Dispose();
             return list;
         }
 
@@ -186,170 +192,176 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             buchungsImport.ConfigDatei = string.Empty;
 
             
-            foreach (var nachricht in nachrichten)
+            try
             {
-                // Non-MTA messages always count as valid. Only MTA messages are checked against a
-                // fiscal year.
-                Validate(nachricht, project);
-                if (!nachricht.IsValid)
+                foreach (var nachricht in nachrichten)
                 {
-                    var utext = Protokolleintrag(nachricht, "Die Nachricht wurde nicht importiert: Wirtschaftsjahr nicht vorhanden");
-                    Static.Log.Warn(utext);
-                    Static.Logging.LogEntry(LogLevel.Warn, utext);
-                    continue;
-                }
-
-                //BUGFIX #9719294 - Nachricht kann bereits verarbeitet sein
-                if (nachricht.IsVerarbeitet) // Nachricht ist bereits verarbeitet
-                {
-                    Static.Log.Info(Protokolleintrag(nachricht, "Die Nachricht ist bereits verarbeitet."));
-                    nachricht.Dispose();
-                    continue;
-                }
-
-                // Nachricht wird von einem Server verarbeitet und ist daher gesperrt
-                // den Rest kann der Server erledigen
-                if (!nachricht.Lock())
-                {
-                    Static.Log.Info(Protokolleintrag(nachricht, "Die Nachricht ist für die Verarbeitung gesperrt."));
-                    nachricht.Dispose();
-                    continue;
-                }
-
-                // Every path after a successful Lock, including the continue on a failed extract
-                // and any exception, passes through finally. This releases the lock and disposes
-                // the message.
-                try
-                {
-                    Static.Log.Info("----------");
-                    Static.Log.Info($"----- Beginn Import der Nachricht {nachricht.Beschreibung} {nachricht.Empfangen} {nachricht.Buchungsmonat}");
-                    Static.Log.Info($"----- Mandant {Mandant.MandantKanzlei()} {nachricht.MandantNr}");
-                    Static.Log.Info("----- Pfad der Nachricht " + nachricht.Datei);
-
-                    // für automatische Nummernvergabe - Logik ist in den Contents
-                    buchungsImport.DefaultBuchungsdatum = nachricht.Buchungsmonat;
-
-                    string nachrichtenName;
-
-                    if (nachricht is IPortalNachrichtRueckBuchungenMta mta)  // MTA
+                    // Non-MTA messages always count as valid. Only MTA messages are checked against a
+                    // fiscal year.
+                    Validate(nachricht, project);
+                    if (!nachricht.IsValid)
                     {
-                        if (!mta.Extract())
+                        var utext = Protokolleintrag(nachricht, "Die Nachricht wurde nicht importiert: Wirtschaftsjahr nicht vorhanden");
+                        Static.Log.Warn(utext);
+                        Static.Logging.LogEntry(LogLevel.Warn, utext);
+                        nachricht.Dispose();
+                        continue;
+                    }
+
+                    //BUGFIX #9719294 - Nachricht kann bereits verarbeitet sein
+                    if (nachricht.IsVerarbeitet) // Nachricht ist bereits verarbeitet
+                    {
+                        Static.Log.Info(Protokolleintrag(nachricht, "Die Nachricht ist bereits verarbeitet."));
+                        nachricht.Dispose();
+                        continue;
+                    }
+
+                    // Nachricht wird von einem Server verarbeitet und ist daher gesperrt
+                    // den Rest kann der Server erledigen
+                    if (!nachricht.Lock())
+                    {
+                        Static.Log.Info(Protokolleintrag(nachricht, "Die Nachricht ist für die Verarbeitung gesperrt."));
+                        nachricht.Dispose();
+                        continue;
+                    }
+
+                    // Every path after a successful Lock, including the continue on a failed extract
+                    // and any exception, passes through finally. This releases the lock and disposes
+                    // the message.
+                    try
+                    {
+                        Static.Log.Info("----------");
+                        Static.Log.Info($"----- Beginn Import der Nachricht {nachricht.Beschreibung} {nachricht.Empfangen} {nachricht.Buchungsmonat}");
+                        Static.Log.Info($"----- Mandant {Mandant.MandantKanzlei()} {nachricht.MandantNr}");
+                        Static.Log.Info("----- Pfad der Nachricht " + nachricht.Datei);
+
+                        // für automatische Nummernvergabe - Logik ist in den Contents
+                        buchungsImport.DefaultBuchungsdatum = nachricht.Buchungsmonat;
+
+                        string nachrichtenName;
+
+                        if (nachricht is IPortalNachrichtRueckBuchungenMta mta)  // MTA
                         {
-                            Static.Log.Info(Protokolleintrag(nachricht, "Der Anhang der Nachricht konnte nicht extrahiert werden"));
-                            // This continue still runs the finally block, so the message is
-                            // unlocked. Its status, audit copy and tasks stay unset.
-                            continue;
+                            if (!mta.Extract())
+                            {
+                                Static.Log.Info(Protokolleintrag(nachricht, "Der Anhang der Nachricht konnte nicht extrahiert werden"));
+                                // This continue still runs the finally block, so the message is
+                                // unlocked. Its status, audit copy and tasks stay unset.
+                                continue;
+                            }
+
+                            buchungsImport.BelegOrdner = mta.BelegOrdner;
+                            nachrichtenName = mta.MtaFileName;
+                            // The MTA path imports the extracted file and sets BelegOrdner. The plain
+                            // path imports the file path of the message itself.
+                            ret = buchungsImport.StartImport(mta.MandantNr, mta.IsKanzlei, nachrichtenName);
+                        }
+                        else
+                        {
+                            nachrichtenName = nachricht.Datei;
+                            ret = buchungsImport.StartImport(nachricht.MandantNr, nachricht.IsKanzlei, nachrichtenName);
                         }
 
-                        buchungsImport.BelegOrdner = mta.BelegOrdner;
-                        nachrichtenName = mta.MtaFileName;
-                        // The MTA path imports the extracted file and sets BelegOrdner. The plain
-                        // path imports the file path of the message itself.
-                        ret = buchungsImport.StartImport(mta.MandantNr, mta.IsKanzlei, nachrichtenName);
-                    }
-                    else
-                    {
-                        nachrichtenName = nachricht.Datei;
-                        ret = buchungsImport.StartImport(nachricht.MandantNr, nachricht.IsKanzlei, nachrichtenName);
-                    }
+                        Static.Log.Info(Protokolleintrag(nachricht, $"Ergebnis Import: {ret}"));
+                        Static.Log.Info($"Anzahl Import-Meldungen: {buchungsImport.Fehlermeldungen.Count}");
 
-                    Static.Log.Info(Protokolleintrag(nachricht, $"Ergebnis Import: {ret}"));
-                    Static.Log.Info($"Anzahl Import-Meldungen: {buchungsImport.Fehlermeldungen.Count}");
-
-                    var dbmsg = new List<string>();
-                    imported = false;
-                    // Only a return value of 0 counts as success. Any other value, negative
-                    // included, takes the problem branch.
-                    if (ret == 0) // erfolgreich importiert
-                    {
-                        imported = true;
-
-                        // Stati setzen
-                        nachricht.SetMessageStati(Mandant.MandantId, ProcessParam.MitarbeiterId);
-
-                        // GDPdU-Kopie erstellen
-                        nachricht.GdPdUSicherung(Mandant.MandantId);
-
-                        var text = "Die Nachricht wurde importiert.";
-                        dbmsg.Add(text);
-                        Static.Log.Info(Protokolleintrag(nachricht, text));
-                    }
-                    if (ret != 0) // nicht alle Nachrichten importiert
-                    {
+                        var dbmsg = new List<string>();
                         imported = false;
-                        var text = "Beim Import der Nachricht sind Probleme aufgetreten.";
-                        dbmsg.Add(text);
-                        Static.Log.Warn(Protokolleintrag(nachricht, text));
-                        Static.Logging.LogEntry(LogLevel.Warn, text);
-                    }
-
-                    // die Meldungen aus dem BuchungsImport übernehmen
-                    foreach (var entry in buchungsImport.Fehlermeldungen)
-                    {
-                        if (string.IsNullOrEmpty(entry)) continue; // Zeile ohne Inhalt
-
-                        // Lines with no known prefix fall through to the error branch and are
-                        // logged as critical.
-                        if (entry.StartsWith("Protokoll Info"))
+                        // Only a return value of 0 counts as success. Any other value, negative
+                        // included, takes the problem branch.
+                        if (ret == 0) // erfolgreich importiert
                         {
-                            Static.Log.Info(entry);
+                            imported = true;
+
+                            // Stati setzen
+                            nachricht.SetMessageStati(Mandant.MandantId, ProcessParam.MitarbeiterId);
+
+                            // GDPdU-Kopie erstellen
+                            nachricht.GdPdUSicherung(Mandant.MandantId);
+
+                            var text = "Die Nachricht wurde importiert.";
+                            dbmsg.Add(text);
+                            Static.Log.Info(Protokolleintrag(nachricht, text));
                         }
-                        else  if (entry.StartsWith("Protokoll Warn"))
+                        if (ret != 0) // nicht alle Nachrichten importiert
                         {
-                            dbmsg.Add(entry.Replace("Protokoll Warn", "Warnung:"));
-                            Static.Log.Warn(entry);
-                            Static.Logging.LogEntry(LogLevel.Warn, entry);
+                            imported = false;
+                            var text = "Beim Import der Nachricht sind Probleme aufgetreten.";
+                            dbmsg.Add(text);
+                            Static.Log.Warn(Protokolleintrag(nachricht, text));
+                            Static.Logging.LogEntry(LogLevel.Warn, text);
                         }
-                        else // ohne Prefix als Error - wie bisher
+
+                        // die Meldungen aus dem BuchungsImport übernehmen
+                        foreach (var entry in buchungsImport.Fehlermeldungen)
                         {
-                            dbmsg.Add(entry.Replace("Protokoll Error", "Error:"));
-                            Static.Log.Error(entry);
-                            Static.Logging.LogEntry(LogLevel.Fatal, entry);
+                            if (string.IsNullOrEmpty(entry)) continue; // Zeile ohne Inhalt
+
+                            // Lines with no known prefix fall through to the error branch and are
+                            // logged as critical.
+                            if (entry.StartsWith("Protokoll Info"))
+                            {
+                                Static.Log.Info(entry);
+                            }
+                            else  if (entry.StartsWith("Protokoll Warn"))
+                            {
+                                dbmsg.Add(entry.Replace("Protokoll Warn", "Warnung:"));
+                                Static.Log.Warn(entry);
+                                Static.Logging.LogEntry(LogLevel.Warn, entry);
+                            }
+                            else // ohne Prefix als Error - wie bisher
+                            {
+                                dbmsg.Add(entry.Replace("Protokoll Error", "Error:"));
+                                Static.Log.Error(entry);
+                                Static.Logging.LogEntry(LogLevel.Fatal, entry);
+                            }
+                        }
+
+                        const string separator = "\n";
+
+                        // Automatic tasks are created only for the concrete
+                        // PortalNachrichtRueckBuchungen type. Other implementations get only logging.
+                        if (nachricht is PortalNachrichtRueckBuchungen pnrb)
+                        {
+                            pnrb.SetAutomatischeAufgaben(imported, string.Join(separator, dbmsg.ToArray()), nachrichtenName);
+                        }
+                        
+                        // The read and imported status, the audit copy and Update all happen only on
+                        // success. A failed message stays open and is picked up again on the next run.
+                        if (imported) // Importstatus nur setzen wenn erfolgreich
+                        {
+                            nachricht.Update(true); 
                         }
                     }
-
-                    const string separator = "\n";
-
-                    // Automatic tasks are created only for the concrete
-                    // PortalNachrichtRueckBuchungen type. Other implementations get only logging.
-                    if (nachricht is PortalNachrichtRueckBuchungen pnrb)
+                    //BUGFIX #11585882 bei Selbstbucher="Signatur ist ungültig" bzw. "Administrator hat den Dienst beendet" - Exception: Die actPortalNachricht muss gesetzt sein
+                    //              fehlgeschlagene Buchungslisten müssen wieder freigegeben werden (wichtig bei Userabbruchen)
+                    finally
                     {
-                        pnrb.SetAutomatischeAufgaben(imported, string.Join(separator, dbmsg.ToArray()), nachrichtenName);
+                        Static.Log.Info($"----- Ende Import der Nachricht {nachricht.Beschreibung} {nachricht.Empfangen} {nachricht.Buchungsmonat}");
+                        Static.Log.Info($"----- Mandant {Mandant.MandantKanzlei()} {nachricht.MandantNr}");
+                        Static.Log.Info("----- Pfad der Nachricht " + nachricht.Datei);
+                        Static.Log.Info("----------");
+                        nachricht.Unlock();
+                        nachricht.Dispose();
                     }
-                    
-                    // The read and imported status, the audit copy and Update all happen only on
-                    // success. A failed message stays open and is picked up again on the next run.
-                    if (imported) // Importstatus nur setzen wenn erfolgreich
+
+                    // Scheduler Server wurde während der Verarbeitung der Buchungslisten beendet, 
+                    // Die Buchungslisten dieses Mandanten wurden verarbeitet, die übrigen nicht
+                    if (IsSchedulerProcessExited())
                     {
-                        nachricht.Update(true); 
+                        Static.Log.Warn(MessageSchedulerBeendet);
+                        Static.Logging.LogEntry(LogLevel.Warn, MessageSchedulerBeendet);
+                        break;
                     }
-                }
-                //BUGFIX #11585882 bei Selbstbucher="Signatur ist ungültig" bzw. "Administrator hat den Dienst beendet" - Exception: Die actPortalNachricht muss gesetzt sein
-                //              fehlgeschlagene Buchungslisten müssen wieder freigegeben werden (wichtig bei Userabbruchen)
-                finally
-                {
-                    Static.Log.Info($"----- Ende Import der Nachricht {nachricht.Beschreibung} {nachricht.Empfangen} {nachricht.Buchungsmonat}");
-                    Static.Log.Info($"----- Mandant {Mandant.MandantKanzlei()} {nachricht.MandantNr}");
-                    Static.Log.Info("----- Pfad der Nachricht " + nachricht.Datei);
-                    Static.Log.Info("----------");
-                    nachricht.Unlock();
-                    nachricht.Dispose();
-                }
 
-                // Scheduler Server wurde während der Verarbeitung der Buchungslisten beendet, 
-                // Die Buchungslisten dieses Mandanten wurden verarbeitet, die übrigen nicht
-                if (IsSchedulerProcessExited())
-                {
-                    Static.Log.Warn(MessageSchedulerBeendet);
-                    Static.Logging.LogEntry(LogLevel.Warn, MessageSchedulerBeendet);
-                    break;
-                }
-
-            } //foreach nachrichten
-            // These are disposed only after the loop ends normally. An exception thrown in the
-            // loop skips them.
-            buchungsImport.Dispose();
-            project.Dispose();
+                } //foreach nachrichten
+            }
+            finally
+            {
+                // Also when an exception ends the loop.
+                buchungsImport.Dispose();
+                project.Dispose();
+            }
         } // ImportNachrichten
 
         private void Validate(IPortalNachrichtRueckBuchungen nachricht, RConnect.Definitions.Fibu.IFibuProject project)

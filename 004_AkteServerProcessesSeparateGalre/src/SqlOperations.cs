@@ -300,8 +300,8 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 		}
 
 		/// <summary>
-		/// ids is passed as a single varchar(1000) parameter, so a longer list is truncated; an
-		/// empty generated SQL gives an empty list.
+		/// ids is passed as a single varchar(max) parameter; an empty generated SQL gives an empty
+		/// list.
 		/// </summary>
 		internal static List<SyncZugriffRecht> GetIndivUserRights(IUserRightsReader userRightsReader, int typ, string ids, Static.Rechtearten rechteart)
 		{
@@ -318,7 +318,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 						{
 							cmd.CommandType = CommandType.Text;
 							cmd.CommandTimeout = AkteDbBo.CommandTimeout;
-							cmd.Parameters.Add("@Ids", SqlDbType.VarChar, 1000).Value = ids;
+							cmd.Parameters.Add("@Ids", SqlDbType.VarChar, -1).Value = ids;
 
 							using (SqlDataReader reader = cmd.ExecuteReader())
 							{

@@ -366,7 +366,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
         /// <summary>
         /// Hours and minutes are the TimeSpan components, so days are dropped. Once a larger unit
         /// is printed, smaller ones follow even if zero: 1 h 0 min 3 s. Below 5 s the milliseconds
-        /// divided by 10 are appended, e.g. 2.340 s gives "2 s 34 ms".
+        /// are appended, e.g. 2.340 s gives "2 s 340 ms".
         /// </summary>
         internal static string GetTimespan(System.TimeSpan ts)
         {
@@ -389,7 +389,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 
             if (ts.Hours == 0 && ts.Minutes == 0 && ts.Seconds < 5)
             {
-                strZeit += string.Format("{0} ms", ts.Milliseconds / 10);
+                strZeit += string.Format("{0} ms", ts.Milliseconds);
             }
 
             return strZeit;

@@ -190,7 +190,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                          "                            INNER JOIN dbo.SYSt_Securable scope ON scope.SYSt_Securable_Id = per.Scope_SYSt_Securable_Id\n" +
                          "                            INNER JOIN (SELECT DISTINCT dbo.SYS_ConvertIntToUniqueidentifier(akt.Ps_Id) AS pmand, akt.Ps_Id AS idPerson FROM dbo.Akten akt INNER JOIN dbo.Aktenvorlagen_Namen avn ON avn.AVN_Id = akt.AVN_Id\n\t\t\t                            WHERE avn.AVN_Aktentyp <> 8 AND akt.Akt_Papierkorb = 0 AND (akt.IsDefault = 1 OR (SELECT CAST(e.Ein_String AS SMALLINT) FROM dbo.Einstellungen e WHERE e.Ein_Schluessel = 'InfoSetupTyp') <> '1')) \n\t\t\t                            mand ON mand.pmand = scope.ResourceId\n" +
                          "                            INNER JOIN dbo.SYSt_SecurableCategory secc ON secc.SYSt_SecurableCategory_Id = sec.SYSt_SecurableCategory_Id\n" +
-                         "                            INNER JOIN dbo.SYSt_Principal mit ON mit.SYSt_Principal_Id = mit.SYSt_Principal_Id AND ISNULL(mit.Ps_Id, 0) <> 0 \n" +
+                         "                            INNER JOIN dbo.SYSt_Principal mit ON mit.SYSt_Principal_Id = per.SYSt_Principal_Id AND ISNULL(mit.Ps_Id, 0) <> 0 \n" +
                          "                            INNER JOIN dbo.Person_v4 M ON  M.Ps_Id = mit.Ps_Id\n" +
                          "                            WHERE sec.DisplayNameKey = '" + securablesTyp + "'\n" +
                          "                            \n\t\t                    AND EXISTS (SELECT m.MitarbeiterId FROM (SELECT DISTINCT ps.Ps_Id AS MitarbeiterId, ps.Ps_Nr AS MitarbeiterNr, ISNULL(pp.Ps_GUID, '') AS NetworkMemberId\n" +

@@ -42,6 +42,10 @@ namespace Akte.Tests
                 installation.Execute(task, 3, null, DateTime.Now.AddHours(1), DateTime.Now.AddHours(2));
                 installation.Execute("INSERT INTO dbo.tAutoAufgabeMandant (flAutoAufgabeId, flPsIdMandantKanzlei) VALUES (1, 7), (1, 8)");
                 var service = installation.Sleeper();
+                // A child recorded before a reboot whose id now belongs to another process.
+                var unrelated = installation.Sleeper();
+                installation.Execute("INSERT INTO dbo.tAutoAufgabeSubProcesses (NgPath, ProcId, ProcName, ProcStartTime) VALUES (@p0, @p1, 'task.sh', @p2)",
+                    Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), unrelated.Id, DateTime.Now.AddDays(-1));
 
                 var host = installation.Start(Host, service.Id.ToString());
                 var started = Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=1.txt");
@@ -53,9 +57,42 @@ namespace Akte.Tests
                 Assert.True(WaitFor(() => installation.Scalar("SELECT LetzteAusfuehrung FROM dbo.tAutoAufgabe WHERE idAutoAufgabe = 1") != null, 10));
                 Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=2.txt")));
                 Assert.False(File.Exists(Path.Combine(installation.DataPath, "NG", "AutoAufgabeId=3.txt")));
+                Assert.False(unrelated.HasExited);
 
                 service.Kill();
                 Assert.True(host.WaitForExit(40000), installation.Output(host));
+                Assert.False(Directory.Exists("/proc/" + child));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void KillsTheTasksItStartedWhenTheServiceHasAlreadyEndedOrTheHostFails(bool databaseError)
+        {
+            using (var installation = new Installation())
+            {
+                WriteTaskProgram(installation);
+                installation.Execute("INSERT INTO dbo.tAutoAufgabenArt (idAutoAufgabenArt, AutoAufgabenArt, ProcessExe) VALUES (100, 100, 'task.sh')");
+                installation.Execute("INSERT INTO dbo.tAutoAufgabe (idAutoAufgabe, flArt, Rhythmus, RhythmusCount) VALUES (1, 100, 0, 0)");
+                var service = installation.Sleeper();
+                if (databaseError)
+                {
+                    // Stamping the started task fails.
+                    installation.Execute("ALTER TABLE dbo.tAutoAufgabe ADD CONSTRAINT kaputt CHECK (LetzteAusfuehrung IS NULL)");
+                }
+                else
+                {
+                    service.Kill();
+                    service.WaitForExit();
+                }
+
+                var host = installation.Start(Host, service.Id.ToString());
+                Assert.True(WaitFor(() => installation.Rows("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses").Count == 1, 30), installation.Output(host));
+                var child = (int)installation.Scalar("SELECT ProcId FROM dbo.tAutoAufgabeSubProcesses");
+
+                Assert.True(host.WaitForExit(40000), installation.Output(host));
+                if (!databaseError) Assert.Contains("Process-Status (vor while-Schleife): ist NULL", installation.Output(host));
                 Assert.False(Directory.Exists("/proc/" + child));
             }
         }

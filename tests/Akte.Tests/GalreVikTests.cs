@@ -133,6 +133,30 @@ namespace Akte.Tests
         }
 
         [Fact]
+        public void IndividualRightsComeForEveryIdOfALongListAndOnlyForTheEmployeeOfThePermission()
+        {
+            using (var inst = new Installation())
+            {
+                Akte.Stubs.StubSettings.DataPath = inst.DataPath;
+                inst.Execute("INSERT INTO dbo.Person_v4 (Ps_Id, Ps_Nr) VALUES (10, 1), (11, 2), (20, 1001); INSERT INTO dbo.Personalie (Pl_Id, Ps_Id) VALUES (100, 10), (110, 11);" +
+                    "INSERT INTO dbo.Mitarbeiter_Zeit_v4 (Pl_Id) VALUES (100), (110); INSERT INTO dbo.Person_Portal VALUES (10, 2, 5, NULL), (11, 2, 5, NULL);" +
+                    "INSERT INTO dbo.BRRecht (Re_Zugriff, Re_PsIdMa, Re_PsIdMaKa, Re_RegId) VALUES (2, 10, 20, 9999)");
+                var ids = string.Join(",", Enumerable.Range(1000, 300)) + ",9999";
+
+                var akte = SqlOperations.GetIndivUserRights(new UserRightsReaderAkte(), 1, ids, Static.Rechtearten.Sachgebiet);
+                Assert.Equal(9999, Assert.Single(akte).RechteId);
+
+                // SBS: employee 10 (principal 1) has a permission on client 20's function right, employee 11 (principal 2) none.
+                inst.Execute("INSERT INTO dbo.Aktenvorlagen_Namen VALUES (1, 1); INSERT INTO dbo.Akten (Akt_Id, Ps_Id, AVN_Id, IsDefault) VALUES (1, 20, 1, 1);" +
+                    "INSERT INTO dbo.SYSt_Principal (SYSt_Principal_Id, Ps_Id) VALUES (1, 10), (2, 11); INSERT INTO dbo.SYSt_SecurableCategory VALUES (1, 'kategorie_FunktionFirma');" +
+                    "INSERT INTO dbo.SYSt_Securable VALUES (1, 1, NULL, 'securable_Firmenfunktionen'), (2, 1, dbo.SYS_ConvertIntToUniqueidentifier(20), 'scope');" +
+                    "INSERT INTO dbo.SYSt_Permission VALUES (1, 1, 2, 1, 0)");
+                var sbs = SqlOperations.GetIndivUserRights(new UserRightsReaderDALTETEC(), 8, "", Static.Rechtearten.Funktion);
+                Assert.Equal(new[] { 10 }, sbs.Select(r => r.MitarbeiterId));
+            }
+        }
+
+        [Fact]
         public void EachClientKeepsOneBitPerAreaStartingWithTheFirst()
         {
             var snapshot = new Dictionary<int, int>();
