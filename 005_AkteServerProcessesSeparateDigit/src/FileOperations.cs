@@ -104,7 +104,8 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             var files = Directory.GetFiles(ArchivPath, "*.*");
             foreach (var item in files)
             {
-                if (File.GetCreationTime(item) > DateTime.Now.AddDays(ArchivClearDays))
+                // Files older than ArchivClearDays days go; without a positive count none.
+                if (ArchivClearDays > 0 && File.GetCreationTime(item) < DateTime.Now.AddDays(-ArchivClearDays))
                 {
                     try
                     {
@@ -138,10 +139,16 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
 
                     Static.Log.Info("Datei '" + Path.Combine(Settings.DokuPath, filePathName) + "' verschlüsseln...");
                     var bsCrypt = new Interop.srvBS.BSCryptClass();
-                    string crFilePath = Path.Combine(Settings.DokuPath, filePathName);
-                    bsCrypt.EncryptPDFFile(ref crFilePath, psId);
-                    // Releases the COM object at once instead of waiting for finalization.
-                    if (Marshal.IsComObject(bsCrypt)) Marshal.FinalReleaseComObject(bsCrypt);
+                    try
+                    {
+                        string crFilePath = Path.Combine(Settings.DokuPath, filePathName);
+                        bsCrypt.EncryptPDFFile(ref crFilePath, psId);
+                    }
+                    finally
+                    {
+                        // Releases the COM object at once instead of waiting for finalization.
+                        if (Marshal.IsComObject(bsCrypt)) Marshal.FinalReleaseComObject(bsCrypt);
+                    }
                     return true;
                 }
 

@@ -138,8 +138,6 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         internal static bool InsertIntoDokumentInfo(int psId, string filePath, int? ztId, out int idDokument, out string filePathDocId)
         {
             bool resultDokInfo = false;
-            // dt is formatted into the SQL text with the server's current culture, so SQL Server
-            // must parse that date format.
             DateTime dt = DateTime.Now;
             // The id is drawn before the insert because it becomes part of the stored file name;
             // it is consumed even if the insert fails.
@@ -185,7 +183,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                                         ,@Ps_Id                         --<Ps_Id, int,>
                                         ,@DI_DocInfo                    --<DI_DocInfo, text,>
                                         ,{UserId}                       --<DI_AngelegtDurch, int,>
-                                        ,'{dt}'                      --<DI_AngelegtAm, datetime,>
+                                        ,@DI_AngelegtAm              --<DI_AngelegtAm, datetime,>
                                         ,NULL                           --<DI_BearbeitetDurch, int,>
                                         ,NULL                           --<DI_BearbeitetAm, datetime,>
                                         ,NULL                           --<DI_GeoeffnetDurch, int,>
@@ -215,6 +213,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 {
                     cmd.CommandType = CommandType.Text;
                     cmd.Parameters.Add("@DI_Id", SqlDbType.Int).Value = idDokument;
+                    cmd.Parameters.Add("@DI_AngelegtAm", SqlDbType.DateTime).Value = dt;
                     cmd.Parameters.Add("@DI_DocInfo", SqlDbType.Text).Value = GetDocInfoXmlProperties(filePathDocId);
                     // Person id 0 is stored as NULL, not as a reference to person 0.
                     if (psId == 0)
@@ -454,12 +453,11 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// <returns>DocInfoXmlProperties</returns>
         private static string GetDocInfoXmlProperties(string filePath)
         {
-            // The file path is inserted into the XML attribute without escaping, so it should
-            // contain no quote or ampersand.
+            // The file path is escaped for the XML attribute, so quotes and ampersands are kept.
             return string.Concat(
                     @"<?xml version=""1.0""?>" + Environment.NewLine,
                     @"<PROPCOL VERSIONOFFORMAT=""103"" VERSIONOFDATA=""0"">" +
-                    @"<ELEMENT NAME=""sURL"" VBTYPE=""8"" VALUE=""", filePath, @""" DEFAULT=""""/>" +
+                    @"<ELEMENT NAME=""sURL"" VBTYPE=""8"" VALUE=""", System.Security.SecurityElement.Escape(filePath), @""" DEFAULT=""""/>" +
                     @"<ELEMENT NAME=""bStandardbrowser"" VBTYPE=""11"" VALUE=""0"" DEFAULT=""0""/>" +
                     @"<ELEMENT NAME=""bInheritProperties"" VBTYPE=""11"" VALUE=""-1"" DEFAULT=""-1""/>" +
                     @"<ELEMENT NAME=""bIsLink"" VBTYPE=""11"" VALUE=""0"" DEFAULT=""-1""/>" +

@@ -55,6 +55,11 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// A single instance per process, shared by every caller of GetLongLifeInstance.
         /// </summary>
         private static TermCalculator _longLifeInstance = null;
+        /// <summary>
+        /// Keeps Initialize and Calculate of one ReinitializeAndCalculate together when callers share the
+        /// long-life instance.
+        /// </summary>
+        private readonly object _calculateLock = new object();
 
         #endregion
 
@@ -171,13 +176,16 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             if (calculatedTerm == null)
                 return false;
 
-            // BasedOnTermType holds the type id, which resolves to the Initialize(int) overload
-            // and loads the type from the database.
-            if (!Initialize(calculatedTerm.BasedOnTermType))
-                return false;
+            lock (_calculateLock)
+            {
+                // BasedOnTermType holds the type id, which resolves to the Initialize(int) overload
+                // and loads the type from the database.
+                if (!Initialize(calculatedTerm.BasedOnTermType))
+                    return false;
 
-            if (!Calculate(calculatedTerm.BaseDate, calculatedTerm.DeclarationDate, (Holiday.FederalState)calculatedTerm.FederalState, calculatedTerm.AssessmentYear, ref calculatedTerm))
-                return false;
+                if (!Calculate(calculatedTerm.BaseDate, calculatedTerm.DeclarationDate, (Holiday.FederalState)calculatedTerm.FederalState, calculatedTerm.AssessmentYear, ref calculatedTerm))
+                    return false;
+            }
 
             return true;
         }

@@ -122,6 +122,7 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 						++_failedProcessCounter;
 						// This must be cleared first, because StartProcessForTargetSystem only
 						// starts a process while _process is null.
+						process.Dispose();
 						_process = null;
 						StartProcessForTargetSystem();
 					}
@@ -187,8 +188,9 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 					_process.StartInfo = startInfo;
 					// Exited is raised only when this is true.
 					_process.EnableRaisingEvents = true;
-					_process.Start ();
+					// Attached before the start, so an immediate exit is not missed.
 					_process.Exited += ProcessExited;
+					_process.Start ();
 				}
 				catch (Exception e)
 				{
@@ -215,7 +217,7 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 				if (channel != null)
 				{
 					Static.Trace.TraceEvent (TraceEventType.Information, 0, GetType().Name + "." + MethodBase.GetCurrentMethod ()!.Name + ": SelfClientConfig-Channel created");
-					clientConfigurations = channel.GetConfigurations().ToList();
+					clientConfigurations = channel.GetConfigurations()?.ToList();
 					// An empty list keeps the caller's Count and Where valid.
 					if (clientConfigurations == null)
 					{
@@ -224,6 +226,7 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 
 					Static.Trace.TraceEvent (TraceEventType.Information, 0, string.Format ("{0}.{1}: Found {2} configurations", GetType().Name, MethodBase.GetCurrentMethod()!.Name, "{0}"), clientConfigurations.Count());
 					((IClientChannel) channel).Close ();
+					clientConfigurationChannel.Close ();
 					// This is set only after Close succeeds, so the finally block aborts the
 					// channel on any failure, including a failing Close.
 					success = true;
@@ -240,6 +243,10 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 				if (!success && channel != null)
 				{
 					((IClientChannel) channel).Abort ();
+				}
+				if (!success)
+				{
+					clientConfigurationChannel.Abort ();
 				}
 			}
 			return clientConfigurations;

@@ -65,6 +65,9 @@ namespace Akte.ServerProcesses.Separate.Cpm
                 var einstellungenEintrag = WAC.Applications.Global.Portal.SqlOperations.GetEinstellungen("AutoAufgFinishedServiceAgreements");
 
                 var sdnApiCpmHelper = new SdnApiCpmHelper();
+                // The next window starts at the time of this fetch, so agreements ended while the
+                // results are saved are asked for again.
+                var abrufZeitpunkt = DateTime.Now;
                 StaticCpm.LogGeneral.Info($"Aufruf {nameof(SdnApiCpmHelper)}.{nameof(SdnApiCpmHelper.GetFinishedServiceAgreements)}" +
                     $"({einstellungenEintrag.EinDatum})");
 
@@ -88,16 +91,14 @@ namespace Akte.ServerProcesses.Separate.Cpm
                 }
                 else
                 {
-                    SaveFinishedServiceAgreements(finishedServiceAgreements);
+                    fehlerVorhanden = !SaveFinishedServiceAgreements(finishedServiceAgreements);
                 }
 
-                // The date moves forward only when no error was reported, so a failed fetch is
-                // tried again from the same point.
+                // The date moves forward only when no error was reported and every agreement was
+                // saved, so a failed fetch or save is tried again from the same point.
                 if (!fehlerVorhanden)
                 {
-                    // Set after saving, so agreements ended between the fetch and this line may be
-                    // outside the next window.
-                    einstellungenEintrag.EinDatum = DateTime.Now;
+                    einstellungenEintrag.EinDatum = abrufZeitpunkt;
                     WAC.Applications.Global.Portal.SqlOperations.SaveEinstellungen(einstellungenEintrag);
                 }
             }
@@ -111,8 +112,9 @@ namespace Akte.ServerProcesses.Separate.Cpm
             StaticCpm.LogGeneral.Info("Ende");
         }
 
-        private void SaveFinishedServiceAgreements(BeendeteServicevereinbarungen finishedServiceAgreements)
+        private bool SaveFinishedServiceAgreements(BeendeteServicevereinbarungen finishedServiceAgreements)
         {
+            var alleGespeichert = true;
             foreach (var mandant in finishedServiceAgreements.Mandanten)
             {
                 StaticCpm.LogGeneral.Info($"Für den Mandanten '{mandant.Name}' (GUID: {mandant.Id}) "+
@@ -123,15 +125,17 @@ namespace Akte.ServerProcesses.Separate.Cpm
                     try
                     {
                         // A failed save is logged per agreement and the rest are still saved; the
-                        // date still advances, so that agreement is not fetched again.
+                        // date then stays, so that agreement is fetched again.
                         SqlOperations.SaveFinishedServiceAgreement(servicevereinbarung);
                     }
                     catch (Exception ex)
                     {
                         StaticCpm.LogGeneral.Error($"Fehler beim Speichern der beendeten Servicevereinbarung mit der Id {servicevereinbarung.Id}.", ex);
+                        alleGespeichert = false;
                     }
                 }
             }
+            return alleGespeichert;
         }
 
         private Task GetFinishedServiceAgreementsProcessAsync()

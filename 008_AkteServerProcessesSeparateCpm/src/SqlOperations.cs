@@ -113,8 +113,8 @@ namespace Akte.ServerProcesses.Separate.Cpm
                 return;
             }
 
-            // All out values are filled from the file's own data; if the agreement is not found or
-            // the query fails, nothing is written and the method returns.
+            // All out values are filled from the file's own data; if the agreement is not found,
+            // nothing is written and the method returns. A database error is thrown to the caller.
             var success = GetServiceAgreementInfos(finishedServiceAgreement.Id, out var idAuftragCPM,
                                                    out var neuanlageAm, out var dtMaxPeriodenEnde,
                                                    out var vorlagenName);
@@ -205,11 +205,10 @@ namespace Akte.ServerProcesses.Separate.Cpm
                     }
                     catch (Exception e)
                     {
-                        // The first failing process stops the loop; the remaining processes are
-                        // not updated, but the agreement's end date is still saved by the caller
-                        // using what was collected so far.
+                        // The first failing process stops the loop and the agreement: the error goes
+                        // to the caller, so the agreement is not saved as finished.
                         StaticCpm.LogGeneral.Error("Der Vorgang konte nicht beendet werden.\r\n" + sql + "\r\n" + DumpSqlParameters(cmd), e);
-                        return;
+                        throw;
                     }
                 }
             }
@@ -245,6 +244,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
                         string.Format(
                             "Fehler beim Speichern des Beendigungs-Datums der Servicevereinbarung mit der Id {0}, Beendigungsdatum: {1}.\r\n{2}",
                             guidServicevereinbarung, maxPeriodenende, sql), e);
+                    throw;
                 }
             }
         }
@@ -307,7 +307,7 @@ namespace Akte.ServerProcesses.Separate.Cpm
                 StaticCpm.LogGeneral.Error(
                     string.Format(
                         "Fehler beim Ermitteln von Informationen zur Servicevereinbarung mit der Id {0}.\r\n{1}\r\n", guid, sql), e);
-                return false;
+                throw;
             }
 
             return true;

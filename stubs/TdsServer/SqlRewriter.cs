@@ -2,7 +2,6 @@
 // (shared/inventory/sql.md section 4). What the schema in db/ can provide (sys.tables, functions, collations) is left to it.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -238,7 +237,7 @@ static class SqlRewriter
 
     // ---------------------------------------------------------------- rewrites
 
-    /// <summary>Functions, CONVERT/CAST types, LIKE, table hints, culture-formatted date literals.</summary>
+    /// <summary>Functions, CONVERT/CAST types, LIKE, table hints.</summary>
     static void Functions(List<T> t)
     {
         for (int i = 0; i < t.Count; i++)
@@ -246,8 +245,7 @@ static class SqlRewriter
             var x = t[i];
             bool call = i + 1 < t.Count && t[i + 1].P("(");
             bool emptyCall = call && i + 2 < t.Count && t[i + 2].P(")");
-            if (x.Kind == K.Str) x.Text = CultureDate(x.Text);
-            else if (x.Is("LIKE")) x.Text = "ILIKE";
+            if (x.Is("LIKE")) x.Text = "ILIKE";
             else if (x.Is("@@IDENTITY")) x.Text = "lastval()";
             else if (x.Is("WITH") && call && i + 2 < t.Count && TableHints.Contains(t[i + 2].Text)) { t.RemoveRange(i, Match(t, i + 1) - i + 1); i--; }
             else if (x.Kind != K.Word || !call) continue;
@@ -319,28 +317,6 @@ static class SqlRewriter
             "varbinary" or "binary" or "image" => "bytea",
             _ => Render(ty),
         };
-    }
-
-    static readonly Regex DateLiteral = new(
-        @"^'(\d{1,2})([./-])(\d{1,2})\2(\d{4})[ T](\d{1,2}):(\d{2})(?::(\d{2})(\.\d+)?)?\s*(?:([AaPp])\.?[Mm]\.?)?'$");
-
-    /// <summary>
-    /// A DateTime that C# formatted with the current culture into the SQL text (S21) becomes an ISO literal:
-    /// dots and dashes are day-first (de-DE), slashes month-first (en-US, invariant) unless the first part is over 12
-    /// or this machine's culture writes the day first.
-    /// </summary>
-    static string CultureDate(string lit)
-    {
-        var m = DateLiteral.Match(lit);
-        if (!m.Success) return lit;
-        int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[3].Value), h = int.Parse(m.Groups[5].Value);
-        bool dayFirst = m.Groups[2].Value != "/" || a > 12 ||
-            (b <= 12 && CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern.TrimStart().StartsWith("d"));
-        if (m.Groups[9].Success) h = h % 12 + (char.ToUpperInvariant(m.Groups[9].Value[0]) == 'P' ? 12 : 0);
-        int day = dayFirst ? a : b, month = dayFirst ? b : a;
-        if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(int.Parse(m.Groups[4].Value), month) || h > 23) return lit;
-        string sec = m.Groups[7].Success ? m.Groups[7].Value : "00";
-        return $"'{m.Groups[4].Value}-{month:D2}-{day:D2} {h:D2}:{m.Groups[6].Value}:{sec}{m.Groups[8].Value}'";
     }
 
     /// <summary>SQL Server sorts NULLs first ascending and last descending; PostgreSQL the other way round.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Akte.ServerProcesses.Separate.Helper;
 using Akte.Stubs;
@@ -87,6 +88,36 @@ namespace Akte.Tests
             Assert.Equal(new object[] { 1, "Anderer", null, null }, rows[1]);
             Assert.Equal(new object[] { 1, "Lohn", ende, "06/2024" }, rows[2]);
             Assert.Equal(new object[] { 2, "Lohn", null, null }, rows[3]);
+        }
+
+        [Fact]
+        public void AnAgreementThatFailsToSaveIsFetchedAgain()
+        {
+            Guid agreement = Guid.NewGuid(), template = Guid.NewGuid();
+            var since = new DateTime(2024, 1, 1);
+            _installation.Setting("Portal", "QueueId", "5e1d0f00-0000-4000-8000-00000000abcd");
+            _installation.Execute("UPDATE dbo.Einstellungen SET Ein_Datum = @p0 WHERE Ein_Schluessel = 'AutoAufgFinishedServiceAgreements'", since);
+            _installation.Execute("INSERT INTO dbo.tAuftrag_CPM (idAuftragCPM, GUIDServiceagreement, dlAnzahlVorgaenge) VALUES (1, @p0, 1);" +
+                "INSERT INTO dbo.tAuftrag_CPMVorgang (flAuftragCPM, GUIDVorgang, dcVorgangsName) VALUES (1, @p1, 'Lohn')", agreement, template);
+            Directory.CreateDirectory(Path.Combine(_installation.DataPath, "Portal/Eingang"));
+            File.WriteAllText(Path.Combine(_installation.DataPath, "Portal/Eingang/BeendeteServicevereinbarungen.json"),
+                $"{{ \"Mandanten\": [ {{ \"Name\": \"M\", \"Id\": \"{Guid.NewGuid()}\", \"Servicevereinbarungen\": [ {{ \"Id\": \"{agreement}\", " +
+                $"\"BeendetAm\": \"2024-07-01T10:00:00\", \"Vorgaenge\": [ {{ \"IdVorlage\": \"{template}\", \"Ende\": \"2024-06-30T00:00:00\" }} ] }} ] }} ] }}");
+            var job = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Type.GetType("Akte.ServerProcesses.Separate.Cpm.BoServiceAgreements, Akte.ServerProcesses.Separate.Cpm"));
+            var run = job.GetType().GetMethod("DoGetFinishedServiceAgreementsProcess", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            object Stored() => _installation.Scalar("SELECT Ein_Datum FROM dbo.Einstellungen WHERE Ein_Schluessel = 'AutoAufgFinishedServiceAgreements'");
+
+            // A database error while the process is updated.
+            _installation.Execute("ALTER TABLE dbo.tAuftrag_CPMVorgang ADD CONSTRAINT kaputt CHECK (ddtPeriodenEnde IS NULL)");
+            run.Invoke(job, null);
+            Assert.Equal(since, Stored());
+            Assert.Null(_installation.Scalar("SELECT ddBeendetAm FROM dbo.tAuftrag_CPM"));
+
+            _installation.Execute("ALTER TABLE dbo.tAuftrag_CPMVorgang DROP CONSTRAINT kaputt");
+            var before = DateTime.Now.AddSeconds(-1);
+            run.Invoke(job, null);
+            Assert.Equal(new DateTime(2024, 6, 30), _installation.Scalar("SELECT ddBeendetAm FROM dbo.tAuftrag_CPM"));
+            Assert.True((DateTime)Stored() > before);
         }
     }
 }

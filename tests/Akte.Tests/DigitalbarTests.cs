@@ -37,19 +37,26 @@ namespace Akte.Tests
                 "INSERT INTO dbo.Dokumentvorlagen VALUES (200, 1000, 7, 7, 1, @p0); INSERT INTO dbo.tTermType VALUES (3, 'Einspruch');" +
                 "INSERT INTO dbo.tTermStepType (flTermType, dlStepType, dlBasedOnStepType, dlIncrement, dlIncrementType, dlDateModifier) " +
                 "VALUES (3, 300, 0, 1, 1, 4), (3, 600, 5, 1, 2, 16)", Props("lFristtypEingang", "3"));
-            File.WriteAllText(Path.Combine(Watch, "brief.pdf"), "%PDF-1.4 Brief");
-            Descriptor("brief.xml", 1, 2020, "brief.pdf", "<DokumentvorlageId>200</DokumentvorlageId><PostbuchEinAus>E</PostbuchEinAus>");
+            File.WriteAllText(Path.Combine(Watch, "brief&co.pdf"), "%PDF-1.4 Brief");
+            Descriptor("brief.xml", 1, 2020, "brief&amp;co.pdf", "<DokumentvorlageId>200</DokumentvorlageId><PostbuchEinAus>E</PostbuchEinAus>");
+            var archiv = Path.Combine(_inst.DataPath, "Archiv");
+            Directory.CreateDirectory(archiv);
+            File.WriteAllText(Path.Combine(archiv, "alt.pdf"), "alt");
+            File.SetLastWriteTime(Path.Combine(archiv, "alt.pdf"), DateTime.Now.AddDays(-10));
+            _inst.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";   // a German server writes dates day first
 
-            Run($"ArchivPath={_inst.DataPath}/Archiv Postbucheintrag=1");
+            Run($"ArchivPath={archiv} ArchivClearDays=5 Postbucheintrag=1");
 
-            var doc = _inst.Rows("SELECT DI_Id, Ps_Id, Zt_Id, DokV_ID, dcFilePath FROM dbo.DokumentInfo").Single();
-            var file = $"17/2020/brief_{doc[0]}.pdf";
-            Assert.Equal(new object[] { 17, 3, 1, file }, doc.Skip(1));
-            Assert.Equal(new object[] { 5, "brief", 12, 1000, "Dateiimport Aktenmanager", 1 }, _inst.Rows("SELECT d.Akt_Id, d.AS_Text, d.Reg_Id, " +
+            var doc = _inst.Rows("SELECT DI_Id, Ps_Id, Zt_Id, DokV_ID, dcFilePath, DI_AngelegtAm, DI_DocInfo FROM dbo.DokumentInfo").Single();
+            var file = $"17/2020/brief&co_{doc[0]}.pdf";
+            Assert.Equal(new object[] { 17, 3, 1, file }, doc.Skip(1).Take(4));
+            Assert.Equal(DateTime.Today, ((DateTime)doc[5]).Date);
+            Assert.Equal(file, System.Xml.Linq.XDocument.Parse((string)doc[6]).Root.Element("ELEMENT").Attribute("VALUE").Value);
+            Assert.Equal(new object[] { 5, "brief&co", 12, 1000, "Dateiimport Aktenmanager", 1 }, _inst.Rows("SELECT d.Akt_Id, d.AS_Text, d.Reg_Id, " +
                 "d.App_Id, n.AS_Text, n.AS_ParentId FROM dbo.Aktenstruktur d JOIN dbo.Aktenstruktur n ON n.AS_Id = d.AS_ParentId WHERE d.DI_Id = @p0", doc[0]).Single());
             Assert.Equal("%PDF-1.4 Brief", File.ReadAllText(Path.Combine(_inst.DataPath, "Dokumente", file)));
             Assert.True(File.Exists(Path.Combine(_inst.DataPath, "Dokumente/17/2020/brief.xml")));
-            Assert.Equal(new[] { "brief.pdf", "brief.xml" }, Directory.GetFiles(Path.Combine(_inst.DataPath, "Archiv")).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "brief&co.pdf", "brief.xml" }, Directory.GetFiles(archiv).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(Watch));
 
             var term = _inst.Scalar("SELECT idTerm FROM dbo.tTerm WHERE flBasedOnTermType = 3");

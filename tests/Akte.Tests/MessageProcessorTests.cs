@@ -57,10 +57,11 @@ namespace Akte.Tests
             Queue("1.zip", "ClientFullSyncRequest", "request.xml");
             Queue("2.zip", "Unbekannt", null);
             Queue("3.zip", "ClientFullSyncRequest", "request.xml", organizationId: Guid.NewGuid().ToString());
+            File.WriteAllText(Path.Combine(Area, "Process", "0.zip"), "kein Zip");
 
             var output = Run();
 
-            Assert.Equal(new[] { "FailedProcess/2.zip", "FailedProcess/3.zip", "Processed/1.zip" }, AreaFiles());
+            Assert.Equal(new[] { "FailedProcess/0.zip", "FailedProcess/2.zip", "FailedProcess/3.zip", "Processed/1.zip" }, AreaFiles());
             var sent = Directory.GetFiles(Path.Combine(_inst.DataPath, "Portal", "Ausgang"));
             Assert.Single(sent);
             var message = File.ReadAllText(sent[0]);
