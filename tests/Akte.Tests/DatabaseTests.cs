@@ -103,8 +103,8 @@ namespace Akte.Tests
             File.WriteAllText(Path.Combine(_installation.DataPath, "Portal/Eingang/BeendeteServicevereinbarungen.json"),
                 $"{{ \"Mandanten\": [ {{ \"Name\": \"M\", \"Id\": \"{Guid.NewGuid()}\", \"Servicevereinbarungen\": [ {{ \"Id\": \"{agreement}\", " +
                 $"\"BeendetAm\": \"2024-07-01T10:00:00\", \"Vorgaenge\": [ {{ \"IdVorlage\": \"{template}\", \"Ende\": \"2024-06-30T00:00:00\" }} ] }} ] }} ] }}");
-            var job = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Type.GetType("Akte.ServerProcesses.Separate.Cpm.BoServiceAgreements, Akte.ServerProcesses.Separate.Cpm"));
-            var run = job.GetType().GetMethod("DoGetFinishedServiceAgreementsProcess", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var job = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Akte.ServerProcesses.Separate.Cpm.BoServiceAgreements));
+            var run = typeof(Akte.ServerProcesses.Separate.Cpm.BoServiceAgreements).GetMethod("DoGetFinishedServiceAgreementsProcess", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             object Stored() => _installation.Scalar("SELECT Ein_Datum FROM dbo.Einstellungen WHERE Ein_Schluessel = 'AutoAufgFinishedServiceAgreements'");
 
             // A database error while the process is updated.
