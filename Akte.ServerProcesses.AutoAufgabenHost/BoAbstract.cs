@@ -53,7 +53,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
 				}
 
    // Leftovers are stopped before anything new starts, so no job runs twice.
-   this._sqlOp.ChechAndCloseSubProcess();
+   this._sqlOp.CheckAndCloseSubProcess();
 
    this.RunSubProcesses();
 
@@ -179,7 +179,6 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    proc.StartInfo.Arguments = $"{Static.ProcessId} {param.Args}";
    proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
    proc.StartInfo.UseShellExecute = false;
-   proc.EnableRaisingEvents = true;
    proc.Exited += Process_Exited;
    Static.Log.Info($"Prozess starten: {proc.StartInfo.FileName} (AutoAufgabenId: {aufgabe.IdAutoAufgabe})");
    Static.Log.Debug($"Prozess-Parameter: {proc.StartInfo.Arguments}");
@@ -207,7 +206,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    finally
 			{
     // Runs even when Start throws, so a failing job waits one full interval before it is retried.
-    this._sqlOp.UpdateLetzeAusfuehrung(aufgabe);
+    this._sqlOp.UpdateLetzteAusfuehrung(aufgabe);
    }
   }
 
@@ -253,7 +252,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
     {
      var proc = _processList.Where(x => x.StartInfo.FileName == param.Fullname).FirstOrDefault();
 
-     if (proc == null || (proc != null && proc.HasExited))
+     if (proc == null || proc.HasExited)
      {
       if (proc != null)
       {

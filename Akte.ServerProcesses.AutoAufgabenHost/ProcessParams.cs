@@ -13,7 +13,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    this.Fullname = Path.Combine(dataPath, "NG", aufgabe.ProcessExe);
    // An empty Mandanten list yields "Mandant=" with nothing after it.
    this.Args = aufgabe.ProcessParams + " MitarbeiterId=" + aufgabe.PsIdMitarbeiter.ToString()
-    + " Mandant=" + String.Join(",", aufgabe?.MandantenList.Select(x => x.PsIdMandantKanzlei))
+    + " Mandant=" + String.Join(",", aufgabe.MandantenList.Select(x => x.PsIdMandantKanzlei))
     + " AutoAufgabeId=" + aufgabe.IdAutoAufgabe.ToString();
   }
 

@@ -62,8 +62,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
    // only possibly empty.
    foreach (AutoAufgabe _aufgabe in _list)
    {
-    var _mandanten = this.GetAutoAufgabenMandanten(_aufgabe);
-    _aufgabe.MandantenList = _mandanten;
+    _aufgabe.MandantenList = this.GetAutoAufgabenMandanten(_aufgabe);
    }
 
 
@@ -101,15 +100,15 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
   /// Stamps the database server's GETDATE(), which CheckProcessStart later compares with this
   /// machine's DateTime.Now. Returns false when no row has the job's ID.
   /// </summary>
-  internal bool UpdateLetzeAusfuehrung(AutoAufgabe autoAufgabe)
+  internal bool UpdateLetzteAusfuehrung(AutoAufgabe autoAufgabe)
   {
-   string _sqlSelectCmd =
+   string _sqlUpdateCmd =
     @"UPDATE dbo.tAutoAufgabe 
                              SET LetzteAusfuehrung = GETDATE()
 							 WHERE tAutoAufgabe.idAutoAufgabe = @AutoAufgabeId";
 
    using (SqlConnection _conn = AkteDbBo.CreateSqlConnection())
-   using (SqlCommand _comm = AkteDbBo.CreateSqlCommand(_sqlSelectCmd, _conn))
+   using (SqlCommand _comm = AkteDbBo.CreateSqlCommand(_sqlUpdateCmd, _conn))
    {
     _comm.CommandType = CommandType.Text;
     _comm.Parameters.Add("@AutoAufgabeId", SqlDbType.Int).Value = autoAufgabe.IdAutoAufgabe;
@@ -197,7 +196,7 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
   /// <summary>
   /// Startup cleanup of children recorded by an earlier run of this installation.
   /// </summary>
-  internal void ChechAndCloseSubProcess()
+  internal void CheckAndCloseSubProcess()
   {
    string _sqlSelectCmd =
     @"SELECT * FROM dbo.tAutoAufgabeSubProcesses 
