@@ -72,11 +72,11 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                     Static.Log.Info(@"Parent exited");
                 }
                 // Login machen für SQL-Helper
-                var logedIn = bo.Login();
-                Static.Log.Info($@"Login Mitarbeiter erfolgreich: {logedIn}");
+                var loggedIn = bo.Login();
+                Static.Log.Info($@"Login Mitarbeiter erfolgreich: {loggedIn}");
                 // Without a login nothing is processed. The finally block still disposes the
                 // business object.
-                if (!logedIn) return;
+                if (!loggedIn) return;
 
                 // die AkteMain-Library nutzen
                 bool connected = bo.ConnectToLibrary();
