@@ -61,9 +61,9 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 			Static.Trace.TraceEvent (TraceEventType.Information, 0, string.Format ("{0}.{1}: {2} Process Configuration(s)", GetType ().Name, MethodBase.GetCurrentMethod ()!.Name, configs.Count));
 			// Only these exact, case-sensitive ClientType values allow the helper process. A
 			// single match among all configurations is enough.
-			var config = configs.Where (x => x.ClientType == "Tsenit" || x.ClientType == "Csplus" || x.ClientType == "SBSReweneo");
+			var supportedConfigs = configs.Where (x => x.ClientType == "Tsenit" || x.ClientType == "Csplus" || x.ClientType == "SBSReweneo");
 
-			if (config != null && config.Count () <= 0)
+			if (supportedConfigs != null && supportedConfigs.Count () <= 0)
 			{
 				// With no configurations at all, FirstOrDefault() yields null and the ClientType
 				// appears as empty text.
@@ -208,12 +208,12 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 		{
 			var clientConfigurations = new List<ClientConfiguration>();
 			// "SelfClientConfig" must name a client endpoint in the application configuration.
-			var clientConfigurationChannel = new ChannelFactory<IClientConfiguration>("SelfClientConfig");
+			var clientConfigurationChannelFactory = new ChannelFactory<IClientConfiguration>("SelfClientConfig");
 			var success = false;
 			IClientConfiguration? channel = null;
 			try
 			{
-				channel = clientConfigurationChannel.CreateChannel();
+				channel = clientConfigurationChannelFactory.CreateChannel();
 				if (channel != null)
 				{
 					Static.Trace.TraceEvent (TraceEventType.Information, 0, GetType().Name + "." + MethodBase.GetCurrentMethod ()!.Name + ": SelfClientConfig-Channel created");
@@ -226,7 +226,7 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 
 					Static.Trace.TraceEvent (TraceEventType.Information, 0, string.Format ("{0}.{1}: Found {2} configurations", GetType().Name, MethodBase.GetCurrentMethod()!.Name, "{0}"), clientConfigurations.Count());
 					((IClientChannel) channel).Close ();
-					clientConfigurationChannel.Close ();
+					clientConfigurationChannelFactory.Close ();
 					// This is set only after Close succeeds, so the finally block aborts the
 					// channel on any failure, including a failing Close.
 					success = true;
@@ -246,7 +246,7 @@ namespace Dorrinex.WorkerService.MessageGateway.ImplementationLocalAbstractProce
 				}
 				if (!success)
 				{
-					clientConfigurationChannel.Abort ();
+					clientConfigurationChannelFactory.Abort ();
 				}
 			}
 			return clientConfigurations;
