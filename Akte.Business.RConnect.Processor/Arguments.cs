@@ -40,7 +40,7 @@ class Arguments
     public string PsId { get; private set; }
 
     /// <summary>
-    /// Tennant Id
+    /// Tenant Id
     /// </summary>
     public string OrganizationId { get; private set; }
 

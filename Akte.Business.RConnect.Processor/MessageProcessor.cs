@@ -46,7 +46,7 @@ namespace Akte.Business.RConnect.Processor
         internal void DoAll()
         {
             IBOLibrary boLibrary = null;
-            object obj = null;
+            object bsTools = null;
             try
             {
                 string rconnectDataPath = Static.DataPath;
@@ -60,10 +60,10 @@ namespace Akte.Business.RConnect.Processor
                 // This COM object is created from its ProgID and released with
                 // FinalReleaseComObject in the finally block. The DATAPATH entry is passed only
                 // when a data path is set.
-                obj = new Interop.srvBS.BSToolsClass();
+                bsTools = new Interop.srvBS.BSToolsClass();
                 if (!string.IsNullOrWhiteSpace(rconnectDataPath))
                 {
-                    ((dynamic)obj).BS_gsLeseIniDatei("DATAPATH=" + rconnectDataPath, "", "");
+                    ((dynamic)bsTools).BS_gsLeseIniDatei("DATAPATH=" + rconnectDataPath, "", "");
                 }
 
                 var database = new DatabaseInformation("DataPath=" + rconnectDataPath, "");
@@ -143,9 +143,9 @@ namespace Akte.Business.RConnect.Processor
                     boLibrary.Dispose();
                 }
 
-                if (obj != null)
+                if (bsTools != null)
                 {
-                    if (Marshal.IsComObject(obj)) Marshal.FinalReleaseComObject(obj);
+                    if (Marshal.IsComObject(bsTools)) Marshal.FinalReleaseComObject(bsTools);
                 }
             }
 
@@ -209,7 +209,7 @@ namespace Akte.Business.RConnect.Processor
             // This defaults to FailedProcess, so an early return or an exception sends the zip to
             // the failed folder. Only a successful handler changes it to Processed.
             FileOperations.ProcessResult processResult = FileOperations.ProcessResult.FailedProcess;
-            string headerTempFileName = null; ;
+            string headerTempFileName = null;
             string tempFileName = null;
             DorrinexMessageDescription dorrinexMessageDescription = null;
             try
@@ -534,8 +534,8 @@ namespace Akte.Business.RConnect.Processor
 
             try
             {
-                var part1 = WAC.Applications.Global.Portal.DorrinexOnline.GetOperationIdAndTags(0, 0, Static.DataPath);
-                string messageContent = $"TenantId={DefaultQueueId};{part1},Source:10itLmgPlugin";
+                var operationIdAndTags = WAC.Applications.Global.Portal.DorrinexOnline.GetOperationIdAndTags(0, 0, Static.DataPath);
+                string messageContent = $"TenantId={DefaultQueueId};{operationIdAndTags},Source:10itLmgPlugin";
 
                 var schedulerAction = new FullSyncAction();
                 string message = string.Empty;
@@ -663,7 +663,7 @@ namespace Akte.Business.RConnect.Processor
             return this._traceFileName;
         }
 
-        private string GetDorrinextracefullsyncXmlTpmFileNameWithoutExtension()
+        private string GetDorrinextracefullsyncXmlTmpFileNameWithoutExtension()
         {
             // Replace removes every ".xml" in the name, not only the extension, and is
             // case-sensitive. For example, "trace.xml" becomes "traceTmp", so the copies are named
@@ -677,7 +677,7 @@ namespace Akte.Business.RConnect.Processor
         /// </summary>
         private string CreateFullsyncTmpFile(string traceFileFullsync)
         {
-            var fileName = GetDorrinextracefullsyncXmlTpmFileNameWithoutExtension();
+            var fileName = GetDorrinextracefullsyncXmlTmpFileNameWithoutExtension();
             for (int i = 0; i < 5; i++)
             {
                 try
@@ -708,7 +708,7 @@ namespace Akte.Business.RConnect.Processor
                 }
                 // The prefix match removes every leftover temp copy, including ones from earlier
                 // attempts whose copy failed.
-                var filesFullsyncTmp = Directory.GetFiles(pathFileFullsyncTmp, GetDorrinextracefullsyncXmlTpmFileNameWithoutExtension() + "*");
+                var filesFullsyncTmp = Directory.GetFiles(pathFileFullsyncTmp, GetDorrinextracefullsyncXmlTmpFileNameWithoutExtension() + "*");
 
                 foreach (var file in filesFullsyncTmp)
                 {
@@ -868,9 +868,7 @@ namespace Akte.Business.RConnect.Processor
             try
             {
                 var parser = new RequestParser();
-                var mandanten = parser.ParseAntiMoneyLaunderingRequest(contentFile, out var tenantId);
-
-                return mandanten;
+                return parser.ParseAntiMoneyLaunderingRequest(contentFile, out var tenantId);
             }
             catch (Exception err)
             {
@@ -890,7 +888,7 @@ namespace Akte.Business.RConnect.Processor
                 return true;
             }
 
-            int mandantId = (int)nachricht.MandantNr;
+            int mandantId = nachricht.MandantNr;
             bool isKanzlei = nachricht.IsKanzlei;
 
             // The arguments are joined with "|". For client 42 as a firm client this gives

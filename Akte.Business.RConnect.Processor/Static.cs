@@ -86,10 +86,10 @@ class Static
 
         DataPath = DetectDatapathByExecutingAssembly();
 
-        dynamic _ws2008_storageConfiguration = new Interop.srvBS.BSToolsClass();
-        WacIni = _ws2008_storageConfiguration.psWacIni;
+        dynamic bsTools = new Interop.srvBS.BSToolsClass();
+        WacIni = bsTools.psWacIni;
         // Released right after reading the value, so the COM object is not held for the whole run.
-        if (Marshal.IsComObject(_ws2008_storageConfiguration)) Marshal.FinalReleaseComObject(_ws2008_storageConfiguration);
+        if (Marshal.IsComObject(bsTools)) Marshal.FinalReleaseComObject(bsTools);
 
         // 'Daten.ini' lesen
         string dateinameDatenIni = Path.Combine(DataPath, "DATEN.ini");
@@ -124,12 +124,12 @@ class Static
 
     internal static string DetectDatapathByExecutingAssembly()
     {
-        DirectoryInfo directoryAkteZipReader = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
+        DirectoryInfo assemblyDirectory = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
         // The data directory is the parent of the assembly's folder, so <root>\bin gives <root>.
         // Both ini files must exist, or a FileNotFoundException names the missing one.
-        string datenverzeichnis = directoryAkteZipReader.Parent.FullName;
-        if (!File.Exists(Path.Combine(directoryAkteZipReader.Parent.FullName, "daten.ini"))) throw new FileNotFoundException("daten.ini");
-        if (!File.Exists(Path.Combine(directoryAkteZipReader.FullName, "tomain.ini"))) throw new FileNotFoundException("tomain.ini");
+        string datenverzeichnis = assemblyDirectory.Parent.FullName;
+        if (!File.Exists(Path.Combine(assemblyDirectory.Parent.FullName, "daten.ini"))) throw new FileNotFoundException("daten.ini");
+        if (!File.Exists(Path.Combine(assemblyDirectory.FullName, "tomain.ini"))) throw new FileNotFoundException("tomain.ini");
         return datenverzeichnis;
     }
     #endregion
