@@ -143,10 +143,10 @@ namespace Akte.ServerProcesses.Separate.Cpm
                     }
                     else
                     {
-                        var msgOkCpmSyncFullSyncFailedErzeugtunVersendetZumCpmSyncRequest = $"{meldungAllg} " +
+                        var msgCpmSyncFullSyncFailedBereitsVersendetZumCpmSyncRequest = $"{meldungAllg} " +
                             $"Es wird keine FullsyncFailedResponse-Nachricht versendet, da dies bereits zu diesem Fall geschehen ist. " +
                             $"Infos dazu: "+$"(Zeitstempel: {lastSentFullsyncFailedResponseMsg.EinDatum}).";
-                        StaticCpm.LogFullsync.Info(msgOkCpmSyncFullSyncFailedErzeugtunVersendetZumCpmSyncRequest);
+                        StaticCpm.LogFullsync.Info(msgCpmSyncFullSyncFailedBereitsVersendetZumCpmSyncRequest);
                     }
                 }
             }

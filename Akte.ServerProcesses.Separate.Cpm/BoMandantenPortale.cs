@@ -103,23 +103,23 @@ namespace Akte.ServerProcesses.Separate.Cpm
             try
             {
                 var sqlOperations = new SqlOperations();
-                var psIdsGewerblicheMandanten = sqlOperations.GetPsIdsMandantenVersandwegRechnungenOhnePortal();
+                var psIdsMandantenVersandwegRechnungen = sqlOperations.GetPsIdsMandantenVersandwegRechnungenOhnePortal();
 
                 StaticCpm.LogGeneral.Info($"Ermittelte Mandantenanzahl über " +
-                    $"{nameof(sqlOperations.GetPsIdsMandantenVersandwegRechnungenOhnePortal)} = {psIdsGewerblicheMandanten.Count}.");
+                    $"{nameof(sqlOperations.GetPsIdsMandantenVersandwegRechnungenOhnePortal)} = {psIdsMandantenVersandwegRechnungen.Count}.");
 
                 // Same per-client isolation as the payroll pass: an exception is logged with the
                 // PsId and the next client follows.
-                foreach (var psIdGewerblichenMand in psIdsGewerblicheMandanten)
+                foreach (var psIdMandant in psIdsMandantenVersandwegRechnungen)
                 {
                     try
                     {
-                        PortalOrganization.GetCreate(psIdGewerblichenMand);
+                        PortalOrganization.GetCreate(psIdMandant);
                     }
                     catch (Exception ex)
                     {
                         var msgFehler = $"Fehler beim Lauf {nameof(DoCreateHiddenMandPortalRechnungProcess)} " +
-                            $"zum Mandanten mit der PsId {psIdGewerblichenMand}. Lauf wird mit nächstem Mandanten fortgesetzt.";
+                            $"zum Mandanten mit der PsId {psIdMandant}. Lauf wird mit nächstem Mandanten fortgesetzt.";
                         StaticCpm.LogGeneral.Error(msgFehler, ex);
                     }
                 }

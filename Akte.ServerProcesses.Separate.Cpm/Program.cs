@@ -117,11 +117,11 @@ namespace Akte.ServerProcesses.Separate.Cpm
 
         private static BoServiceAgreements StartBoServiceAgreements(string[] args, Process process)
         {
-            var boServiceAgreemements = new BoServiceAgreements(args, StaticCpm.LogGeneral);
-            StaticCpm.LogGeneral.Info($"'{process.ProcessName}.{boServiceAgreemements}' wird gestartet.");
-            boServiceAgreemements.Process();
+            var boServiceAgreements = new BoServiceAgreements(args, StaticCpm.LogGeneral);
+            StaticCpm.LogGeneral.Info($"'{process.ProcessName}.{boServiceAgreements}' wird gestartet.");
+            boServiceAgreements.Process();
 
-            return boServiceAgreemements;
+            return boServiceAgreements;
         }
 
         #endregion Methods
