@@ -397,12 +397,12 @@ namespace Akte.ServerProcesses.Separate.Helper
             try
             {
                 // Moeglicherweise ist es notwendig, einen umfangreichen Buffer anzulegen
-                StringBuilder parse2 = new StringBuilder();
+                StringBuilder buffer = new StringBuilder();
                 // Ruft die CryptRoutine mit der zu verwendenden Verschluesselungsmethode 5=RC4-Key auf.
                 BSCryptClass bsCrypt = new BSCryptClass();
-                parse2 = parse2.Append(bsCrypt.gsCryptStringRC4Key(5, crypt, ref encrypt));
-                crypt = parse2.Remove(0, name.Length).ToString();
-                parse2.Clear();
+                buffer = buffer.Append(bsCrypt.gsCryptStringRC4Key(5, crypt, ref encrypt));
+                crypt = buffer.Remove(0, name.Length).ToString();
+                buffer.Clear();
                 return true;
             }
             catch (Exception)

@@ -86,8 +86,7 @@ namespace Akte.ServerProcesses.Separate.Helper
         {
             // The returned text is the stored value, or defaultValue when the section or key is
             // absent.
-            var intCharCount = GetProfileEntry(section, key, defaultValue);
-            return (intCharCount);
+            return GetProfileEntry(section, key, defaultValue);
         }
 
         /// <summary> 
@@ -104,8 +103,8 @@ namespace Akte.ServerProcesses.Separate.Helper
         {
             // This marker is passed as the default so a missing key can be told apart from a
             // stored empty value; only when the marker comes back unchanged is null returned.
-            var intCharCount = GetProfileEntry(section, key, "|xxx||xxx||xxx||xxx|");
-            return (intCharCount == "|xxx||xxx||xxx||xxx|") ? null : intCharCount;
+            var value = GetProfileEntry(section, key, "|xxx||xxx||xxx||xxx|");
+            return (value == "|xxx||xxx||xxx||xxx|") ? null : value;
         }
 
         /// <summary>

@@ -98,20 +98,20 @@ namespace Akte.ServerProcesses.Separate.Helper
 
         internal static string DetectDatapathByExecutingAssembly()
         {
-            DirectoryInfo info = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
-            string d = info.Parent.Parent.FullName;
+            DirectoryInfo assemblyDirectory = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
+            string dataDirectory = assemblyDirectory.Parent.Parent.FullName;
 
-            if (!File.Exists(Path.Combine(d, "daten.ini")))
+            if (!File.Exists(Path.Combine(dataDirectory, "daten.ini")))
             {
                 throw new FileNotFoundException("daten.ini");
             }
 
-            if (!File.Exists(Path.Combine(info.Parent.FullName, "tomain.ini")))
+            if (!File.Exists(Path.Combine(assemblyDirectory.Parent.FullName, "tomain.ini")))
             {
                 throw new FileNotFoundException("tomain.ini");
             }
 
-            return d;
+            return dataDirectory;
         }
 
         public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
