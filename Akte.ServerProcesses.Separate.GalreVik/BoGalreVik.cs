@@ -86,10 +86,10 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 
             // Function right 90 is included only while the flag is on, together with the higher
             // position range.
-            List<int> funktionsRechteIds = new List<int> { 111 };
+            List<int> funktionsRechteIds = new List<int> { Static.FunctionRightOnlineBanking };
             if (Static.BetaAODomainAccess)
             {
-                funktionsRechteIds.Add(90);
+                funktionsRechteIds.Add(Static.FunctionRightDorrinexOnline);
             }
             _defaultRight = SqlOperations.GetRightDefault();
 
@@ -237,15 +237,15 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             //Dann jedes Recht prüfen, den Wert in den aktuellen SnapShot eintragen
             foreach (var fnRight in functionRightsList)
             {
-                Static.ProjektPos posInt;
-                var domainGroupId = Static.MapFunctionRightToAocDomain(fnRight, out posInt);
+                Static.ProjektPos projektPos;
+                var domainGroupId = Static.MapFunctionRightToAocDomain(fnRight, out projektPos);
                 if (domainGroupId.HasValue)
                 {
                     foreach (var org in _mandantenListe)
                     {
                         bool isAccessGranted = GetIsAccessGranted(org, mitarbeiter, Static.Rechtearten.Funktion, fnRight);
 
-                        Static.AddToSnapshot(snapShotCurrent, org.MandantId, posInt, isAccessGranted);
+                        Static.AddToSnapshot(snapShotCurrent, org.MandantId, projektPos, isAccessGranted);
                     }
                 }
             }
@@ -397,7 +397,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                 // them are merged into the shared list before any employee is evaluated.
                 for (int i = 1; i <= _userRightsReader.AnzahlRechtetypen; i++)
                 {
-                    GetIndZugriff(SqlOperations.GetIndivUserRights(_userRightsReader, i, rechteIdListe, rechteart));
+                    AddIndZugriffRechte(SqlOperations.GetIndivUserRights(_userRightsReader, i, rechteIdListe, rechteart));
                 }
                 return true;
             }
@@ -408,19 +408,19 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             }
         }
 
-        void GetIndZugriff(List<SyncZugriffRecht> indivuserrights)
+        void AddIndZugriffRechte(List<SyncZugriffRecht> indivuserrights)
         {
             // Keeps the first entry per employee, client, right type and right ID; later
             // duplicates from other right types are ignored, so reading order decides which entry
             // counts.
             foreach (var item in indivuserrights)
             {
-                SyncZugriffRecht Recht = null;
+                SyncZugriffRecht recht = null;
                 if (_SyncZugriffRechteList.Count > 0)
                 {
-                    Recht = _SyncZugriffRechteList.Find(x => x.MitarbeiterId == item.MitarbeiterId && x.MandantId == item.MandantId && x.RechteArtId == item.RechteArtId && x.RechteId == item.RechteId);
+                    recht = _SyncZugriffRechteList.Find(x => x.MitarbeiterId == item.MitarbeiterId && x.MandantId == item.MandantId && x.RechteArtId == item.RechteArtId && x.RechteId == item.RechteId);
                 }
-                if (Recht == null)
+                if (recht == null)
                 {
                     _SyncZugriffRechteList.Add(item);
                 }
@@ -433,7 +433,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             Dictionary<int, int> snapshotOld = null;
             // One file per employee number and member ID; member ID is lower-cased so the name
             // stays the same however the ID is cased.
-            snapshotFilenameAndPath = Path.Combine(snapshotPath, $"DomainAccessSnapshot_{mitarbeiter.Nummer}_{mitarbeiter.MemberId.ToString().ToLower()}.json.zip");
+            snapshotFilenameAndPath = Path.Combine(snapshotPath, $"DomainAccessSnapshot_{mitarbeiter.Nummer}_{mitarbeiter.MemberId.ToLower()}.json.zip");
 
             try
             {
@@ -466,8 +466,8 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                                     using (var streamReader = new StreamReader(msDecompressed))
                                     using (JsonReader jsonReader = new JsonTextReader(streamReader))
                                     {
-                                        var DeserializedSnaphot = new JsonSerializer();
-                                        snapshotOld = DeserializedSnaphot.Deserialize<Dictionary<int, int>>(jsonReader);
+                                        var serializer = new JsonSerializer();
+                                        snapshotOld = serializer.Deserialize<Dictionary<int, int>>(jsonReader);
                                     }
                                 }
                             }
@@ -590,7 +590,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 
                 if (distinctOrgGroupByAccessList.Count > 0)
                 {
-                    List<Common.Business.Global.CPM2.Messages.DomainAccessAction.OrganizationDomainAccessItem> SdnDomainAccessList
+                    List<OrganizationDomainAccessItem> SdnDomainAccessList
                         = distinctDomainGroupByAccessList
                             .GroupBy(p => p.DomainGroupId)
                             .Select(g => g.First()).ToList();
@@ -602,7 +602,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                         Static.Log.Info("Gesendete Rechte: " + string.Join(", ", changedDomainRights));
                     }
 
-                    List<Common.Business.Global.CPM2.Messages.DomainAccessAction.OrganizationDomainAccessItem> SdnOrganizationAndDomainAccessList
+                    List<OrganizationDomainAccessItem> SdnOrganizationAndDomainAccessList
                         = distinctOrgGroupByAccessList
                             .GroupBy(p => p.OrganizationId)
                             .Select(g => g.First()).ToList();
@@ -721,7 +721,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             //Logger initialisieren
             Common.Business.Global.CPM2.Messages.Static.Logger = new Logger();
 
-            var dr1 = new DomainAccessAction { DomainAccessList = domainAccessListToSend, MessageDescription = messageDescription };
+            var domainAccessAction = new DomainAccessAction { DomainAccessList = domainAccessListToSend, MessageDescription = messageDescription };
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
@@ -730,15 +730,15 @@ namespace Akte.ServerProcesses.Separate.GalreVik
             ResourceConnection.CurrentConnectionType = ResourceConnection.CurrentConnectionType ?? ResourceConnection.DetectConnectionType();
             using (ResourceConnection.ConnectToLibrary())
             {
-                dr1.Execute(BoLibrary, opId, ref executionError, ref noOfWarnings, ref logContents, ref logFilename);
+                domainAccessAction.Execute(BoLibrary, opId, ref executionError, ref noOfWarnings, ref logContents, ref logFilename);
             }
 
             // The library reports the error count as a string; only "0" counts as success.
             if (executionError != "0")
             {
-                if (dr1.Exception != null)
+                if (domainAccessAction.Exception != null)
                 {
-                    logContents += $"\r\n{dr1.Exception}";
+                    logContents += $"\r\n{domainAccessAction.Exception}";
                 }
                 string msg = $"DomainAccessAction.Execute: Fehleranzahl: {executionError}, Anzahl Warnungen: {noOfWarnings}\r\nLogdatei: {logFilename}\r\nFehlernachricht: {logContents}";
                 Static.DoLogging(Helper.Enums.LogLevel.Error, msg);

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using System;
-using Id = Microsoft.Extensions.Logging.EventId;
 namespace Akte.ServerProcesses.Separate.GalreVik
 {
 	public class Logger : ILogger
@@ -17,7 +16,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 			return true;
 		}
 
-		public void Log<TState>(LogLevel logLevel, Id eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+		public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
 		{
 			// Every level, including errors and debug, is written as Info; the formatter is called
 			// even when no log target is set.

@@ -409,14 +409,12 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                 return;
             }
 
-            int idMandantIdx = idMandant;
-
-            if (!snapshot.TryGetValue(idMandantIdx, out var projektPosWert))
+            if (!snapshot.TryGetValue(idMandant, out var projektPosWert))
             {
                 // A new client starts with bit 0 (Anlagenbuchhaltung) already set before the
                 // current right is applied.
                 projektPosWert = 1;  // im Fehlerfall kann SBS dann wenigstens noch ein ai1 erstellen, mindestens ist es besser als Zugriff auf nichts
-                snapshot.Add(idMandantIdx, projektPosWert);
+                snapshot.Add(idMandant, projektPosWert);
             }
 
             // Passing ProjektPos.undefined (-1) gives 1 << 31 in C# (shift count masked to 31),
@@ -434,7 +432,7 @@ namespace Akte.ServerProcesses.Separate.GalreVik
                 projektPosWert = (projektPosWert) & (~bitPosition);
             }
 
-            snapshot[idMandantIdx] = projektPosWert;
+            snapshot[idMandant] = projektPosWert;
         }
     }
 }

@@ -189,11 +189,10 @@ namespace Akte.ServerProcesses.Separate.GalreVik
 
             // whereMit is substituted before #mitid# is filled in, so the placeholder inside it is
             // replaced; typ 5, 6 and 9 contain no #whereMit# and stay unfiltered by employee.
-            var attSql = sqlBone.Replace("#whereRechteart#", whereRechteart)
+            return sqlBone.Replace("#whereRechteart#", whereRechteart)
                 .Replace("#whereMit#", whereMit.Replace("#mitid#", mitid))
                 .Replace("#IdRecht#", idProject
                 );
-            return attSql;
         }
     }
 }
