@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using WAC.Applications.Global.Portal;
+using WAC.Common.KOrg.TransferableObjectSystem;
 using WAC.Data;
 
 namespace Akte.ServerProcesses.Separate.Digitalbar
@@ -118,7 +119,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     FileDataItem item;
                     // Type 8 is a staff file and needs a resolvable staff short name; without one
                     // the descriptor is left in place and only a warning is logged.
-                    if (aktenTyp == 8)
+                    if (aktenTyp == (int)AktenTyp.Mitarbeiterakte)
                     {
                         string msg = "";
                         var miKurzname = xDoc.Root.Element("MitarbeiterKurzname")?.Value;
@@ -311,9 +312,9 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             if (regIds != null)
             {
                 Static.Log.Info("Aktenstruktur-Id ermitteln für Register " + string.Join(", ", regIds) + "...");
-                foreach (var iotRegId in regIds)
+                foreach (var regId in regIds)
                 {
-                    SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, iotRegId, idMitarbeiter, out aktenstrId, out psId, out akteId);
+                    SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, regId, idMitarbeiter, out aktenstrId, out psId, out akteId);
                     if (aktenstrId > 0)
                         break;
                 }
@@ -335,15 +336,15 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 {
                     //Suche Aktenstr-Id vom 'Dateiimport Aktenmanager'
                     SqlOperations.GetAktenstrukturId(aktenTyp, aktenNr, ztId, regId: null, idMitarbeiter: idMitarbeiter, searchRegWithoutSubject: true,
-                        asId: out var asrId, psId: out var ausrRgPsId, akteId: out var ausrRgAkteId);
+                        asId: out var importAsId, psId: out var importPsId, akteId: out var importAkteId);
 
                     // The import node is created when none exists or when the lookup only returned
                     // the file root itself; otherwise the existing node is reused.
-                    if (asrId == 0 || asrId == aktenstrId)
-                        aktenstrId = SqlOperations.InsertIntoAktenstruktur(ausrRgAkteId == 0 ? akteId : ausrRgAkteId,
-                            0, REGISTER_NAME_WITHOUT_SUBJECT, ztId, asrId == 0 ? aktenstrId : asrId, null);
+                    if (importAsId == 0 || importAsId == aktenstrId)
+                        aktenstrId = SqlOperations.InsertIntoAktenstruktur(importAkteId == 0 ? akteId : importAkteId,
+                            0, REGISTER_NAME_WITHOUT_SUBJECT, ztId, importAsId == 0 ? aktenstrId : importAsId, null);
                     else
-                        aktenstrId = asrId;
+                        aktenstrId = importAsId;
                 }
             }
 
@@ -358,8 +359,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
 
                 string itemName = Path.GetFileNameWithoutExtension(extItemFullPathNameRelative);
                 Static.Log.Info("Externes Dokument in Tabelle 'Aktenstruktur' hinzufügen...");
-                // 12 is passed as the register id of the document node.
-                var okAktenstruktur = SqlOperations.InsertIntoAktenstruktur(akteId, docId, itemName, ztId, aktenstrId, 12) > 0;
+                var okAktenstruktur = SqlOperations.InsertIntoAktenstruktur(akteId, docId, itemName, ztId, aktenstrId, (int)RegisterType.ExterneAkte) > 0;
                 fileItem = new FileDataItem
                 {
                     FilePathName = filePath,
@@ -381,7 +381,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     Static.Log.Info("Option Postbucheintrag erzeugen: Ja");
 
                     // Type 4 never gets a mail log entry, even when the option is on.
-                    if (aktenTyp == 4)
+                    if (aktenTyp == (int)AktenTyp.Zentralakte)
                     {
                         Static.Log.Info("Für den AktenTyp=4 Zentralakte kann kein Postbucheintrag angelegt werden.");
                     }

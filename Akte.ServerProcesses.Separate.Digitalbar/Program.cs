@@ -37,8 +37,8 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 if (!string.IsNullOrEmpty(sTemp))
                 {
                     sTemp = sTemp.Substring(sTemp.IndexOf("=") + 1);
-                    if (int.TryParse(sTemp, out int miId))
-                        Static.AutoAufgabeId = miId;
+                    if (int.TryParse(sTemp, out int autoAufgabeId))
+                        Static.AutoAufgabeId = autoAufgabeId;
                     Static.Log.Info($"AutoAufgabeId: {Static.AutoAufgabeId}");
                 }
 

@@ -775,7 +775,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         }
 
         /// <summary>
-        /// Trae data into tPostbuch.
+        /// Inserts data into tPostbuch.
         /// </summary>
         /// <param name="con">Ambient connection to utilize.</param>
         /// <param name="sqlTransaction">Ambient transaction to utilize.</param>
@@ -955,7 +955,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// </summary>
         /// <param name="con">Ambient connection to utilize.</param>
         /// <param name="sqlTransaction">Ambient transaction to utilize.</param>
-        /// <param name="idPostbuch">Id of Postabucheintrag.</param>
+        /// <param name="idPostbuch">Id of Postbucheintrag.</param>
         /// <param name="basedOnTermType">Base on Term type.</param>
         /// <param name="idTerm">Ergebnis-Id</param>
         internal static bool InsertIntotTerm(SqlConnection con, SqlTransaction sqlTransaction, int idPostbuch, int basedOnTermType, out int idTerm)
@@ -1020,7 +1020,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// </summary>
         /// <param name="con">Ambient connection to utilize.</param>
         /// <param name="sqlTransaction">Ambient transaction to utilize.</param>
-        /// <param name="newPbId">Id of Postabucheintrag.</param>
+        /// <param name="newPbId">Id of Postbucheintrag.</param>
         /// <param name="lFristtyp">Fristtyp.</param>
         /// <param name="aktenJahr">Prüfungs-/Veranlagungsjahr.</param>
         internal static bool InsertTermStep(SqlConnection con, SqlTransaction sqlTransaction, int newPbId, int lFristtyp, int aktenJahr)
@@ -1163,7 +1163,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// <returns>new postbuch serial number</returns>
         internal static int getNewPostbuchNr(int kanzId)
         {
-            int tmp;
+            int newPostbuchNr;
             using (SqlConnection Connection = AkteDbBo.CreateSqlConnection())
             {
                 using (SqlCommand cmd = AkteDbBo.CreateSqlCommand(Connection))
@@ -1177,10 +1177,10 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     object o = cmd.ExecuteScalar();
                     // The query always returns one row because of ISNULL, so the DBNull branch
                     // only guards against an unexpected result.
-                    tmp = o != DBNull.Value ? (int)o : 1;
+                    newPostbuchNr = o != DBNull.Value ? (int)o : 1;
                 }
             }
-            return tmp;
+            return newPostbuchNr;
         }
 
         /// <summary>
@@ -1194,7 +1194,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
         /// <returns>success</returns>
         internal static bool getDokumentvorlage(int dokVId, string postbuchEinAus, out int regId, out int dokumentTyp, out int lFristtyp)
         {
-            bool tmp = false;
+            bool found = false;
             string propString = string.Empty;
 
             using (SqlConnection Connection = AkteDbBo.CreateSqlConnection())
@@ -1218,7 +1218,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                         // types can differ for the same template.
                         lFristtyp = getFristtypFromPropString(propString, postbuchEinAus);
 
-                        tmp = true;
+                        found = true;
                     }
                     else
                     {
@@ -1229,7 +1229,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 }
             }
 
-            return tmp;
+            return found;
         }
 
         /// <summary>
@@ -1243,7 +1243,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             // Default deadline type is 1; it is returned when the XML fails to load or no matching
             // ELEMENT exists. If the tag exists but VALUE is not numeric, int.TryParse overwrites
             // this with 0.
-            int tmp = 1;
+            int fristtyp = 1;
             // Any value other than "E" selects the outgoing tag, so null or a lowercase "e" reads
             // lFristtypAusgang.
             string tag = postbuchEinAus == "E" ? "lFristtypEingang" : "lFristtypAusgang";
@@ -1261,7 +1261,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                     if (item.Attributes != null && item.Attributes["NAME"] != null && item.Attributes["NAME"].Value == tag && item.Attributes["VALUE"] != null)
                     {
                         // Tag found!
-                        int.TryParse(item.Attributes["VALUE"].Value, out tmp);
+                        int.TryParse(item.Attributes["VALUE"].Value, out fristtyp);
                         // Only the first ELEMENT whose NAME matches is used; later duplicates are
                         // ignored.
                         break;
@@ -1275,7 +1275,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 // mail entry.
                 Static.Log.Error($"Fehler beim Auslesen des Fristtyps aus PropString: {ex.Message}");
             }
-            return tmp;
+            return fristtyp;
         }
     }
 }

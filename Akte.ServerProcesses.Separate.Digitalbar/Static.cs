@@ -13,7 +13,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
     internal static class Static
     {
         private static Logging _logging;
-        private static int _pId;
+        private static int _processId;
 
         internal static int AutoAufgabeId { get; set; }
 
@@ -22,10 +22,10 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             get
             {
                 // Zero means not yet read; the process id is fetched once and cached.
-                if (_pId == 0)
-                    _pId = System.Diagnostics.Process.GetCurrentProcess().Id;
+                if (_processId == 0)
+                    _processId = System.Diagnostics.Process.GetCurrentProcess().Id;
 
-                return _pId;
+                return _processId;
             }
         }
 

@@ -214,29 +214,29 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
             // Init BaseDate as TermStep 0
             WAC_TermStep baseDateStep = new WAC_TermStep();
             // Step 0 is the base date, and every step type with BasedOnStepType 0 hangs off it.
-            baseDateStep.StepType = 0;
-            baseDateStep.BasedOnStepType = 0;
+            baseDateStep.StepType = (int)TermTypeStepType.BaseDate;
+            baseDateStep.BasedOnStepType = (int)TermTypeStepType.BaseDate;
             baseDateStep.Increment = 0;
             baseDateStep.IncrementType = 0;
             baseDateStep.Date = baseDate;
             baseDateStep.DateModifiedBy = 0;
             baseDateStep.DateModifiedBecause = "";
             baseDateStep.DateModifier = 0;
-            steps.Add(0, baseDateStep);
+            steps.Add((int)TermTypeStepType.BaseDate, baseDateStep);
 
             // Init DeclarationDate as TermStep 5
             WAC_TermStep declarationDateStep = new WAC_TermStep();
             // Step 5 is the declaration date. It also triggers the assessment-year limit further
             // down.
-            declarationDateStep.StepType = 5;
-            declarationDateStep.BasedOnStepType = 5;
+            declarationDateStep.StepType = (int)TermTypeStepType.DeclarationDate;
+            declarationDateStep.BasedOnStepType = (int)TermTypeStepType.DeclarationDate;
             declarationDateStep.Increment = 0;
             declarationDateStep.IncrementType = 0;
             declarationDateStep.Date = declarationDate;
             declarationDateStep.DateModifiedBy = 0;
             declarationDateStep.DateModifiedBecause = "";
             declarationDateStep.DateModifier = 0;
-            steps.Add(5, declarationDateStep);
+            steps.Add((int)TermTypeStepType.DeclarationDate, declarationDateStep);
 
             // Calculate steps
             foreach (WAC_TermStepType stepType in stepTypes)
@@ -262,17 +262,17 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
 
                 switch (step.IncrementType)
                 {
-                    case 0:
+                    case (int)IncrementType.Days:
                         // AddMonths and AddYears clamp to the end of the month, for example Jan 31
                         // plus 1 month gives Feb 28 or 29.
                         step.Date = baseStep.Date.AddDays(step.Increment);
                         break;
 
-                    case 1:
+                    case (int)IncrementType.Months:
                         step.Date = baseStep.Date.AddMonths(step.Increment);
                         break;
 
-                    case 2:
+                    case (int)IncrementType.Years:
                         step.Date = baseStep.Date.AddYears(step.Increment);
                         break;
 
@@ -292,7 +292,7 @@ namespace Akte.ServerProcesses.Separate.Digitalbar
                 step.DateModifiedBecause = byReason;
 
                 // Special Handling for Max Assessment Year for FSVJ-Step Types
-                if (step.BasedOnStepType == 5) // DeclarationDate
+                if (step.BasedOnStepType == (int)TermTypeStepType.DeclarationDate)
                 {
                     // The limit applies only to steps based directly on the declaration date.
                     // Example: declaration 2020, assessment year 2015 gives a difference of 5, so
