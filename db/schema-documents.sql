@@ -25,7 +25,7 @@ CREATE TABLE IF NOT EXISTS tTermStepType (
     dlDateModifier      integer NOT NULL DEFAULT 0
 );
 
--- The well-known deadline types (SystemTermID in 005 Digitalbar.cs); Standard (1) is the Fristtyp of a template
+-- The well-known deadline types (SystemTermID in 005 Enums.cs); Standard (1) is the Fristtyp of a template
 -- that names none. Their steps are the installation's to define.
 INSERT INTO tTermType (idTermType, dcDescription) VALUES (1, 'Standard'), (2, 'Steuerfrist')
 ON CONFLICT (idTermType) DO NOTHING;
