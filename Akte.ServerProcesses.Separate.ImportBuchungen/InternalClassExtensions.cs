@@ -67,5 +67,5 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
                 Static.Logging.LogEntry(LogLevel.Fatal, ex.Message);
             }
         } // GdPdUSicherung
-    } // Extensions
+    } // InternalClassExtensions
 } // namespace Akte.ServerProcesses.Separate.ImportBuchungen

@@ -7,7 +7,7 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
     internal class Static
     {
         private static Helper.Logging _logging;
-        private static int _pId;
+        private static int _processId;
 
         #region Properties
 
@@ -18,11 +18,11 @@ namespace Akte.ServerProcesses.Separate.ImportBuchungen
             get
             {
                 // Zero means not yet read, so the process id is looked up once and then cached.
-                if (_pId == 0)
+                if (_processId == 0)
                 {
-                    _pId = Process.GetCurrentProcess().Id;
+                    _processId = Process.GetCurrentProcess().Id;
                 }
-                return _pId;
+                return _processId;
             }
         }
 
