@@ -221,8 +221,9 @@ namespace Akte.ServerProcesses.AutoAufgabenHost
         this.DeleteSubProcess(_procId);
         Process _proc = Process.GetProcessById(_procId);
         // After a reboot the ID may belong to another process: only the recorded one, by name and
-        // start time (a datetime, exact to a few milliseconds), is closed.
-        if (_proc.ProcessName == _dr.GetString(_dr.GetOrdinal("ProcName")) &&
+        // start time (a datetime, exact to a few milliseconds), is closed. A name read straight after
+        // the start may still be the full path of the parent's program, so its file name part counts.
+        if (_proc.ProcessName == Path.GetFileName(_dr.GetString(_dr.GetOrdinal("ProcName"))) &&
             Math.Abs((_proc.StartTime - _dr.GetDateTime(_dr.GetOrdinal("ProcStartTime"))).TotalSeconds) < 1)
         {
          BoAbstract.CloseProcess(_proc);

@@ -65,6 +65,23 @@ namespace Akte.Tests
             }
         }
 
+        [Fact]
+        public void ClosesAtStartTheChildRecordedUnderTheFullPathOfItsProgram()
+        {
+            using (var installation = new Installation())
+            {
+                var service = installation.Sleeper();
+                // Recorded while its name was still the path of the program that runs it.
+                var child = installation.Sleeper();
+                installation.Execute("INSERT INTO dbo.tAutoAufgabeSubProcesses (NgPath, ProcId, ProcName, ProcStartTime) VALUES (@p0, @p1, @p2, @p3)",
+                    Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), child.Id,
+                    Path.Combine(installation.DataPath, "Dorrinex.ServiceHosts.WindowsServiceHost"), child.StartTime);
+
+                var host = installation.Start(Host, service.Id.ToString());
+                Assert.True(child.WaitForExit(60000), installation.Output(host));
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
